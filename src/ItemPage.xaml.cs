@@ -399,7 +399,7 @@ namespace NewsLive
                         weibo.StatusesUpload(TextBoxWeiboContent.Text, _data, () =>
                         {
                             GlobalIndicator.Instance.Remove();
-                            if (weibo.ErrorType != xWeibo.ERROR_TYPE_ENUM.ERROR_NOT)
+                            if (weibo.ErrorType != xWeibo.ERROR_TYPE_ENUM.NONE)
                             {
                                 switch (weibo.ErrorType)
                                 {

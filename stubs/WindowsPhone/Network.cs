@@ -1,0 +1,135 @@
+// Stand-in of the phone's network as the app sees it: PhoneNetwork.Route (host side) carries https://
+// requests to the HTTP_PROXY stub as plain http and buffers answers as the phone does; and
+// Microsoft.Phone.Controls.WebBrowser (Navigate, Navigating that can be cancelled, redirects followed as
+// new navigations, LoadCompleted, NavigationFailed).
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Net;
+using System.Threading.Tasks;
+using System.Windows.Controls;
+using System.Windows.Navigation;
+
+namespace Microsoft.Phone
+{
+    public static class PhoneNetwork
+    {
+        static bool _routed;
+
+        /// <summary>
+        /// Makes WebRequest.Create (and so WebClient) send https:// addresses as http:// ones, which .NET sends
+        /// through the HTTP_PROXY named in the environment (the stub server), and read answers whole into a
+        /// seekable stream, as the phone does by default (AllowReadStreamBuffering).
+        /// </summary>
+        public static void Route()
+        {
+            lock (typeof(PhoneNetwork))
+            {
+                if (_routed) return;
+                WebRequest.RegisterPrefix("http://", new PlainHttp());
+                WebRequest.RegisterPrefix("https://", new PlainHttp());
+                _routed = true;
+            }
+        }
+
+        class PlainHttp : IWebRequestCreate
+        {
+            public WebRequest Create(Uri uri)
+            {
+                var b = new UriBuilder(uri) { Scheme = "http", Port = uri.IsDefaultPort ? 80 : uri.Port };
+                var request = WebRequest.CreateHttp(b.Uri);
+                request.AllowReadStreamBuffering = true;
+                return request;
+            }
+        }
+    }
+}
+
+namespace Microsoft.Phone.Controls
+{
+    public class NavigatingEventArgs : CancelEventArgs
+    {
+        public NavigatingEventArgs(Uri uri) { Uri = uri; }
+        public Uri Uri { get; private set; }
+    }
+
+    /// <summary>
+    /// The phone's browser control without a screen: Navigate raises Navigating on the UI thread, requests the
+    /// address (redirects become new navigations) and raises LoadCompleted when a page arrives (NavigationFailed when none does).
+    /// </summary>
+    public class WebBrowser : Control
+    {
+        int _navigation;
+
+        public event EventHandler<NavigatingEventArgs> Navigating;
+        public event LoadCompletedEventHandler LoadCompleted;
+        public event NavigationFailedEventHandler NavigationFailed;
+
+        public Uri Source
+        {
+            get { return _source; }
+            set { Navigate(value); }
+        }
+        Uri _source;
+
+        /// <summary>Stand-in extra (host side): the text of the page shown.</summary>
+        public string PageText { get; private set; }
+
+        public void Navigate(Uri uri)
+        {
+            if (uri == null) throw new ArgumentNullException("uri");
+            int navigation = ++_navigation;
+            Dispatcher.BeginInvoke(() =>
+            {
+                if (navigation != _navigation) return;
+                var args = new NavigatingEventArgs(uri);
+                if (Navigating != null) Navigating(this, args);
+                if (args.Cancel || navigation != _navigation) return;
+                PhoneNetwork.Route();
+                Task.Run(() => Request(uri, navigation));
+            });
+        }
+
+        void Request(Uri uri, int navigation)
+        {
+            string text = null;
+            Uri redirect = null;
+            Exception error = null;
+            try
+            {
+                var request = (HttpWebRequest)WebRequest.Create(uri);
+                request.AllowAutoRedirect = false;
+                HttpWebResponse response;
+                try { response = (HttpWebResponse)request.GetResponse(); }
+                catch (WebException e) when (e.Response != null) { response = (HttpWebResponse)e.Response; }
+                using (response)
+                {
+                    var location = response.Headers["Location"];
+                    if ((int)response.StatusCode / 100 == 3 && location != null) redirect = new Uri(uri, location);
+                    else using (var r = new StreamReader(response.GetResponseStream())) text = r.ReadToEnd();
+                }
+            }
+            catch (WebException e)
+            {
+                error = e;
+            }
+            Dispatcher.BeginInvoke(() =>
+            {
+                if (navigation != _navigation) return;
+                if (redirect != null)
+                {
+                    Navigate(redirect);
+                    return;
+                }
+                if (error != null)
+                {
+                    if (NavigationFailed != null) NavigationFailed(this, new NavigationFailedEventArgs(uri, error));
+                    return;
+                }
+                _source = uri;
+                PageText = text;
+                if (LoadCompleted != null) LoadCompleted(this, new NavigationEventArgs(null, uri));
+            });
+        }
+    }
+}

@@ -1,0 +1,406 @@
+// Stand-in of the phone's pages and navigation: System.Windows.Controls.Page/Frame,
+// System.Windows.Navigation (NavigationService, NavigationContext, event args), Microsoft.Phone.Controls
+// (PhoneApplicationPage with orientation and the back key, PhoneApplicationFrame) and Microsoft.Phone.Shell
+// (ApplicationBar with its buttons and menu items, SystemTray, ProgressIndicator). The Simulate* members
+// are the host's side: what the user's finger, back key and turning the phone do.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Reflection;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Navigation;
+using System.Xml.Linq;
+using Microsoft.Phone.Shell;
+
+namespace System.Windows.Navigation
+{
+    public enum NavigationMode { New, Back, Forward, Refresh }
+
+    public class NavigationEventArgs : EventArgs
+    {
+        public NavigationEventArgs(object content, Uri uri)
+        {
+            Content = content;
+            Uri = uri;
+        }
+        public object Content { get; private set; }
+        public Uri Uri { get; private set; }
+        public NavigationMode NavigationMode { get; internal set; }
+    }
+
+    public delegate void NavigatedEventHandler(object sender, NavigationEventArgs e);
+    public delegate void LoadCompletedEventHandler(object sender, NavigationEventArgs e);
+
+    public class NavigationFailedEventArgs : EventArgs
+    {
+        internal NavigationFailedEventArgs(Uri uri, Exception exception)
+        {
+            Uri = uri;
+            Exception = exception;
+        }
+        public Uri Uri { get; private set; }
+        public Exception Exception { get; private set; }
+        public bool Handled { get; set; }
+    }
+
+    public delegate void NavigationFailedEventHandler(object sender, NavigationFailedEventArgs e);
+
+    public sealed class JournalEntry
+    {
+        internal JournalEntry(Uri source, Page page)
+        {
+            Source = source;
+            Page = page;
+        }
+        public Uri Source { get; private set; }
+        internal Page Page { get; private set; }
+    }
+
+    public sealed class NavigationContext
+    {
+        internal NavigationContext(IDictionary<string, string> query) { QueryString = query; }
+        public IDictionary<string, string> QueryString { get; private set; }
+    }
+
+    public sealed class NavigationService
+    {
+        readonly Frame _frame;
+        internal NavigationService(Frame frame) { _frame = frame; }
+        public bool CanGoBack { get { return _frame.CanGoBack; } }
+        public Uri CurrentSource { get { return _frame.CurrentSource; } }
+        public Uri Source { get { return _frame.CurrentSource; } }
+        public IEnumerable<JournalEntry> BackStack { get { return _frame.BackStack; } }
+        public bool Navigate(Uri source) { return _frame.Navigate(source); }
+        public void GoBack() { _frame.GoBack(); }
+        public JournalEntry RemoveBackEntry() { return _frame.RemoveBackEntry(); }
+    }
+}
+
+namespace System.Windows.Controls
+{
+    public class Page : UserControl
+    {
+        public static readonly DependencyProperty TitleProperty = DP.R("Title", typeof(string), typeof(Page));
+        public string Title { get { return (string)GetValue(TitleProperty); } set { SetValue(TitleProperty, value); } }
+        public NavigationService NavigationService { get; internal set; }
+        public NavigationContext NavigationContext { get; internal set; }
+
+        protected virtual void OnNavigatedTo(NavigationEventArgs e) { }
+        protected virtual void OnNavigatedFrom(NavigationEventArgs e) { }
+
+        internal void NavigatedTo(NavigationEventArgs e) { OnNavigatedTo(e); }
+        internal void NavigatedFrom(NavigationEventArgs e) { OnNavigatedFrom(e); }
+    }
+
+    /// <summary>
+    /// Shows one page. Navigate("/X.xaml?a=1") runs on the UI thread after the caller's turn: it reads the
+    /// app's resource X.xaml, creates its x:Class, fills NavigationContext and shows it (the page left keeps
+    /// its place on the back stack; GoBack shows it again). The frame itself is always shown, 480 x 800.
+    /// </summary>
+    public class Frame : ContentControl
+    {
+        readonly List<JournalEntry> _backStack = new List<JournalEntry>();
+        readonly NavigationService _service;
+
+        public Frame()
+        {
+            _service = new NavigationService(this);
+            IsLive = true;
+        }
+
+        public Uri CurrentSource { get; private set; }
+        public Uri Source { get { return CurrentSource; } set { Navigate(value); } }
+        public bool CanGoBack { get { return _backStack.Count > 0; } }
+        public IEnumerable<JournalEntry> BackStack { get { return _backStack.AsEnumerable().Reverse().ToArray(); } }
+        public event NavigatedEventHandler Navigated;
+        public event NavigationFailedEventHandler NavigationFailed;
+
+        internal override double ParentSize(bool width)
+        {
+            var page = Content as Microsoft.Phone.Controls.PhoneApplicationPage;
+            bool landscape = page != null && (page.Orientation & Microsoft.Phone.Controls.PageOrientation.Landscape) != 0;
+            return width == landscape ? 800 : 480;
+        }
+
+        public bool Navigate(Uri source)
+        {
+            Dispatcher.BeginInvoke(() =>
+            {
+                Page page;
+                try
+                {
+                    page = CreatePage(source);
+                }
+                catch (Exception e)
+                {
+                    if (e is TargetInvocationException && e.InnerException != null) e = e.InnerException;
+                    var args = new NavigationFailedEventArgs(source, e);
+                    if (NavigationFailed != null) NavigationFailed(this, args);
+                    if (!args.Handled) throw new InvalidOperationException("Navigation to " + source + " failed: " + e.Message, e);
+                    return;
+                }
+                var old = Content as Page;
+                if (old != null) _backStack.Add(new JournalEntry(CurrentSource, old));
+                Show(page, source, NavigationMode.New);
+            });
+            return true;
+        }
+
+        public void GoBack()
+        {
+            if (!CanGoBack) throw new InvalidOperationException("There is no page to go back to.");
+            Dispatcher.BeginInvoke(() =>
+            {
+                if (!CanGoBack) return;
+                var entry = _backStack[_backStack.Count - 1];
+                _backStack.RemoveAt(_backStack.Count - 1);
+                Show(entry.Page, entry.Source, NavigationMode.Back);
+            });
+        }
+
+        /// <summary>Drops the newest back entry (null when there is none).</summary>
+        public JournalEntry RemoveBackEntry()
+        {
+            if (_backStack.Count == 0) return null;
+            var entry = _backStack[_backStack.Count - 1];
+            _backStack.RemoveAt(_backStack.Count - 1);
+            return entry;
+        }
+
+        void Show(Page page, Uri source, NavigationMode mode)
+        {
+            var old = Content as Page;
+            if (old != null) old.NavigatedFrom(new NavigationEventArgs(page, source) { NavigationMode = mode });
+            CurrentSource = source;
+            page.NavigationService = _service;
+            Content = page;
+            var args = new NavigationEventArgs(page, source) { NavigationMode = mode };
+            if (Navigated != null) Navigated(this, args);
+            page.NavigatedTo(args);
+        }
+
+        static Page CreatePage(Uri source)
+        {
+            var s = source.OriginalString;
+            int q = s.IndexOf('?');
+            var path = q < 0 ? s : s.Substring(0, q);
+            var info = Application.GetResourceStream(new Uri(path, UriKind.Relative));
+            if (info == null) throw new InvalidOperationException("No XAML was found at the location '" + path + "'.");
+            string cls;
+            using (info.Stream) cls = (string)XDocument.Load(info.Stream).Root.Attribute(XName.Get("Class", "http://schemas.microsoft.com/winfx/2006/xaml"));
+            var assemblies = new List<Assembly>();
+            if (Application.Current != null) assemblies.Add(Application.Current.GetType().Assembly);
+            assemblies.AddRange(AppDomain.CurrentDomain.GetAssemblies());
+            var type = cls == null ? null : assemblies.Select(a => a.GetType(cls)).FirstOrDefault(t => t != null);
+            if (type == null) throw new InvalidOperationException("The page class " + cls + " of " + path + " was not found.");
+            var page = (Page)Activator.CreateInstance(type);
+            var query = new Dictionary<string, string>();
+            if (q >= 0)
+                foreach (var pair in s.Substring(q + 1).Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    int eq = pair.IndexOf('=');
+                    query[Uri.UnescapeDataString(eq < 0 ? pair : pair.Substring(0, eq))] = eq < 0 ? "" : Uri.UnescapeDataString(pair.Substring(eq + 1).Replace('+', ' '));
+                }
+            page.NavigationContext = new NavigationContext(query);
+            return page;
+        }
+    }
+}
+
+namespace Microsoft.Phone.Controls
+{
+    public enum PageOrientation
+    {
+        None = 0,
+        Portrait = 1,
+        Landscape = 2,
+        PortraitUp = 5,
+        PortraitDown = 9,
+        LandscapeLeft = 18,
+        LandscapeRight = 34
+    }
+
+    /// <summary>
+    /// Inside a page "Orientation" names the page's Orientation property (a PageOrientation), so
+    /// CategoriesPage's test of a ScrollBar, <c>o.Orientation == Orientation.Vertical</c>, reads Vertical
+    /// through it: this gives that the Controls.Orientation value the line means.
+    /// </summary>
+    public static class PageOrientationExtensions
+    {
+        extension(PageOrientation orientation)
+        {
+            public System.Windows.Controls.Orientation Vertical { get { return System.Windows.Controls.Orientation.Vertical; } }
+        }
+    }
+
+    public enum SupportedPageOrientation { Portrait = 1, Landscape = 2, PortraitOrLandscape = 3 }
+
+    public class OrientationChangedEventArgs : EventArgs
+    {
+        public OrientationChangedEventArgs(PageOrientation orientation) { Orientation = orientation; }
+        public PageOrientation Orientation { get; private set; }
+    }
+
+    public class PhoneApplicationPage : Page
+    {
+        public static readonly DependencyProperty SupportedOrientationsProperty = DP.R("SupportedOrientations", typeof(SupportedPageOrientation), typeof(PhoneApplicationPage), SupportedPageOrientation.Portrait);
+        public static readonly DependencyProperty OrientationProperty = DP.R("Orientation", typeof(PageOrientation), typeof(PhoneApplicationPage), PageOrientation.PortraitUp);
+        public static readonly DependencyProperty ApplicationBarProperty = DP.R("ApplicationBar", typeof(IApplicationBar), typeof(PhoneApplicationPage));
+
+        public SupportedPageOrientation SupportedOrientations { get { return (SupportedPageOrientation)GetValue(SupportedOrientationsProperty); } set { SetValue(SupportedOrientationsProperty, value); } }
+        public PageOrientation Orientation { get { return (PageOrientation)GetValue(OrientationProperty); } set { SetValue(OrientationProperty, value); } }
+        public IApplicationBar ApplicationBar { get { return (IApplicationBar)GetValue(ApplicationBarProperty); } set { SetValue(ApplicationBarProperty, value); } }
+        public event EventHandler<CancelEventArgs> BackKeyPress;
+        public event EventHandler<OrientationChangedEventArgs> OrientationChanged;
+
+        protected virtual void OnBackKeyPress(CancelEventArgs e) { }
+        protected virtual void OnOrientationChanged(OrientationChangedEventArgs e) { }
+
+        internal void RaiseBackKeyPress(CancelEventArgs e)
+        {
+            if (BackKeyPress != null) BackKeyPress(this, e);
+            OnBackKeyPress(e);
+        }
+
+        /// <summary>Host side: the phone is turned; a page that supports the orientation takes it and raises OrientationChanged.</summary>
+        public bool SimulateOrientation(PageOrientation orientation)
+        {
+            if (((int)orientation & (int)SupportedOrientations & 3) == 0 || orientation == Orientation) return false;
+            Orientation = orientation;
+            var e = new OrientationChangedEventArgs(orientation);
+            if (OrientationChanged != null) OrientationChanged(this, e);
+            OnOrientationChanged(e);
+            return true;
+        }
+    }
+
+    public class PhoneApplicationFrame : Frame
+    {
+        /// <summary>Host side: the back key. BackKeyPress on the page, then back unless cancelled; false when
+        /// cancelled or when there is no page to go back to (the phone would close the app).</summary>
+        public bool SimulateBackKey()
+        {
+            var e = new CancelEventArgs();
+            var page = Content as PhoneApplicationPage;
+            if (page != null) page.RaiseBackKeyPress(e);
+            if (e.Cancel || !CanGoBack) return false;
+            GoBack();
+            return true;
+        }
+    }
+}
+
+namespace Microsoft.Phone.Shell
+{
+    public enum ApplicationBarMode { Default, Minimized }
+
+    public interface IApplicationBarMenuItem
+    {
+        string Text { get; set; }
+        bool IsEnabled { get; set; }
+        event EventHandler Click;
+    }
+
+    public interface IApplicationBarIconButton : IApplicationBarMenuItem
+    {
+        Uri IconUri { get; set; }
+    }
+
+    public interface IApplicationBar
+    {
+        IList Buttons { get; }
+        IList MenuItems { get; }
+        bool IsVisible { get; set; }
+        bool IsMenuEnabled { get; set; }
+        double Opacity { get; set; }
+        ApplicationBarMode Mode { get; set; }
+        Color BackgroundColor { get; set; }
+        Color ForegroundColor { get; set; }
+    }
+
+    [System.Windows.Markup.ContentProperty("Buttons")]
+    public class ApplicationBar : IApplicationBar
+    {
+        public ApplicationBar()
+        {
+            Buttons = new List<object>();
+            MenuItems = new List<object>();
+            IsVisible = true;
+            IsMenuEnabled = true;
+            Opacity = 1;
+        }
+        public IList Buttons { get; private set; }
+        public IList MenuItems { get; private set; }
+        public bool IsVisible { get; set; }
+        public bool IsMenuEnabled { get; set; }
+        public double Opacity { get; set; }
+        public ApplicationBarMode Mode { get; set; }
+        public Color BackgroundColor { get; set; }
+        public Color ForegroundColor { get; set; }
+    }
+
+    public class ApplicationBarMenuItem : IApplicationBarMenuItem
+    {
+        public ApplicationBarMenuItem() { IsEnabled = true; }
+        public ApplicationBarMenuItem(string text) : this() { Text = text; }
+        public string Text { get; set; }
+        public bool IsEnabled { get; set; }
+        public event EventHandler Click;
+
+        /// <summary>Host side: a tap on the item; a disabled item does nothing (false).</summary>
+        public bool SimulateClick()
+        {
+            if (!IsEnabled) return false;
+            if (Click != null) Click(this, EventArgs.Empty);
+            return true;
+        }
+    }
+
+    public class ApplicationBarIconButton : IApplicationBarIconButton
+    {
+        public ApplicationBarIconButton() { IsEnabled = true; }
+        public ApplicationBarIconButton(Uri iconUri) : this() { IconUri = iconUri; }
+        public Uri IconUri { get; set; }
+        public string Text { get; set; }
+        public bool IsEnabled { get; set; }
+        public event EventHandler Click;
+
+        /// <summary>Host side: a tap on the button; a disabled button does nothing (false).</summary>
+        public bool SimulateClick()
+        {
+            if (!IsEnabled) return false;
+            if (Click != null) Click(this, EventArgs.Empty);
+            return true;
+        }
+    }
+
+    public class ProgressIndicator : DependencyObject
+    {
+        public static readonly DependencyProperty IsVisibleProperty = DP.R("IsVisible", typeof(bool), typeof(ProgressIndicator));
+        public static readonly DependencyProperty IsIndeterminateProperty = DP.R("IsIndeterminate", typeof(bool), typeof(ProgressIndicator));
+        public static readonly DependencyProperty TextProperty = DP.R("Text", typeof(string), typeof(ProgressIndicator));
+        public static readonly DependencyProperty ValueProperty = DP.R("Value", typeof(double), typeof(ProgressIndicator));
+        public bool IsVisible { get { return (bool)GetValue(IsVisibleProperty); } set { SetValue(IsVisibleProperty, value); } }
+        public bool IsIndeterminate { get { return (bool)GetValue(IsIndeterminateProperty); } set { SetValue(IsIndeterminateProperty, value); } }
+        public string Text { get { return (string)GetValue(TextProperty); } set { SetValue(TextProperty, value); } }
+        public double Value { get { return (double)GetValue(ValueProperty); } set { SetValue(ValueProperty, value); } }
+    }
+
+    /// <summary>The status bar's settings, attached to each page.</summary>
+    public static class SystemTray
+    {
+        public static readonly DependencyProperty IsVisibleProperty = DP.A("IsVisible", typeof(bool), typeof(SystemTray), true);
+        public static readonly DependencyProperty OpacityProperty = DP.A("Opacity", typeof(double), typeof(SystemTray), 1.0);
+        public static readonly DependencyProperty ProgressIndicatorProperty = DP.A("ProgressIndicator", typeof(ProgressIndicator), typeof(SystemTray));
+        public static bool GetIsVisible(DependencyObject element) { return (bool)element.GetValue(IsVisibleProperty); }
+        public static void SetIsVisible(DependencyObject element, bool isVisible) { element.SetValue(IsVisibleProperty, isVisible); }
+        public static double GetOpacity(DependencyObject element) { return (double)element.GetValue(OpacityProperty); }
+        public static void SetOpacity(DependencyObject element, double opacity) { element.SetValue(OpacityProperty, opacity); }
+        public static ProgressIndicator GetProgressIndicator(DependencyObject element) { return (ProgressIndicator)element.GetValue(ProgressIndicatorProperty); }
+        public static void SetProgressIndicator(DependencyObject element, ProgressIndicator progressIndicator) { element.SetValue(ProgressIndicatorProperty, progressIndicator); }
+    }
+}

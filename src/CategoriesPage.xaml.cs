@@ -266,7 +266,7 @@ namespace NewsLive
             foreach (ScrollBar o in l)
             {
                 // Only the vertical bar tracks the list position; horizontal changes are ignored.
-                if (o.Orientation == Orientation.Vertical)
+                if (o.Orientation == System.Windows.Controls.Orientation.Vertical)
                 {
                     o.ValueChanged += new RoutedPropertyChangedEventHandler<double>(ListBoxCategoryItem_Scroll_ValueChanged);
                 }

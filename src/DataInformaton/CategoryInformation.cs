@@ -158,7 +158,7 @@ namespace NewsLive.DataInformaton
             }
         }
 
-        public TileInformation(CategoryInformation category)
+        internal TileInformation(CategoryInformation category)
         {
             _category = category;
         }

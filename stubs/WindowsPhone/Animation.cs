@@ -1,6 +1,5 @@
-// Stand-in of Silverlight's animation (System.Windows.Media.Animation: Storyboard, DoubleAnimation, key
-// frame animations, Duration, KeyTime), PropertyPath and the VisualStateManager with its groups and
-// states. Nothing moves on screen: Begin sets the animations' end values at once and raises Completed
+// Stand-in of Silverlight's animation (System.Windows.Media.Animation: Storyboard, DoubleAnimation,
+// Duration) and the VisualStateManager with its groups and states. Nothing moves on screen: Begin sets the animations' end values at once and raises Completed
 // once the storyboard's duration has passed on the UI thread; Stop puts the values back.
 using System.Collections;
 using System.Collections.Generic;
@@ -36,7 +35,6 @@ namespace System.Windows
         public string Name { get; set; }
         public IList States { get; private set; }
         public VisualState CurrentState { get; private set; }
-        public event EventHandler<VisualStateChangedEventArgs> CurrentStateChanging;
         public event EventHandler<VisualStateChangedEventArgs> CurrentStateChanged;
 
         internal bool GoTo(string stateName, Control control)
@@ -45,7 +43,6 @@ namespace System.Windows
             if (state == null) return false;
             if (state == CurrentState) return true;
             var args = new VisualStateChangedEventArgs { OldState = CurrentState, NewState = state, Control = control };
-            if (CurrentStateChanging != null) CurrentStateChanging(this, args);
             if (CurrentState != null && CurrentState.Storyboard != null) CurrentState.Storyboard.Stop();
             CurrentState = state;
             if (state.Storyboard != null) state.Storyboard.Begin(control);
@@ -96,26 +93,15 @@ namespace System.Windows
 
 namespace System.Windows.Media.Animation
 {
-    public struct KeyTime
-    {
-        public TimeSpan TimeSpan { get; private set; }
-        public static KeyTime FromTimeSpan(TimeSpan timeSpan) { return new KeyTime { TimeSpan = timeSpan }; }
-        public static implicit operator KeyTime(TimeSpan timeSpan) { return FromTimeSpan(timeSpan); }
-        /// <summary>From XAML ("0:0:0.3").</summary>
-        public static KeyTime Parse(string s) { return FromTimeSpan(TimeSpan.Parse(s, CultureInfo.InvariantCulture)); }
-    }
-
     public abstract class Timeline : DependencyObject
     {
         public static readonly DependencyProperty DurationProperty = DP.R("Duration", typeof(Duration), typeof(Timeline));
-        public static readonly DependencyProperty BeginTimeProperty = DP.R("BeginTime", typeof(TimeSpan?), typeof(Timeline), (TimeSpan?)TimeSpan.Zero);
         public Duration Duration { get { return (Duration)GetValue(DurationProperty); } set { SetValue(DurationProperty, value); } }
-        public TimeSpan? BeginTime { get { return (TimeSpan?)GetValue(BeginTimeProperty); } set { SetValue(BeginTimeProperty, value); } }
         public event EventHandler Completed;
 
         internal DependencyObject Target;
 
-        /// <summary>How long the timeline runs (Automatic: the key frames' end, else one second).</summary>
+        /// <summary>How long the timeline runs (Automatic: one second).</summary>
         internal virtual TimeSpan Length { get { return Duration.HasTimeSpan ? Duration.TimeSpan : TimeSpan.FromSeconds(1); } }
 
         /// <summary>The value the animation leaves, from the value it started on.</summary>
@@ -131,60 +117,8 @@ namespace System.Windows.Media.Animation
     {
         public double? From { get; set; }
         public double? To { get; set; }
-        public double? By { get; set; }
 
-        internal override object EndValue(object baseValue)
-        {
-            if (To.HasValue) return To.Value;
-            if (By.HasValue) return (From ?? Convert.ToDouble(baseValue, CultureInfo.InvariantCulture)) + By.Value;
-            return baseValue;
-        }
-    }
-
-    public abstract class DoubleKeyFrame : DependencyObject
-    {
-        public KeyTime KeyTime { get; set; }
-        public double Value { get; set; }
-    }
-
-    public sealed class LinearDoubleKeyFrame : DoubleKeyFrame { }
-    public sealed class DiscreteDoubleKeyFrame : DoubleKeyFrame { }
-    public sealed class EasingDoubleKeyFrame : DoubleKeyFrame { }
-
-    [ContentProperty("KeyFrames")]
-    public sealed class DoubleAnimationUsingKeyFrames : Timeline
-    {
-        public DoubleAnimationUsingKeyFrames() { KeyFrames = new Collection<DoubleKeyFrame>(); }
-        public Collection<DoubleKeyFrame> KeyFrames { get; private set; }
-
-        internal override TimeSpan Length { get { return Duration.HasTimeSpan || KeyFrames.Count == 0 ? base.Length : KeyFrames.Max(k => k.KeyTime.TimeSpan); } }
-
-        internal override object EndValue(object baseValue)
-        {
-            return KeyFrames.Count == 0 ? baseValue : KeyFrames.OrderBy(k => k.KeyTime.TimeSpan).Last().Value;
-        }
-    }
-
-    public abstract class ObjectKeyFrame : DependencyObject
-    {
-        public KeyTime KeyTime { get; set; }
-        public object Value { get; set; }
-    }
-
-    public sealed class DiscreteObjectKeyFrame : ObjectKeyFrame { }
-
-    [ContentProperty("KeyFrames")]
-    public sealed class ObjectAnimationUsingKeyFrames : Timeline
-    {
-        public ObjectAnimationUsingKeyFrames() { KeyFrames = new Collection<ObjectKeyFrame>(); }
-        public Collection<ObjectKeyFrame> KeyFrames { get; private set; }
-
-        internal override TimeSpan Length { get { return Duration.HasTimeSpan || KeyFrames.Count == 0 ? base.Length : KeyFrames.Max(k => k.KeyTime.TimeSpan); } }
-
-        internal override object EndValue(object baseValue)
-        {
-            return KeyFrames.Count == 0 ? baseValue : KeyFrames.OrderBy(k => k.KeyTime.TimeSpan).Last().Value;
-        }
+        internal override object EndValue(object baseValue) { return To.HasValue ? To.Value : baseValue; }
     }
 
     /// <summary>
@@ -216,7 +150,7 @@ namespace System.Windows.Media.Animation
             get
             {
                 if (Duration.HasTimeSpan) return Duration.TimeSpan;
-                return Children.Count == 0 ? TimeSpan.Zero : Children.Max(c => (c.BeginTime ?? TimeSpan.Zero) + c.Length);
+                return Children.Count == 0 ? TimeSpan.Zero : Children.Max(c => c.Length);
             }
         }
 
@@ -284,16 +218,12 @@ namespace System.Windows.Media.Animation
             }
             var prop = dp == null ? owner.GetType().GetProperty(last) : null;
             if (dp == null && prop == null) throw new InvalidOperationException("Cannot resolve TargetProperty " + path.Path + ".");
-            var type = dp != null ? dp.PropertyType : prop.PropertyType;
             var d = owner as DependencyObject;
             Func<object> get = () => dp != null ? d.GetValue(dp) : prop.GetValue(owner);
             Action<object> set = v => { if (dp != null) d.SetValue(dp, v); else prop.SetValue(owner, v); };
             var baseValue = get();
             if (keepBase) _restore.Add(() => set(baseValue));
-            var end = animation.EndValue(baseValue);
-            if (end is string && type != typeof(string) && type != typeof(object))
-                end = type.IsEnum ? Enum.Parse(type, (string)end) : Convert.ChangeType(end, type, CultureInfo.InvariantCulture);
-            set(end);
+            set(animation.EndValue(baseValue));
         }
     }
 }

@@ -94,11 +94,11 @@ namespace System.Windows
             r["PhoneFontSizeMediumLarge"] = 25.0;
             r["PhoneFontSizeLarge"] = 32.0;
             r["PhoneFontSizeExtraLarge"] = 42.0;
-            var foreground = new SolidColorBrush(Colors.White);
+            var foreground = new SolidColorBrush(Color.FromArgb(255, 255, 255, 255));
             var accent = new SolidColorBrush(Color.FromArgb(255, 0x1B, 0xA1, 0xE2));
             var subtle = new SolidColorBrush(Color.FromArgb(0x99, 255, 255, 255));
             r["PhoneForegroundBrush"] = foreground;
-            r["PhoneBackgroundBrush"] = new SolidColorBrush(Colors.Black);
+            r["PhoneBackgroundBrush"] = new SolidColorBrush(Color.FromArgb(255, 0, 0, 0));
             r["PhoneAccentBrush"] = accent;
             r["PhoneSubtleBrush"] = subtle;
             r["PhoneChromeBrush"] = new SolidColorBrush(Color.FromArgb(255, 0x1F, 0x1F, 0x1F));

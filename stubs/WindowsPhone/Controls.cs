@@ -18,19 +18,6 @@ namespace System.Windows.Controls
     public enum Orientation { Vertical, Horizontal }
     public enum ScrollBarVisibility { Disabled, Auto, Hidden, Visible }
 
-    public class SelectionChangedEventArgs : RoutedEventArgs
-    {
-        public SelectionChangedEventArgs(IList removedItems, IList addedItems)
-        {
-            RemovedItems = removedItems;
-            AddedItems = addedItems;
-        }
-        public IList AddedItems { get; private set; }
-        public IList RemovedItems { get; private set; }
-    }
-
-    public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
-
     public class TextChangedEventArgs : RoutedEventArgs { }
 
     public delegate void TextChangedEventHandler(object sender, TextChangedEventArgs e);
@@ -84,36 +71,22 @@ namespace System.Windows.Controls
         public GridLength Height { get { return (GridLength)GetValue(HeightProperty); } set { SetValue(HeightProperty, value); } }
     }
 
-    public sealed class ColumnDefinition : DependencyObject
-    {
-        public static readonly DependencyProperty WidthProperty = DP.R("Width", typeof(GridLength), typeof(ColumnDefinition), new GridLength(1, GridUnitType.Star));
-        public GridLength Width { get { return (GridLength)GetValue(WidthProperty); } set { SetValue(WidthProperty, value); } }
-    }
-
     public class Grid : Panel
     {
         public static readonly DependencyProperty RowProperty = DP.A("Row", typeof(int), typeof(Grid));
-        public static readonly DependencyProperty ColumnProperty = DP.A("Column", typeof(int), typeof(Grid));
         public static readonly DependencyProperty RowSpanProperty = DP.A("RowSpan", typeof(int), typeof(Grid), 1);
-        public static readonly DependencyProperty ColumnSpanProperty = DP.A("ColumnSpan", typeof(int), typeof(Grid), 1);
 
         public Grid()
         {
             RowDefinitions = new Collection<RowDefinition>();
-            ColumnDefinitions = new Collection<ColumnDefinition>();
         }
 
         public Collection<RowDefinition> RowDefinitions { get; private set; }
-        public Collection<ColumnDefinition> ColumnDefinitions { get; private set; }
 
         public static int GetRow(FrameworkElement element) { return (int)element.GetValue(RowProperty); }
         public static void SetRow(FrameworkElement element, int value) { element.SetValue(RowProperty, value); }
-        public static int GetColumn(FrameworkElement element) { return (int)element.GetValue(ColumnProperty); }
-        public static void SetColumn(FrameworkElement element, int value) { element.SetValue(ColumnProperty, value); }
         public static int GetRowSpan(FrameworkElement element) { return (int)element.GetValue(RowSpanProperty); }
         public static void SetRowSpan(FrameworkElement element, int value) { element.SetValue(RowSpanProperty, value); }
-        public static int GetColumnSpan(FrameworkElement element) { return (int)element.GetValue(ColumnSpanProperty); }
-        public static void SetColumnSpan(FrameworkElement element, int value) { element.SetValue(ColumnSpanProperty, value); }
     }
 
     public class StackPanel : Panel
@@ -122,68 +95,23 @@ namespace System.Windows.Controls
         public Orientation Orientation { get { return (Orientation)GetValue(OrientationProperty); } set { SetValue(OrientationProperty, value); } }
     }
 
-    public class Canvas : Panel
-    {
-        public static readonly DependencyProperty LeftProperty = DP.A("Left", typeof(double), typeof(Canvas));
-        public static readonly DependencyProperty TopProperty = DP.A("Top", typeof(double), typeof(Canvas));
-        public static readonly DependencyProperty ZIndexProperty = DP.A("ZIndex", typeof(int), typeof(Canvas));
-        public static double GetLeft(UIElement element) { return (double)element.GetValue(LeftProperty); }
-        public static void SetLeft(UIElement element, double length) { element.SetValue(LeftProperty, length); }
-        public static double GetTop(UIElement element) { return (double)element.GetValue(TopProperty); }
-        public static void SetTop(UIElement element, double length) { element.SetValue(TopProperty, length); }
-        public static int GetZIndex(UIElement element) { return (int)element.GetValue(ZIndexProperty); }
-        public static void SetZIndex(UIElement element, int value) { element.SetValue(ZIndexProperty, value); }
-    }
-
-    [ContentProperty("Child")]
-    public class Border : FrameworkElement
-    {
-        public static readonly DependencyProperty ChildProperty = DP.R("Child", typeof(UIElement), typeof(Border), null, (d, e) =>
-        {
-            var b = (Border)d;
-            if (e.OldValue != null) b.RemoveVisual((UIElement)e.OldValue);
-            if (e.NewValue != null) b.InsertVisual(0, (UIElement)e.NewValue);
-        });
-        public static readonly DependencyProperty BackgroundProperty = DP.R("Background", typeof(Brush), typeof(Border));
-        public static readonly DependencyProperty BorderBrushProperty = DP.R("BorderBrush", typeof(Brush), typeof(Border));
-        public static readonly DependencyProperty BorderThicknessProperty = DP.R("BorderThickness", typeof(Thickness), typeof(Border));
-        public static readonly DependencyProperty CornerRadiusProperty = DP.R("CornerRadius", typeof(CornerRadius), typeof(Border));
-        public static readonly DependencyProperty PaddingProperty = DP.R("Padding", typeof(Thickness), typeof(Border));
-        public UIElement Child { get { return (UIElement)GetValue(ChildProperty); } set { SetValue(ChildProperty, value); } }
-        public Brush Background { get { return (Brush)GetValue(BackgroundProperty); } set { SetValue(BackgroundProperty, value); } }
-        public Brush BorderBrush { get { return (Brush)GetValue(BorderBrushProperty); } set { SetValue(BorderBrushProperty, value); } }
-        public Thickness BorderThickness { get { return (Thickness)GetValue(BorderThicknessProperty); } set { SetValue(BorderThicknessProperty, value); } }
-        public CornerRadius CornerRadius { get { return (CornerRadius)GetValue(CornerRadiusProperty); } set { SetValue(CornerRadiusProperty, value); } }
-        public Thickness Padding { get { return (Thickness)GetValue(PaddingProperty); } set { SetValue(PaddingProperty, value); } }
-    }
+    public class Canvas : Panel { }
 
     public class Control : FrameworkElement
     {
         public static readonly DependencyProperty IsEnabledProperty = DP.R("IsEnabled", typeof(bool), typeof(Control), true);
         public static readonly DependencyProperty ForegroundProperty = DP.R("Foreground", typeof(Brush), typeof(Control));
         public static readonly DependencyProperty BackgroundProperty = DP.R("Background", typeof(Brush), typeof(Control));
-        public static readonly DependencyProperty BorderBrushProperty = DP.R("BorderBrush", typeof(Brush), typeof(Control));
-        public static readonly DependencyProperty BorderThicknessProperty = DP.R("BorderThickness", typeof(Thickness), typeof(Control));
-        public static readonly DependencyProperty PaddingProperty = DP.R("Padding", typeof(Thickness), typeof(Control));
         public static readonly DependencyProperty FontSizeProperty = DP.R("FontSize", typeof(double), typeof(Control), 20.0);
         public static readonly DependencyProperty FontFamilyProperty = DP.R("FontFamily", typeof(FontFamily), typeof(Control));
-        public static readonly DependencyProperty FontWeightProperty = DP.R("FontWeight", typeof(FontWeight), typeof(Control), FontWeight.Normal);
-        public static readonly DependencyProperty HorizontalContentAlignmentProperty = DP.R("HorizontalContentAlignment", typeof(HorizontalAlignment), typeof(Control), HorizontalAlignment.Left);
-        public static readonly DependencyProperty VerticalContentAlignmentProperty = DP.R("VerticalContentAlignment", typeof(VerticalAlignment), typeof(Control), VerticalAlignment.Top);
 
         static Control _focused;
 
         public bool IsEnabled { get { return (bool)GetValue(IsEnabledProperty); } set { SetValue(IsEnabledProperty, value); } }
         public Brush Foreground { get { return (Brush)GetValue(ForegroundProperty); } set { SetValue(ForegroundProperty, value); } }
         public Brush Background { get { return (Brush)GetValue(BackgroundProperty); } set { SetValue(BackgroundProperty, value); } }
-        public Brush BorderBrush { get { return (Brush)GetValue(BorderBrushProperty); } set { SetValue(BorderBrushProperty, value); } }
-        public Thickness BorderThickness { get { return (Thickness)GetValue(BorderThicknessProperty); } set { SetValue(BorderThicknessProperty, value); } }
-        public Thickness Padding { get { return (Thickness)GetValue(PaddingProperty); } set { SetValue(PaddingProperty, value); } }
         public double FontSize { get { return (double)GetValue(FontSizeProperty); } set { SetValue(FontSizeProperty, value); } }
         public FontFamily FontFamily { get { return (FontFamily)GetValue(FontFamilyProperty); } set { SetValue(FontFamilyProperty, value); } }
-        public FontWeight FontWeight { get { return (FontWeight)GetValue(FontWeightProperty); } set { SetValue(FontWeightProperty, value); } }
-        public HorizontalAlignment HorizontalContentAlignment { get { return (HorizontalAlignment)GetValue(HorizontalContentAlignmentProperty); } set { SetValue(HorizontalContentAlignmentProperty, value); } }
-        public VerticalAlignment VerticalContentAlignment { get { return (VerticalAlignment)GetValue(VerticalContentAlignmentProperty); } set { SetValue(VerticalContentAlignmentProperty, value); } }
 
         /// <summary>Moves the focus here (the element that had it raises LostFocus); false when not shown or disabled.</summary>
         public bool Focus()
@@ -193,8 +121,7 @@ namespace System.Windows.Controls
             {
                 var old = _focused;
                 _focused = this;
-                if (old != null) old.RaiseFocus(false);
-                RaiseFocus(true);
+                if (old != null) old.RaiseLostFocus();
             }
             return true;
         }
@@ -203,30 +130,15 @@ namespace System.Windows.Controls
     [ContentProperty("Content")]
     public class ContentControl : Control
     {
-        public static readonly DependencyProperty ContentProperty = DP.R("Content", typeof(object), typeof(ContentControl), null, (d, e) => ((ContentControl)d).UpdateContent());
-        public static readonly DependencyProperty ContentTemplateProperty = DP.R("ContentTemplate", typeof(DataTemplate), typeof(ContentControl), null, (d, e) => ((ContentControl)d).UpdateContent());
-
-        UIElement _visual;
+        /// <summary>An element content is the control's child; other content makes no element.</summary>
+        public static readonly DependencyProperty ContentProperty = DP.R("Content", typeof(object), typeof(ContentControl), null, (d, e) =>
+        {
+            var c = (ContentControl)d;
+            if (e.OldValue is UIElement) c.DetachContent((UIElement)e.OldValue);
+            if (e.NewValue is UIElement) c.AttachContent((UIElement)e.NewValue);
+        });
 
         public object Content { get { return GetValue(ContentProperty); } set { SetValue(ContentProperty, value); } }
-        public DataTemplate ContentTemplate { get { return (DataTemplate)GetValue(ContentTemplateProperty); } set { SetValue(ContentTemplateProperty, value); } }
-
-        void UpdateContent()
-        {
-            if (_visual != null) DetachContent(_visual);
-            _visual = ContentVisual(Content, ContentTemplate);
-            if (_visual != null) AttachContent(_visual);
-        }
-
-        /// <summary>An element content is itself the child; other content gets the template's tree (DataContext = content) or no child.</summary>
-        internal static UIElement ContentVisual(object content, DataTemplate template)
-        {
-            var e = content as UIElement;
-            if (e != null || content == null || template == null) return e;
-            var root = template.LoadContent() as FrameworkElement;
-            if (root != null) root.DataContext = content;
-            return root;
-        }
 
         internal virtual void AttachContent(UIElement e) { InsertVisual(0, e); }
         internal virtual void DetachContent(UIElement e) { RemoveVisual(e); }
@@ -235,20 +147,14 @@ namespace System.Windows.Controls
     [ContentProperty("Content")]
     public class ContentPresenter : FrameworkElement
     {
-        public static readonly DependencyProperty ContentProperty = DP.R("Content", typeof(object), typeof(ContentPresenter), null, (d, e) => ((ContentPresenter)d).UpdateContent());
-        public static readonly DependencyProperty ContentTemplateProperty = DP.R("ContentTemplate", typeof(DataTemplate), typeof(ContentPresenter), null, (d, e) => ((ContentPresenter)d).UpdateContent());
-
-        UIElement _visual;
+        public static readonly DependencyProperty ContentProperty = DP.R("Content", typeof(object), typeof(ContentPresenter), null, (d, e) =>
+        {
+            var c = (ContentPresenter)d;
+            if (e.OldValue is UIElement) c.RemoveVisual((UIElement)e.OldValue);
+            if (e.NewValue is UIElement) c.InsertVisual(0, (UIElement)e.NewValue);
+        });
 
         public object Content { get { return GetValue(ContentProperty); } set { SetValue(ContentProperty, value); } }
-        public DataTemplate ContentTemplate { get { return (DataTemplate)GetValue(ContentTemplateProperty); } set { SetValue(ContentTemplateProperty, value); } }
-
-        void UpdateContent()
-        {
-            if (_visual != null) RemoveVisual(_visual);
-            _visual = ContentControl.ContentVisual(Content, ContentTemplate);
-            if (_visual != null) InsertVisual(0, _visual);
-        }
     }
 
     [ContentProperty("Content")]
@@ -269,21 +175,15 @@ namespace System.Windows.Controls
         public static readonly DependencyProperty TextProperty = DP.R("Text", typeof(string), typeof(TextBlock), "");
         public static readonly DependencyProperty FontSizeProperty = DP.R("FontSize", typeof(double), typeof(TextBlock), 20.0);
         public static readonly DependencyProperty FontFamilyProperty = DP.R("FontFamily", typeof(FontFamily), typeof(TextBlock));
-        public static readonly DependencyProperty FontWeightProperty = DP.R("FontWeight", typeof(FontWeight), typeof(TextBlock), FontWeight.Normal);
-        public static readonly DependencyProperty FontStyleProperty = DP.R("FontStyle", typeof(FontStyle), typeof(TextBlock));
         public static readonly DependencyProperty ForegroundProperty = DP.R("Foreground", typeof(Brush), typeof(TextBlock));
         public static readonly DependencyProperty TextWrappingProperty = DP.R("TextWrapping", typeof(TextWrapping), typeof(TextBlock));
         public static readonly DependencyProperty TextAlignmentProperty = DP.R("TextAlignment", typeof(TextAlignment), typeof(TextBlock), TextAlignment.Left);
-        public static readonly DependencyProperty TextTrimmingProperty = DP.R("TextTrimming", typeof(TextTrimming), typeof(TextBlock));
         public string Text { get { return (string)GetValue(TextProperty); } set { SetValue(TextProperty, value); } }
         public double FontSize { get { return (double)GetValue(FontSizeProperty); } set { SetValue(FontSizeProperty, value); } }
         public FontFamily FontFamily { get { return (FontFamily)GetValue(FontFamilyProperty); } set { SetValue(FontFamilyProperty, value); } }
-        public FontWeight FontWeight { get { return (FontWeight)GetValue(FontWeightProperty); } set { SetValue(FontWeightProperty, value); } }
-        public FontStyle FontStyle { get { return (FontStyle)GetValue(FontStyleProperty); } set { SetValue(FontStyleProperty, value); } }
         public Brush Foreground { get { return (Brush)GetValue(ForegroundProperty); } set { SetValue(ForegroundProperty, value); } }
         public TextWrapping TextWrapping { get { return (TextWrapping)GetValue(TextWrappingProperty); } set { SetValue(TextWrappingProperty, value); } }
         public TextAlignment TextAlignment { get { return (TextAlignment)GetValue(TextAlignmentProperty); } set { SetValue(TextAlignmentProperty, value); } }
-        public TextTrimming TextTrimming { get { return (TextTrimming)GetValue(TextTrimmingProperty); } set { SetValue(TextTrimmingProperty, value); } }
     }
 
     public class TextBox : Control
@@ -295,15 +195,9 @@ namespace System.Windows.Controls
         });
         public static readonly DependencyProperty TextWrappingProperty = DP.R("TextWrapping", typeof(TextWrapping), typeof(TextBox));
         public static readonly DependencyProperty TextAlignmentProperty = DP.R("TextAlignment", typeof(TextAlignment), typeof(TextBox), TextAlignment.Left);
-        public static readonly DependencyProperty AcceptsReturnProperty = DP.R("AcceptsReturn", typeof(bool), typeof(TextBox));
-        public static readonly DependencyProperty IsReadOnlyProperty = DP.R("IsReadOnly", typeof(bool), typeof(TextBox));
-        public static readonly DependencyProperty MaxLengthProperty = DP.R("MaxLength", typeof(int), typeof(TextBox));
         public string Text { get { return (string)GetValue(TextProperty); } set { SetValue(TextProperty, value ?? ""); } }
         public TextWrapping TextWrapping { get { return (TextWrapping)GetValue(TextWrappingProperty); } set { SetValue(TextWrappingProperty, value); } }
         public TextAlignment TextAlignment { get { return (TextAlignment)GetValue(TextAlignmentProperty); } set { SetValue(TextAlignmentProperty, value); } }
-        public bool AcceptsReturn { get { return (bool)GetValue(AcceptsReturnProperty); } set { SetValue(AcceptsReturnProperty, value); } }
-        public bool IsReadOnly { get { return (bool)GetValue(IsReadOnlyProperty); } set { SetValue(IsReadOnlyProperty, value); } }
-        public int MaxLength { get { return (int)GetValue(MaxLengthProperty); } set { SetValue(MaxLengthProperty, value); } }
         public event TextChangedEventHandler TextChanged;
     }
 
@@ -316,30 +210,6 @@ namespace System.Windows.Controls
     }
 
     public class Button : ButtonBase { }
-
-    public class HyperlinkButton : ButtonBase
-    {
-        public static readonly DependencyProperty NavigateUriProperty = DP.R("NavigateUri", typeof(Uri), typeof(HyperlinkButton));
-        public static readonly DependencyProperty TargetNameProperty = DP.R("TargetName", typeof(string), typeof(HyperlinkButton));
-        public Uri NavigateUri { get { return (Uri)GetValue(NavigateUriProperty); } set { SetValue(NavigateUriProperty, value); } }
-        public string TargetName { get { return (string)GetValue(TargetNameProperty); } set { SetValue(TargetNameProperty, value); } }
-
-        /// <summary>A relative NavigateUri opens that page in the frame.</summary>
-        protected override void OnClick()
-        {
-            base.OnClick();
-            if (NavigateUri == null || NavigateUri.IsAbsoluteUri) return;
-            for (var e = VisualParent; e != null; e = e.VisualParent)
-            {
-                var page = e as Page;
-                if (page != null && page.NavigationService != null)
-                {
-                    page.NavigationService.Navigate(NavigateUri);
-                    return;
-                }
-            }
-        }
-    }
 
     public class CheckBox : ToggleButton { }
 
@@ -401,12 +271,10 @@ namespace System.Windows.Controls
 
         public double VerticalOffset { get; private set; }
         public double HorizontalOffset { get; private set; }
-        public double ViewportHeight { get { return ActualHeight; } }
-        public double ViewportWidth { get { return ActualWidth; } }
         public double ExtentHeight { get { return Extent(false); } }
         public double ExtentWidth { get { return Extent(true); } }
-        public double ScrollableHeight { get { return Math.Max(0, ExtentHeight - ViewportHeight); } }
-        public double ScrollableWidth { get { return Math.Max(0, ExtentWidth - ViewportWidth); } }
+        public double ScrollableHeight { get { return Math.Max(0, ExtentHeight - ActualHeight); } }
+        public double ScrollableWidth { get { return Math.Max(0, ExtentWidth - ActualWidth); } }
 
         double Extent(bool width)
         {
@@ -427,9 +295,7 @@ namespace System.Windows.Controls
 
         internal void UpdateBars()
         {
-            _vertical.ViewportSize = ViewportHeight;
             _vertical.Maximum = ScrollableHeight;
-            _horizontal.ViewportSize = ViewportWidth;
             _horizontal.Maximum = ScrollableWidth;
         }
 
@@ -692,22 +558,12 @@ namespace System.Windows.Controls.Primitives
 
     public class ToggleButton : ButtonBase
     {
-        public static readonly DependencyProperty IsCheckedProperty = DP.R("IsChecked", typeof(bool?), typeof(ToggleButton), false, (d, e) =>
-        {
-            var t = (ToggleButton)d;
-            var h = (bool?)e.NewValue == true ? t.Checked : (bool?)e.NewValue == false ? t.Unchecked : t.Indeterminate;
-            if (h != null) h(t, new RoutedEventArgs { OriginalSource = t });
-        });
-        public static readonly DependencyProperty IsThreeStateProperty = DP.R("IsThreeState", typeof(bool), typeof(ToggleButton));
+        public static readonly DependencyProperty IsCheckedProperty = DP.R("IsChecked", typeof(bool?), typeof(ToggleButton), false);
         public bool? IsChecked { get { return (bool?)GetValue(IsCheckedProperty); } set { SetValue(IsCheckedProperty, value); } }
-        public bool IsThreeState { get { return (bool)GetValue(IsThreeStateProperty); } set { SetValue(IsThreeStateProperty, value); } }
-        public event RoutedEventHandler Checked;
-        public event RoutedEventHandler Unchecked;
-        public event RoutedEventHandler Indeterminate;
 
         protected override void OnClick()
         {
-            IsChecked = IsChecked == true ? (IsThreeState ? (bool?)null : false) : IsChecked == null ? false : true;
+            IsChecked = IsChecked != true;
             base.OnClick();
         }
     }
@@ -718,8 +574,6 @@ namespace System.Windows.Controls.Primitives
         public static readonly DependencyProperty MinimumProperty = DP.R("Minimum", typeof(double), typeof(RangeBase), 0.0);
         public static readonly DependencyProperty MaximumProperty = DP.R("Maximum", typeof(double), typeof(RangeBase), 1.0);
         public static readonly DependencyProperty ValueProperty = DP.R("Value", typeof(double), typeof(RangeBase), 0.0);
-        public static readonly DependencyProperty SmallChangeProperty = DP.R("SmallChange", typeof(double), typeof(RangeBase), 0.1);
-        public static readonly DependencyProperty LargeChangeProperty = DP.R("LargeChange", typeof(double), typeof(RangeBase), 1.0);
 
         double _asked;
         bool _coercing;
@@ -727,8 +581,6 @@ namespace System.Windows.Controls.Primitives
         public double Minimum { get { return (double)GetValue(MinimumProperty); } set { SetValue(MinimumProperty, value); } }
         public double Maximum { get { return (double)GetValue(MaximumProperty); } set { SetValue(MaximumProperty, value); } }
         public double Value { get { return (double)GetValue(ValueProperty); } set { SetValue(ValueProperty, value); } }
-        public double SmallChange { get { return (double)GetValue(SmallChangeProperty); } set { SetValue(SmallChangeProperty, value); } }
-        public double LargeChange { get { return (double)GetValue(LargeChangeProperty); } set { SetValue(LargeChangeProperty, value); } }
         public event RoutedPropertyChangedEventHandler<double> ValueChanged;
 
         double Clamp(double v) { return Math.Max(Minimum, Math.Min(Maximum, v)); }
@@ -763,12 +615,10 @@ namespace System.Windows.Controls.Primitives
     public sealed class ScrollBar : RangeBase
     {
         public static readonly DependencyProperty OrientationProperty = DP.R("Orientation", typeof(Orientation), typeof(ScrollBar), Orientation.Vertical);
-        public static readonly DependencyProperty ViewportSizeProperty = DP.R("ViewportSize", typeof(double), typeof(ScrollBar));
         public Orientation Orientation { get { return (Orientation)GetValue(OrientationProperty); } set { SetValue(OrientationProperty, value); } }
-        public double ViewportSize { get { return (double)GetValue(ViewportSizeProperty); } set { SetValue(ViewportSizeProperty, value); } }
     }
 
-    /// <summary>SelectedIndex and SelectedItem kept together; SelectionChanged when the selected item changes.</summary>
+    /// <summary>SelectedIndex and SelectedItem kept together.</summary>
     public class Selector : ItemsControl
     {
         public static readonly DependencyProperty SelectedIndexProperty = DP.R("SelectedIndex", typeof(int), typeof(Selector), -1);
@@ -780,7 +630,6 @@ namespace System.Windows.Controls.Primitives
 
         public int SelectedIndex { get { return (int)GetValue(SelectedIndexProperty); } set { SetValue(SelectedIndexProperty, value); } }
         public object SelectedItem { get { return GetValue(SelectedItemProperty); } set { SetValue(SelectedItemProperty, value); } }
-        public event SelectionChangedEventHandler SelectionChanged;
 
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
         {
@@ -801,10 +650,7 @@ namespace System.Windows.Controls.Primitives
             SetValue(SelectedIndexProperty, index);
             SetValue(SelectedItemProperty, newItem);
             _selecting = false;
-            if (ReferenceEquals(oldItem, newItem)) return;
-            OnSelected(oldItem, newItem);
-            if (SelectionChanged != null)
-                SelectionChanged(this, new SelectionChangedEventArgs(oldItem == null ? new object[0] : new[] { oldItem }, newItem == null ? new object[0] : new[] { newItem }) { OriginalSource = this });
+            if (!ReferenceEquals(oldItem, newItem)) OnSelected(oldItem, newItem);
         }
 
         internal virtual void OnSelected(object oldItem, object newItem) { }
@@ -948,20 +794,13 @@ namespace Microsoft.Phone.Controls
     public class WrapPanel : Panel
     {
         public static readonly DependencyProperty OrientationProperty = DP.R("Orientation", typeof(Orientation), typeof(WrapPanel), Orientation.Horizontal);
-        public static readonly DependencyProperty ItemWidthProperty = DP.R("ItemWidth", typeof(double), typeof(WrapPanel), double.NaN);
-        public static readonly DependencyProperty ItemHeightProperty = DP.R("ItemHeight", typeof(double), typeof(WrapPanel), double.NaN);
         public Orientation Orientation { get { return (Orientation)GetValue(OrientationProperty); } set { SetValue(OrientationProperty, value); } }
-        public double ItemWidth { get { return (double)GetValue(ItemWidthProperty); } set { SetValue(ItemWidthProperty, value); } }
-        public double ItemHeight { get { return (double)GetValue(ItemHeightProperty); } set { SetValue(ItemHeightProperty, value); } }
     }
 
     /// <summary>The toolkit's tilt on touch: only its settings (nothing is drawn).</summary>
     public static class TiltEffect
     {
-        public static readonly DependencyProperty IsTiltEnabledProperty = DP.A("IsTiltEnabled", typeof(bool), typeof(TiltEffect));
         static readonly List<Type> _tiltableItems = new List<Type> { typeof(System.Windows.Controls.Primitives.ButtonBase), typeof(ListBoxItem) };
         public static List<Type> TiltableItems { get { return _tiltableItems; } }
-        public static bool GetIsTiltEnabled(DependencyObject source) { return (bool)source.GetValue(IsTiltEnabledProperty); }
-        public static void SetIsTiltEnabled(DependencyObject source, bool value) { source.SetValue(IsTiltEnabledProperty, value); }
     }
 }

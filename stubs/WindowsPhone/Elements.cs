@@ -48,19 +48,16 @@ namespace System.Windows.Input
     public class GestureEventArgs : RoutedEventArgs
     {
         public bool Handled { get; set; }
-        public Point GetPosition(UIElement relativeTo) { return new Point(0, 0); }
     }
 
     public sealed class ManipulationDelta
     {
         public Point Scale { get; internal set; }
-        public Point Translation { get; internal set; }
     }
 
     public sealed class ManipulationDeltaEventArgs : RoutedEventArgs
     {
         public ManipulationDelta DeltaManipulation { get; internal set; }
-        public ManipulationDelta CumulativeManipulation { get; internal set; }
         public bool Handled { get; set; }
     }
 }
@@ -72,18 +69,7 @@ namespace System.Windows
     public enum VerticalAlignment { Top, Center, Bottom, Stretch }
     public enum TextWrapping { NoWrap, Wrap }
     public enum TextAlignment { Center, Left, Right, Justify }
-    public enum TextTrimming { None, WordEllipsis }
-    public enum FontStyle { Normal, Italic }
-    public enum FontWeight { Thin = 100, ExtraLight = 200, Light = 300, Normal = 400, Medium = 500, SemiBold = 600, Bold = 700, ExtraBold = 800, Black = 900 }
     public enum GridUnitType { Auto, Pixel, Star }
-
-    public static class FontWeights
-    {
-        public static FontWeight Light { get { return FontWeight.Light; } }
-        public static FontWeight Normal { get { return FontWeight.Normal; } }
-        public static FontWeight SemiBold { get { return FontWeight.SemiBold; } }
-        public static FontWeight Bold { get { return FontWeight.Bold; } }
-    }
 
     public struct Thickness
     {
@@ -198,7 +184,6 @@ namespace System.Windows
         public static readonly DependencyProperty OpacityProperty = DP.R("Opacity", typeof(double), typeof(UIElement), 1.0);
         public static readonly DependencyProperty IsHitTestVisibleProperty = DP.R("IsHitTestVisible", typeof(bool), typeof(UIElement), true);
         public static readonly DependencyProperty RenderTransformProperty = DP.R("RenderTransform", typeof(Transform), typeof(UIElement));
-        public static readonly DependencyProperty RenderTransformOriginProperty = DP.R("RenderTransformOrigin", typeof(Point), typeof(UIElement));
 
         internal UIElement VisualParent;
         internal readonly List<UIElement> VisualChildren = new List<UIElement>();
@@ -209,11 +194,9 @@ namespace System.Windows
         public double Opacity { get { return (double)GetValue(OpacityProperty); } set { SetValue(OpacityProperty, value); } }
         public bool IsHitTestVisible { get { return (bool)GetValue(IsHitTestVisibleProperty); } set { SetValue(IsHitTestVisibleProperty, value); } }
         public Transform RenderTransform { get { return (Transform)GetValue(RenderTransformProperty); } set { SetValue(RenderTransformProperty, value); } }
-        public Point RenderTransformOrigin { get { return (Point)GetValue(RenderTransformOriginProperty); } set { SetValue(RenderTransformOriginProperty, value); } }
 
         public event EventHandler<GestureEventArgs> Tap;
         public event EventHandler<ManipulationDeltaEventArgs> ManipulationDelta;
-        public event RoutedEventHandler GotFocus;
         public event RoutedEventHandler LostFocus;
 
         /// <summary>No layout engine: refreshes the scroll ranges of the ScrollViewers around this element.</summary>
@@ -272,10 +255,9 @@ namespace System.Windows
 
         internal virtual void OnLiveChanged(bool live) { }
 
-        internal void RaiseFocus(bool got)
+        internal void RaiseLostFocus()
         {
-            var h = got ? GotFocus : LostFocus;
-            if (h != null) h(this, new RoutedEventArgs { OriginalSource = this });
+            if (LostFocus != null) LostFocus(this, new RoutedEventArgs { OriginalSource = this });
         }
 
         /// <summary>What a tap does before the Tap gesture bubbles (a button clicks); true stops it reaching outer elements.</summary>
@@ -298,11 +280,10 @@ namespace System.Windows
                 if (e.Tap != null) e.Tap(e, args);
         }
 
-        /// <summary>Host side: one step of a pinch (scale) and drag (translation) on the element.</summary>
-        public void SimulateManipulationDelta(Point scale, Point translation)
+        /// <summary>Host side: one step of a pinch on the element (its scale in x and y).</summary>
+        public void SimulateManipulationDelta(Point scale)
         {
-            var d = new ManipulationDelta { Scale = scale, Translation = translation };
-            var args = new ManipulationDeltaEventArgs { OriginalSource = this, DeltaManipulation = d, CumulativeManipulation = d };
+            var args = new ManipulationDeltaEventArgs { OriginalSource = this, DeltaManipulation = new ManipulationDelta { Scale = scale } };
             for (var e = this; e != null && !args.Handled; e = e.VisualParent)
                 if (e.ManipulationDelta != null) e.ManipulationDelta(e, args);
         }
@@ -315,10 +296,6 @@ namespace System.Windows
         public static readonly DependencyProperty TagProperty = DP.R("Tag", typeof(object), typeof(FrameworkElement));
         public static readonly DependencyProperty WidthProperty = DP.R("Width", typeof(double), typeof(FrameworkElement), double.NaN);
         public static readonly DependencyProperty HeightProperty = DP.R("Height", typeof(double), typeof(FrameworkElement), double.NaN);
-        public static readonly DependencyProperty MinWidthProperty = DP.R("MinWidth", typeof(double), typeof(FrameworkElement), 0.0);
-        public static readonly DependencyProperty MinHeightProperty = DP.R("MinHeight", typeof(double), typeof(FrameworkElement), 0.0);
-        public static readonly DependencyProperty MaxWidthProperty = DP.R("MaxWidth", typeof(double), typeof(FrameworkElement), double.PositiveInfinity);
-        public static readonly DependencyProperty MaxHeightProperty = DP.R("MaxHeight", typeof(double), typeof(FrameworkElement), double.PositiveInfinity);
         public static readonly DependencyProperty MarginProperty = DP.R("Margin", typeof(Thickness), typeof(FrameworkElement));
         public static readonly DependencyProperty HorizontalAlignmentProperty = DP.R("HorizontalAlignment", typeof(HorizontalAlignment), typeof(FrameworkElement), HorizontalAlignment.Stretch);
         public static readonly DependencyProperty VerticalAlignmentProperty = DP.R("VerticalAlignment", typeof(VerticalAlignment), typeof(FrameworkElement), VerticalAlignment.Stretch);
@@ -332,10 +309,6 @@ namespace System.Windows
         public object Tag { get { return GetValue(TagProperty); } set { SetValue(TagProperty, value); } }
         public double Width { get { return (double)GetValue(WidthProperty); } set { SetValue(WidthProperty, value); } }
         public double Height { get { return (double)GetValue(HeightProperty); } set { SetValue(HeightProperty, value); } }
-        public double MinWidth { get { return (double)GetValue(MinWidthProperty); } set { SetValue(MinWidthProperty, value); } }
-        public double MinHeight { get { return (double)GetValue(MinHeightProperty); } set { SetValue(MinHeightProperty, value); } }
-        public double MaxWidth { get { return (double)GetValue(MaxWidthProperty); } set { SetValue(MaxWidthProperty, value); } }
-        public double MaxHeight { get { return (double)GetValue(MaxHeightProperty); } set { SetValue(MaxHeightProperty, value); } }
         public Thickness Margin { get { return (Thickness)GetValue(MarginProperty); } set { SetValue(MarginProperty, value); } }
         public HorizontalAlignment HorizontalAlignment { get { return (HorizontalAlignment)GetValue(HorizontalAlignmentProperty); } set { SetValue(HorizontalAlignmentProperty, value); } }
         public VerticalAlignment VerticalAlignment { get { return (VerticalAlignment)GetValue(VerticalAlignmentProperty); } set { SetValue(VerticalAlignmentProperty, value); } }

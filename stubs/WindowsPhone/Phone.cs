@@ -1,5 +1,5 @@
-// Stand-in of the phone's pages and navigation: System.Windows.Controls.Page/Frame,
-// System.Windows.Navigation (NavigationService, NavigationContext, event args), Microsoft.Phone.Controls
+// Stand-in of the phone's pages and navigation: System.Windows.Controls.Page/Frame, System.Windows.Navigation
+// (NavigationService, NavigationContext, JournalEntry, the WebBrowser's event args), Microsoft.Phone.Controls
 // (PhoneApplicationPage with orientation and the back key, PhoneApplicationFrame) and Microsoft.Phone.Shell
 // (ApplicationBar with its buttons and menu items, SystemTray, ProgressIndicator). The Simulate* members
 // are the host's side: what the user's finger, back key and turning the phone do.
@@ -18,8 +18,6 @@ using Microsoft.Phone.Shell;
 
 namespace System.Windows.Navigation
 {
-    public enum NavigationMode { New, Back, Forward, Refresh }
-
     public class NavigationEventArgs : EventArgs
     {
         public NavigationEventArgs(object content, Uri uri)
@@ -29,10 +27,8 @@ namespace System.Windows.Navigation
         }
         public object Content { get; private set; }
         public Uri Uri { get; private set; }
-        public NavigationMode NavigationMode { get; internal set; }
     }
 
-    public delegate void NavigatedEventHandler(object sender, NavigationEventArgs e);
     public delegate void LoadCompletedEventHandler(object sender, NavigationEventArgs e);
 
     public class NavigationFailedEventArgs : EventArgs
@@ -72,8 +68,6 @@ namespace System.Windows.Navigation
         internal NavigationService(Frame frame) { _frame = frame; }
         public bool CanGoBack { get { return _frame.CanGoBack; } }
         public Uri CurrentSource { get { return _frame.CurrentSource; } }
-        public Uri Source { get { return _frame.CurrentSource; } }
-        public IEnumerable<JournalEntry> BackStack { get { return _frame.BackStack; } }
         public bool Navigate(Uri source) { return _frame.Navigate(source); }
         public void GoBack() { _frame.GoBack(); }
         public JournalEntry RemoveBackEntry() { return _frame.RemoveBackEntry(); }
@@ -84,16 +78,8 @@ namespace System.Windows.Controls
 {
     public class Page : UserControl
     {
-        public static readonly DependencyProperty TitleProperty = DP.R("Title", typeof(string), typeof(Page));
-        public string Title { get { return (string)GetValue(TitleProperty); } set { SetValue(TitleProperty, value); } }
         public NavigationService NavigationService { get; internal set; }
         public NavigationContext NavigationContext { get; internal set; }
-
-        protected virtual void OnNavigatedTo(NavigationEventArgs e) { }
-        protected virtual void OnNavigatedFrom(NavigationEventArgs e) { }
-
-        internal void NavigatedTo(NavigationEventArgs e) { OnNavigatedTo(e); }
-        internal void NavigatedFrom(NavigationEventArgs e) { OnNavigatedFrom(e); }
     }
 
     /// <summary>
@@ -113,11 +99,7 @@ namespace System.Windows.Controls
         }
 
         public Uri CurrentSource { get; private set; }
-        public Uri Source { get { return CurrentSource; } set { Navigate(value); } }
         public bool CanGoBack { get { return _backStack.Count > 0; } }
-        public IEnumerable<JournalEntry> BackStack { get { return _backStack.AsEnumerable().Reverse().ToArray(); } }
-        public event NavigatedEventHandler Navigated;
-        public event NavigationFailedEventHandler NavigationFailed;
 
         internal override double ParentSize(bool width)
         {
@@ -130,22 +112,10 @@ namespace System.Windows.Controls
         {
             Dispatcher.BeginInvoke(() =>
             {
-                Page page;
-                try
-                {
-                    page = CreatePage(source);
-                }
-                catch (Exception e)
-                {
-                    if (e is TargetInvocationException && e.InnerException != null) e = e.InnerException;
-                    var args = new NavigationFailedEventArgs(source, e);
-                    if (NavigationFailed != null) NavigationFailed(this, args);
-                    if (!args.Handled) throw new InvalidOperationException("Navigation to " + source + " failed: " + e.Message, e);
-                    return;
-                }
+                var page = CreatePage(source);
                 var old = Content as Page;
                 if (old != null) _backStack.Add(new JournalEntry(CurrentSource, old));
-                Show(page, source, NavigationMode.New);
+                Show(page, source);
             });
             return true;
         }
@@ -158,7 +128,7 @@ namespace System.Windows.Controls
                 if (!CanGoBack) return;
                 var entry = _backStack[_backStack.Count - 1];
                 _backStack.RemoveAt(_backStack.Count - 1);
-                Show(entry.Page, entry.Source, NavigationMode.Back);
+                Show(entry.Page, entry.Source);
             });
         }
 
@@ -171,16 +141,16 @@ namespace System.Windows.Controls
             return entry;
         }
 
-        void Show(Page page, Uri source, NavigationMode mode)
+        void Show(Page page, Uri source)
         {
-            var old = Content as Page;
-            if (old != null) old.NavigatedFrom(new NavigationEventArgs(page, source) { NavigationMode = mode });
             CurrentSource = source;
             page.NavigationService = _service;
+            // The XAML's Orientation is a design-time value: the shown page takes how the phone is held (upright).
+            var phonePage = page as Microsoft.Phone.Controls.PhoneApplicationPage;
+            if (phonePage != null && (phonePage.Orientation == Microsoft.Phone.Controls.PageOrientation.Portrait || phonePage.Orientation == Microsoft.Phone.Controls.PageOrientation.Landscape))
+                phonePage.Orientation = (phonePage.SupportedOrientations & Microsoft.Phone.Controls.SupportedPageOrientation.Portrait) != 0
+                    ? Microsoft.Phone.Controls.PageOrientation.PortraitUp : Microsoft.Phone.Controls.PageOrientation.LandscapeLeft;
             Content = page;
-            var args = new NavigationEventArgs(page, source) { NavigationMode = mode };
-            if (Navigated != null) Navigated(this, args);
-            page.NavigatedTo(args);
         }
 
         static Page CreatePage(Uri source)
@@ -222,19 +192,6 @@ namespace Microsoft.Phone.Controls
         PortraitDown = 9,
         LandscapeLeft = 18,
         LandscapeRight = 34
-    }
-
-    /// <summary>
-    /// Inside a page "Orientation" names the page's Orientation property (a PageOrientation), so
-    /// CategoriesPage's test of a ScrollBar, <c>o.Orientation == Orientation.Vertical</c>, reads Vertical
-    /// through it: this gives that the Controls.Orientation value the line means.
-    /// </summary>
-    public static class PageOrientationExtensions
-    {
-        extension(PageOrientation orientation)
-        {
-            public System.Windows.Controls.Orientation Vertical { get { return System.Windows.Controls.Orientation.Vertical; } }
-        }
     }
 
     public enum SupportedPageOrientation { Portrait = 1, Landscape = 2, PortraitOrLandscape = 3 }
@@ -296,20 +253,6 @@ namespace Microsoft.Phone.Controls
 
 namespace Microsoft.Phone.Shell
 {
-    public enum ApplicationBarMode { Default, Minimized }
-
-    public interface IApplicationBarMenuItem
-    {
-        string Text { get; set; }
-        bool IsEnabled { get; set; }
-        event EventHandler Click;
-    }
-
-    public interface IApplicationBarIconButton : IApplicationBarMenuItem
-    {
-        Uri IconUri { get; set; }
-    }
-
     public interface IApplicationBar
     {
         IList Buttons { get; }
@@ -317,9 +260,6 @@ namespace Microsoft.Phone.Shell
         bool IsVisible { get; set; }
         bool IsMenuEnabled { get; set; }
         double Opacity { get; set; }
-        ApplicationBarMode Mode { get; set; }
-        Color BackgroundColor { get; set; }
-        Color ForegroundColor { get; set; }
     }
 
     [System.Windows.Markup.ContentProperty("Buttons")]
@@ -338,12 +278,9 @@ namespace Microsoft.Phone.Shell
         public bool IsVisible { get; set; }
         public bool IsMenuEnabled { get; set; }
         public double Opacity { get; set; }
-        public ApplicationBarMode Mode { get; set; }
-        public Color BackgroundColor { get; set; }
-        public Color ForegroundColor { get; set; }
     }
 
-    public class ApplicationBarMenuItem : IApplicationBarMenuItem
+    public class ApplicationBarMenuItem
     {
         public ApplicationBarMenuItem() { IsEnabled = true; }
         public ApplicationBarMenuItem(string text) : this() { Text = text; }
@@ -360,7 +297,7 @@ namespace Microsoft.Phone.Shell
         }
     }
 
-    public class ApplicationBarIconButton : IApplicationBarIconButton
+    public class ApplicationBarIconButton
     {
         public ApplicationBarIconButton() { IsEnabled = true; }
         public ApplicationBarIconButton(Uri iconUri) : this() { IconUri = iconUri; }
@@ -394,12 +331,9 @@ namespace Microsoft.Phone.Shell
     public static class SystemTray
     {
         public static readonly DependencyProperty IsVisibleProperty = DP.A("IsVisible", typeof(bool), typeof(SystemTray), true);
-        public static readonly DependencyProperty OpacityProperty = DP.A("Opacity", typeof(double), typeof(SystemTray), 1.0);
         public static readonly DependencyProperty ProgressIndicatorProperty = DP.A("ProgressIndicator", typeof(ProgressIndicator), typeof(SystemTray));
         public static bool GetIsVisible(DependencyObject element) { return (bool)element.GetValue(IsVisibleProperty); }
         public static void SetIsVisible(DependencyObject element, bool isVisible) { element.SetValue(IsVisibleProperty, isVisible); }
-        public static double GetOpacity(DependencyObject element) { return (double)element.GetValue(OpacityProperty); }
-        public static void SetOpacity(DependencyObject element, double opacity) { element.SetValue(OpacityProperty, opacity); }
         public static ProgressIndicator GetProgressIndicator(DependencyObject element) { return (ProgressIndicator)element.GetValue(ProgressIndicatorProperty); }
         public static void SetProgressIndicator(DependencyObject element, ProgressIndicator progressIndicator) { element.SetValue(ProgressIndicatorProperty, progressIndicator); }
     }

@@ -71,7 +71,7 @@ namespace Microsoft.Phone.Host
                 sb.AppendLine("== " + frame.CurrentSource);
                 var tray = SystemTray.GetProgressIndicator(page);
                 if (tray != null && tray.IsVisible && !string.IsNullOrEmpty(tray.Text)) sb.AppendLine("(" + tray.Text + ")");
-                PrintTree(page, sb, 0);
+                PrintTree(page, sb);
                 var bar = page.ApplicationBar;
                 if (bar != null && bar.IsVisible)
                 {
@@ -84,23 +84,51 @@ namespace Microsoft.Phone.Host
             });
         }
 
-        static void PrintTree(DependencyObject e, StringBuilder sb, int depth)
+        static void PrintTree(DependencyObject e, StringBuilder sb)
+        {
+            if (!Shown(e)) return;
+            var pivot = e as Pivot;
+            if (pivot != null)
+                sb.AppendLine("< " + string.Join(" | ", pivot.Items.Cast<object>().Select((item, i) =>
+                {
+                    var header = ((PivotItem)pivot.ItemContainerGenerator.ContainerFromIndex(i)).Header;
+                    var text = header is DependencyObject ? string.Join(" ", Texts((DependencyObject)header)) : Convert.ToString(header);
+                    return i == pivot.SelectedIndex ? "[" + text + "]" : text;
+                })) + " >");
+            if (e is ListBoxItem)
+            {
+                sb.AppendLine("* " + string.Join(" | ", Texts(e)));
+                return;
+            }
+            var own = TextOf(e);
+            if (!string.IsNullOrWhiteSpace(own)) sb.AppendLine(own);
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(e); i++) PrintTree(VisualTreeHelper.GetChild(e, i), sb);
+        }
+
+        static bool Shown(DependencyObject e)
         {
             var ui = e as UIElement;
-            if (ui != null && (ui.Visibility == Visibility.Collapsed || ui.Opacity == 0)) return;
-            string text = null;
-            if (e is TextBlock) text = ((TextBlock)e).Text;
-            else if (e is TextBox) text = "[" + ((TextBox)e).Text + "]";
-            else if (e is CheckBox) text = (((CheckBox)e).IsChecked == true ? "[x] " : "[ ] ") + ((CheckBox)e).Content;
-            else if (e is ListPicker) text = ((ListPicker)e).Header + ": " + ((ListPicker)e).SelectedItem;
-            else if (e is ContentControl && ((ContentControl)e).Content is string) text = (string)((ContentControl)e).Content;
-            else if (e is ListBoxItem || e is PivotItem) depth++;
-            if (e is PivotItem && ((Pivot)((FrameworkElement)e).Parent).SelectedItem != ((FrameworkElement)e).DataContext
-                && ((Pivot)((FrameworkElement)e).Parent).SelectedItem != e) return;
-            if (!string.IsNullOrWhiteSpace(text)) sb.AppendLine(new string(' ', 2 * depth) + text.Replace("\r\n", " "));
-            if (e is ListBoxItem && depth > 0) sb.AppendLine(new string(' ', 2 * depth - 2) + "-");
-            int n = VisualTreeHelper.GetChildrenCount(e);
-            for (int i = 0; i < n; i++) PrintTree(VisualTreeHelper.GetChild(e, i), sb, depth);
+            return ui == null || (ui.Visibility == Visibility.Visible && ui.Opacity > 0);
+        }
+
+        static string TextOf(DependencyObject e)
+        {
+            if (e is TextBlock) return ((TextBlock)e).Text;
+            if (e is TextBox) return "[" + ((TextBox)e).Text + "]";
+            if (e is CheckBox) return (((CheckBox)e).IsChecked == true ? "[x] " : "[ ] ") + ((CheckBox)e).Content;
+            if (e is ListPicker) return ((ListPicker)e).Header + ": " + ((ListPicker)e).SelectedItem;
+            if (e is ContentControl && ((ContentControl)e).Content is string) return (string)((ContentControl)e).Content;
+            return null;
+        }
+
+        /// <summary>The shown texts below an element, in tree order.</summary>
+        static System.Collections.Generic.IEnumerable<string> Texts(DependencyObject e)
+        {
+            if (!Shown(e)) yield break;
+            var own = TextOf(e);
+            if (!string.IsNullOrWhiteSpace(own)) yield return own.Replace("\r\n", " ");
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(e); i++)
+                foreach (var t in Texts(VisualTreeHelper.GetChild(e, i))) yield return t;
         }
     }
 }

@@ -1,0 +1,340 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Phone.Controls;
+using Microsoft.Phone.Host;
+using Microsoft.Phone.Shell;
+using NewsLive.DataInformaton;
+using Xunit;
+
+namespace NewsLive.Tests
+{
+    /// <summary>One test a job of the app (DESIGN.md), each through the page or class the user reaches.</summary>
+    public class JobTests : PhoneTest
+    {
+        public JobTests(PhoneFixture phone) : base(phone) { }
+
+        static Uri Link(int n) { return new Uri("http://news.newslive.example/item/" + n + ".html"); }
+
+        /// <summary>Opens the main page and taps the news item n, as the user opens an article.</summary>
+        ItemPage OpenArticle(int n)
+        {
+            var main = Open<MainPage>("/MainPage.xaml");
+            Ui(() => Find<ListBoxItem>(main, i => Link(n).Equals(i.Tag)).SimulateTap());
+            Idle();
+            return Ui(() => (ItemPage)Phone.Frame.Content);
+        }
+
+        static ListBox PivotList(Pivot pivot, object item)
+        {
+            return Ui(() => ((PivotItem)pivot.ItemContainerGenerator.ContainerFromItem(item)).FindChildOfType<ListBox>());
+        }
+
+        static void ScrollToEnd(ListBox list)
+        {
+            Ui(() => list.FindChildOfType<ScrollViewer>().ScrollToVerticalOffset(double.MaxValue));
+        }
+
+        [Fact]
+        public void FirstRunSyncsCategoriesAndShowsLatestAndHotNews()
+        {
+            Ui(() =>
+            {
+                Assert.False(xSetting.FirstRun);
+                Assert.Equal(new[] { "科技", "体育", "财经", "娱乐" }, xSetting.Category.Select(c => c.Name));
+                Assert.NotNull(Phone.Server.News.Find(xClient.UniqueID));
+            });
+            var main = Open<MainPage>("/MainPage.xaml");
+            Ui(() =>
+            {
+                Assert.Equal("新款手机今日发布", xSetting.itemsAllViewModel.NewItems.First().Title);
+                Assert.Equal("足球联赛决赛今晚开打", xSetting.itemsAllViewModel.HotItems.First().Title);
+                Assert.Equal(xSetting.Subscribe.Count(), main.ListBoxCategory.Items.Count);
+            });
+            Assert.Contains("* 新款手机今日发布", PhoneHost.Print(Phone.Frame));
+        }
+
+        [Fact]
+        public void LaterStartSyncsSubscriptionsAndPostsThePushAddressOfPinnedTiles()
+        {
+            var device = Phone.Server.News.Find(xClient.UniqueID);
+            var tile = Ui(() => xSetting.Category.First(c => c.Name == "体育").Tile.NavigationUri);
+            Ui(() => ShellTile.Create(tile, new StandardTileData { Title = "体育" }));
+            try
+            {
+                // Each start is a fresh process on this phone: the first is its first run, the second a later start.
+                RunPhone(Phone.Folder);
+                Assert.Null(device.PushURL);
+                string text = RunPhone(Phone.Folder);
+                Assert.Contains("* 新款手机今日发布", text);
+                Assert.Equal(new[] { "体育" }, device.Push);
+                Assert.True(device.PushURL != null && device.PushURL.StartsWith("http://push.example/"), text);
+                Assert.Equal(new[] { "科技", "体育", "财经", "娱乐" }, device.Subscribe.Keys);
+            }
+            finally
+            {
+                Ui(() => ShellTile.ActiveTiles.First(t => t.NavigationUri == tile).Delete());
+            }
+        }
+
+        [Fact]
+        public void CategoriesPagePagesOlderNewsFallsBackToStorageAndOpensArticles()
+        {
+            Ui(() => PhoneApplicationService.Current.State["Category"] = "科技");
+            var page = Open<CategoriesPage>("/CategoriesPage.xaml");
+            var pivot = Find<Pivot>(page);
+            var tech = Ui(() => (CategoryInformation)pivot.SelectedItem);
+            Ui(() => Assert.Same(xSetting.Category.First(c => c.Name == "科技"), tech));
+            Until(() => tech.UI_Items.Count == 10);
+            ScrollToEnd(PivotList(pivot, tech));
+            Until(() => tech.UI_Items.Count == 12);
+
+            Ui(() => xSetting.Offline = true);
+            var sports = Ui(() => xSetting.Category.First(c => c.Name == "体育"));
+            Ui(() => pivot.SelectedItem = sports);
+            Until(() => sports.UI_Items.Count == 4);
+
+            Ui(() => Find<ListBoxItem>(PivotList(pivot, sports), i => i.Tag != null).SimulateTap());
+            Idle();
+            Ui(() => Assert.IsType<ItemPage>(Phone.Frame.Content));
+        }
+
+        [Fact]
+        public void CategoryPageFromAPinnedTileShowsTheCategoryBySource()
+        {
+            Ui(() => PhoneApplicationService.Current.State.Remove("Category"));
+            var page = Open<CategoryPage>("/CategoryPage.xaml?Name=" + Uri.EscapeDataString("科技"));
+            var pivot = Find<Pivot>(page);
+            Ui(() =>
+            {
+                Assert.Equal(new[] { "新浪科技", "网易科技", "腾讯科技", "科技" }, xSetting.categoryOneViewMode.Sources.Select(s => s.Name));
+                Assert.Equal("科技", ((SourceInformation)pivot.SelectedItem).Name);
+                Assert.Equal(10, ((SourceInformation)pivot.SelectedItem).UI_Items.Count);
+                Assert.True(page.ApplicationBar.IsVisible);
+                pivot.SelectedIndex = 0;
+            });
+            var sina = Ui(() => (SourceInformation)pivot.SelectedItem);
+            Until(() => sina.UI_Items.Count == 4);
+            Ui(() => Assert.All(sina.UI_Items, i => Assert.Equal("新浪科技", i.Source)));
+        }
+
+        [Fact]
+        public void ArticlePageShowsContentMarksReadEverywhereAndKeepsFontAndContrast()
+        {
+            var page = OpenArticle(4);
+            Ui(() => Assert.Contains("多所学校开始用机器人辅助教学。", page.SimReaderPanel.Children.OfType<TextBlock>().Select(t => t.Text)));
+            Until(() => xSetting.itemsAllViewModel.NewItems.Where(i => i.Link == Link(4)).All(i => i.UI_IsReaded == Visibility.Visible), 10);
+            Ui(() => Assert.True(xSetting.itemsAllViewModel.HotItems.Where(i => i.Link == Link(4)).All(i => i.IsReaded)));
+            Ui(() => Assert.True(xSetting.localStorage.GetItemByLink(Link(4)).ContentXml.HasElements));
+
+            Ui(() => ((ApplicationBarMenuItem)page.ApplicationBar.MenuItems[0]).SimulateClick());
+            Ui(() => page.SliderFontSize.Value = 9);
+            Until(() => xSetting.NewsContentFontSize == 30);
+            Ui(() => Assert.All(page.SimReaderPanel.Children.OfType<TextBlock>().Skip(2), t => Assert.Equal(30, t.FontSize)));
+            Ui(() => page.SliderContrast.Value = 0.5);
+            Ui(() =>
+            {
+                Assert.Equal(0.5, xSetting.Contrast);
+                Assert.Equal(Visibility.Visible, page.GridContrastMask.Visibility);
+                page.SliderContrast.Value = 1;
+                xSetting.NewsContentFontSize = 26;
+            });
+
+            // An article without reading content falls back to the original page, opened in the browser.
+            page = OpenArticle(18);
+            Ui(() =>
+            {
+                Assert.EndsWith("[原始页面]", page.ApplicationTitle.Text);
+                Assert.Equal(Visibility.Visible, page.GridWeb.Visibility);
+                page.ImageIE.SimulateTap();
+            });
+            Assert.Contains("WebBrowserTask: " + Link(18), PhoneFixture.Output.ToString());
+        }
+
+        [Fact]
+        public void FavouritesAreSyncedGroupedByDayAndHaveTheirAddress()
+        {
+            var page = OpenArticle(6);
+            Ui(() => ((ApplicationBarIconButton)page.ApplicationBar.Buttons[1]).SimulateClick());
+            var device = Phone.Server.News.Find(xClient.UniqueID);
+            Until(() => device.Favorites.Any(f => f.Key == Link(6).ToString()));
+            Ui(() => Assert.Equal("去除收藏", ((ApplicationBarIconButton)page.ApplicationBar.Buttons[1]).Text));
+
+            var favorites = Open<FavoritePage>("/FavoritePage.xaml");
+            string print = PhoneHost.Print(Phone.Frame);
+            Assert.Contains(DateTime.Now.ToString("M月d日"), print);
+            Assert.Contains("新一代通信卫星升空", print);
+            Ui(() => Find<Pivot>(favorites).SelectedItem = favorites.PivotItemOther);
+            Until(() => favorites.ButtonFavoriteURL.IsEnabled);
+            Ui(() => Assert.Equal("http://api.example/favorites.php?dev=" + xClient.UniqueID, favorites.ButtonFavoriteURL.Content));
+
+            page = OpenArticle(6);
+            Ui(() => ((ApplicationBarIconButton)page.ApplicationBar.Buttons[1]).SimulateClick());
+            Until(() => !device.Favorites.Any(f => f.Key == Link(6).ToString()));
+        }
+
+        [Fact]
+        public void ArticlePicturesTurnGifIntoJpegCacheZoomAndSave()
+        {
+            var page = OpenArticle(2);
+            var image = Ui(() => page.SimReaderPanel.GetVisualChildCollection<xImage>().Single());
+            Until(() => image.IsDownloadComplete);
+            Ui(() =>
+            {
+                Assert.Equal(480, image.Width);
+                Assert.Equal(300, image.Height);
+                var cached = xSetting.localStorage.LoadImageFromCache(image.Source);
+                Assert.Equal(new byte[] { 0xFF, 0xD8 }, new[] { (byte)cached.ReadByte(), (byte)cached.ReadByte() });
+
+                image.SimulateTap();
+                Assert.Equal(Visibility.Visible, page.GridZoom.Visibility);
+                page.GridZoom.SimulateManipulationDelta(new Point(2, 2));
+                Assert.Equal(600, page.ImageZoom.Width);
+                ((ApplicationBarIconButton)page.ApplicationBar.Buttons[1]).SimulateClick();
+            });
+            Assert.Contains("保存图片成功！", PhoneFixture.Output.ToString());
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(Phone.Folder, "Pictures")));
+            Ui(() => Phone.Frame.SimulateBackKey());
+            Ui(() => Assert.Equal(Visibility.Collapsed, page.GridZoom.Visibility));
+        }
+
+        [Fact]
+        public void WeiboShareSignsInPostsAndReportsRepeatsAndExpiredTokens()
+        {
+            var weibo = Phone.Server.Weibo;
+            var page = OpenArticle(1);
+            Until(() => page.SimReaderPanel.GetVisualChildCollection<xImage>().All(i => i.IsDownloadComplete));
+            Ui(() => ((ApplicationBarIconButton)page.ApplicationBar.Buttons[0]).SimulateClick());
+            Until(() => xSetting.WeiboIsLogin);
+            Ui(() => Assert.Equal(true, page.CheckBoxUploadPic.IsChecked));
+            int posts = weibo.Posts.Count;
+            Action post = () => Ui(() => ((ApplicationBarIconButton)page.ApplicationBar.Buttons[0]).SimulateClick());
+
+            post();
+            Until(() => Tray(page) == "微博发布成功");
+            Assert.Equal(posts + 1, weibo.Posts.Count);
+            Assert.Contains("新款手机今日发布", weibo.Posts.Last().Text);
+            Assert.NotNull(weibo.Posts.Last().Pic);
+
+            Ui(() => ((ApplicationBarIconButton)page.ApplicationBar.Buttons[0]).SimulateClick());
+            post();
+            Until(() => Tray(page) == "微博发布失败,请勿连续发布同样内容");
+
+            lock (weibo) weibo.Tokens.Clear();
+            Ui(() =>
+            {
+                ((ApplicationBarIconButton)page.ApplicationBar.Buttons[0]).SimulateClick();
+                page.TextBoxWeiboContent.Text = "another text";
+            });
+            post();
+            Until(() => Tray(page) == "微博发布失败,授权过期请重新登录");
+            Ui(() => Assert.False(xSetting.WeiboIsLogin));
+            Assert.Equal(posts + 1, weibo.Posts.Count);
+        }
+
+        [Fact]
+        public void PictureWallShowsTilesFallsBackToStorageLocksOrientationAndPins()
+        {
+            var page = Open<GalleryPage>("/GalleryPage.xaml");
+            var model = Ui(() => xSetting.galleryViewModel);
+            Ui(() =>
+            {
+                Assert.Equal(10, model.Items.Count);
+                Assert.All(model.Items, i => Assert.NotNull(i.Tile.Front));
+            });
+            Until(() => page.GalleryItems.GetVisualChildCollection<Image>().Any(i => i.Source != null));
+
+            var lockItem = Ui(() => (ApplicationBarMenuItem)page.ApplicationBar.MenuItems[0]);
+            Ui(() => lockItem.SimulateClick());
+            Ui(() => Assert.Equal(PageOrientation.Portrait, xSetting.LockDirection));
+            Ui(() => Assert.Equal("解除锁定", lockItem.Text));
+            Ui(() => Assert.False(page.SimulateOrientation(PageOrientation.LandscapeLeft)));
+            Ui(() => lockItem.SimulateClick());
+            Ui(() => Assert.True(page.SimulateOrientation(PageOrientation.LandscapeLeft)));
+
+            Ui(() => ((ApplicationBarIconButton)page.ApplicationBar.Buttons[0]).SimulateClick());
+            Ui(() => Assert.Contains(ShellTile.ActiveTiles, t => t.NavigationUri.OriginalString == "/GalleryPage.xaml"));
+
+            Phone.Server.Stop();
+            try
+            {
+                Open<MainPage>("/MainPage.xaml");
+                Open<GalleryPage>("/GalleryPage.xaml");
+                Ui(() =>
+                {
+                    var stored = xSetting.localStorage.GetNewItem(10).Where(i => i.Tile.Front != null).Select(i => i.Link).ToArray();
+                    Assert.NotEmpty(stored);
+                    Assert.Equal(stored, model.Items.Select(i => i.Link).Take(stored.Length));
+                });
+            }
+            finally
+            {
+                Phone.Server.Start(Phone.Server.Port);
+            }
+        }
+
+        [Fact]
+        public void OfflineDownloadSavesTextThumbnailsAndPicturesThenGoesOffline()
+        {
+            var page = Open<DownloadPage>("/DownloadPage.xaml");
+            Ui(() =>
+            {
+                page.ListTimeRange.SelectedItem = ((DownloadTimeRangeViewModel[])page.ListTimeRange.ItemsSource).First(t => t.Tag == "24Hour");
+                page.CheckContentImage.IsChecked = true;
+                ((ApplicationBarIconButton)page.ApplicationBar.Buttons[0]).SimulateClick();
+            });
+            Until(() => xSetting.Offline, 60);
+            Assert.Contains("下载完毕，已经自动设定为离线浏览模式！", PhoneFixture.Output.ToString());
+            Ui(() =>
+            {
+                var item = xSetting.localStorage.GetItemByLink(Link(20));
+                Assert.True(item.ContentXml.HasElements);
+                Assert.NotNull(xSetting.localStorage.LoadImageFromCache(item.Tile.Back));
+                Assert.NotNull(xSetting.localStorage.LoadImageFromCache(new Uri("http://img.newslive.example/pic-20.gif")));
+                Assert.Equal(page.ProgressDownload.Maximum, page.ProgressDownload.Value);
+            });
+
+            // Offline, an article comes from storage without asking the service.
+            Phone.Server.Stop();
+            try
+            {
+                var article = OpenArticle(20);
+                Ui(() => Assert.Contains(article.SimReaderPanel.Children.OfType<TextBlock>(), t => t.Text.Length > 0));
+            }
+            finally
+            {
+                Phone.Server.Start(Phone.Server.Port);
+            }
+        }
+
+        [Fact]
+        public void StorageKeepsNewsReadMarksFavouritesAndPicturesAcrossRuns()
+        {
+            Ui(() =>
+            {
+                var storage = xSetting.localStorage;
+                var item = storage.GetItemByLink(Link(3));
+                storage.SetReaded(item);
+                storage.SetFavorite(item);
+                storage.SaveImageToCache(new Uri("http://img.example/x.jpg"), new MemoryStream(new byte[1000]));
+                storage.SaveLocalXml();
+                storage.SaveImageXml();
+
+                var again = new xLocalStorage();
+                Assert.Equal(storage.GetItemCount(), again.GetItemCount());
+                Assert.True(again.IsReaded(item));
+                Assert.True(again.IsFavorite(item));
+                Assert.Equal(storage.SummCache(), again.SummCache());
+                Assert.True(again.SummCache() >= 1000);
+
+                Assert.Equal(again.SummCache(), again.DeleteAll());
+                Assert.Equal(0, again.SummCache());
+                Assert.False(again.IsReaded(item));
+                Assert.Null(again.LoadImageFromCache(new Uri("http://img.example/x.jpg")));
+                storage.UnsetFavorite(item);
+            });
+        }
+    }
+}

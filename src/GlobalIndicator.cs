@@ -15,10 +15,12 @@ namespace NewsLive
     /// SetAndKeep still ends at its time (taking the progress with it when it removes).</item>
     /// <item>SetAndKeep(text, removeAfter): as below, kept for 3 seconds.</item>
     /// <item>SetAndKeep(text, keep, removeAfter): shows the text alone (the work it reports is
-    /// done, so the progress stops) for the keep time. Then, unless Set, Set(text), SetAndKeep or
-    /// Remove came since, removeAfter true removes the indicator and false brings back what was
-    /// shown before (a passing note over ongoing work). Every caller passes true.</item>
-    /// <item>Remove(): hides the text and the progress.</item>
+    /// done, so the progress stops) and keeps it for the keep time, through a Remove that comes
+    /// meanwhile (DownloadPage reports a failure, then resets its controls, which removes). Then,
+    /// unless Set, Set(text) or SetAndKeep came since, removeAfter true (or a Remove meanwhile)
+    /// removes the indicator and false brings back what was shown before (a passing note over
+    /// ongoing work). Every caller passes true.</item>
+    /// <item>Remove(): hides the text and the progress; while a text is kept, only the progress.</item>
     /// </list>
     /// </summary>
     public class GlobalIndicator
@@ -29,6 +31,12 @@ namespace NewsLive
         /// Counts Set, SetAndKeep and Remove calls, so a kept text knows whether it was replaced.
         /// </summary>
         private int _stamp = 0;
+
+        /// <summary>
+        /// Whether a kept text is showing, and whether Remove came while it was.
+        /// </summary>
+        private bool _keeping = false;
+        private bool _removed = false;
 
         public static GlobalIndicator Instance
         {
@@ -82,6 +90,7 @@ namespace NewsLive
         public void Set(string text)
         {
             _stamp++;
+            _keeping = false;
             Show(this.Current, text, true, true);
         }
 
@@ -107,6 +116,8 @@ namespace NewsLive
             bool oldProgress = indicator.IsIndeterminate;
             bool oldVisible = indicator.IsVisible;
             int stamp = ++_stamp;
+            _keeping = true;
+            _removed = false;
             Show(indicator, text, false, true);
 
             Extensions.UIThreadInvoke(() =>
@@ -115,7 +126,8 @@ namespace NewsLive
                 {
                     return;
                 }
-                if (removeAfter)
+                _keeping = false;
+                if (removeAfter || _removed)
                 {
                     Show(indicator, string.Empty, false, false);
                 }
@@ -128,6 +140,12 @@ namespace NewsLive
 
         public void Remove()
         {
+            if (_keeping)
+            {
+                _removed = true;
+                Show(this.Current, this.Current == null ? null : this.Current.Text, false, true);
+                return;
+            }
             _stamp++;
             Show(this.Current, string.Empty, false, false);
         }

@@ -143,7 +143,9 @@ namespace NewsLive.StubServer
                 case "sync":
                     d.DontPush = (int)req.Element("DontPush") != 0;
                     d.PushInterval = (int)req.Element("PushInterval");
-                    d.PushURL = req.Element("PushURL").Value == "NULL" ? null : req.Element("PushURL").Value;
+                    // "NULL" is sent while the device's channel has no address yet: the address that a push
+                    // request posted (it may arrive first) is kept.
+                    if (req.Element("PushURL").Value != "NULL") d.PushURL = req.Element("PushURL").Value;
                     if (req.Element("Subscribe") != null)
                     {
                         d.Subscribe = req.Element("Subscribe").Elements("Category").ToDictionary(c => c.Element("Name").Value,

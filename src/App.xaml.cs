@@ -22,14 +22,6 @@ namespace NewsLive
             RootVisual = RootFrame;
         }
 
-        private void Application_Launching(object sender, LaunchingEventArgs e)
-        {
-        }
-
-        private void Application_Activated(object sender, ActivatedEventArgs e)
-        {
-        }
-
         private void Application_Deactivated(object sender, DeactivatedEventArgs e)
         {
             SaveState();

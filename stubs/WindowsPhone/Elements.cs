@@ -1,7 +1,7 @@
 // Stand-in of Silverlight's element model: UIElement, FrameworkElement (one plain element tree with
 // DataContext inherited down it, Loaded/Unloaded queued when a subtree joins or leaves the shown page,
-// names, resources, styles), VisualTreeHelper, the value types (Thickness, Size, Point, GridLength,
-// CornerRadius), the enums, routed and gesture event args, ContentPropertyAttribute, ResourceDictionary,
+// names, resources, styles), VisualTreeHelper, the value types (Thickness, Size, Point, GridLength),
+// the enums, routed and gesture event args, ContentPropertyAttribute, ResourceDictionary,
 // Style/Setter, DesignerProperties, and the namespaces System.Windows.Documents and System.Windows.Ink.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -86,22 +86,6 @@ namespace System.Windows
         public double Right { get; set; }
         public double Bottom { get; set; }
         public override string ToString() { return string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", Left, Top, Right, Bottom); }
-    }
-
-    public struct CornerRadius
-    {
-        public CornerRadius(double uniform) : this(uniform, uniform, uniform, uniform) { }
-        public CornerRadius(double topLeft, double topRight, double bottomRight, double bottomLeft) : this()
-        {
-            TopLeft = topLeft;
-            TopRight = topRight;
-            BottomRight = bottomRight;
-            BottomLeft = bottomLeft;
-        }
-        public double TopLeft { get; set; }
-        public double TopRight { get; set; }
-        public double BottomRight { get; set; }
-        public double BottomLeft { get; set; }
     }
 
     public struct Size

@@ -288,7 +288,7 @@ namespace Microsoft.Phone.Shell
         public bool IsEnabled { get; set; }
         public event EventHandler Click;
 
-        /// <summary>Host side: a tap on the item; a disabled item does nothing (false).</summary>
+        /// <summary>Host side: a tap on the item or button; a disabled one does nothing (false).</summary>
         public bool SimulateClick()
         {
             if (!IsEnabled) return false;
@@ -297,22 +297,12 @@ namespace Microsoft.Phone.Shell
         }
     }
 
-    public class ApplicationBarIconButton
+    /// <summary>Like a menu item, with an icon.</summary>
+    public class ApplicationBarIconButton : ApplicationBarMenuItem
     {
-        public ApplicationBarIconButton() { IsEnabled = true; }
+        public ApplicationBarIconButton() { }
         public ApplicationBarIconButton(Uri iconUri) : this() { IconUri = iconUri; }
         public Uri IconUri { get; set; }
-        public string Text { get; set; }
-        public bool IsEnabled { get; set; }
-        public event EventHandler Click;
-
-        /// <summary>Host side: a tap on the button; a disabled button does nothing (false).</summary>
-        public bool SimulateClick()
-        {
-            if (!IsEnabled) return false;
-            if (Click != null) Click(this, EventArgs.Empty);
-            return true;
-        }
     }
 
     public class ProgressIndicator : DependencyObject

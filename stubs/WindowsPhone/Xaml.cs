@@ -111,7 +111,6 @@ namespace System.Windows.Markup
             var n = text.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x == "Auto" ? double.NaN : double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
             if (t == typeof(Thickness))
                 return n.Length == 1 ? new Thickness(n[0]) : n.Length == 2 ? new Thickness(n[0], n[1], n[0], n[1]) : new Thickness(n[0], n[1], n[2], n[3]);
-            if (t == typeof(CornerRadius)) return n.Length == 1 ? new CornerRadius(n[0]) : new CornerRadius(n[0], n[1], n[2], n[3]);
             if (t == typeof(Point)) return new Point(n[0], n[1]);
             // named values: FontWeight "Bold" -> FontWeights.Bold, or a static property of the type itself
             foreach (var holder in new[] { t, t.Assembly.GetType(t.FullName + "s") })

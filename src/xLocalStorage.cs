@@ -522,7 +522,7 @@ namespace NewsLive
 			{
 				if ((from w in _docImageCache.Root.Elements("file")
 					 where w.Element("remote") != null && w.Element("remote").Value == url.ToString()
-					 select w).Count() == 0)
+					 select w).Count() > 0)
 				{
 					return true;
 				}

@@ -28,19 +28,9 @@ namespace ImageTools
     }
 }
 
-namespace ImageTools.IO
-{
-    public interface IImageDecoder
-    {
-        int HeaderSize { get; }
-        bool IsSupportedFileFormat(byte[] header);
-        void Decode(ExtendedImage image, Stream stream);
-    }
-}
-
 namespace ImageTools.IO.Gif
 {
-    public class GifDecoder : IImageDecoder
+    public class GifDecoder
     {
         public int HeaderSize { get { return 6; } }
 
@@ -55,24 +45,13 @@ namespace ImageTools.IO.Gif
         public void Decode(ExtendedImage image, Stream stream)
         {
             if (image == null) throw new ArgumentNullException("image");
-            if (stream == null) throw new ArgumentNullException("stream");
-            var ms = new MemoryStream();
-            stream.CopyTo(ms);
-            var bitmap = SKBitmap.Decode(ms.ToArray());
-            if (bitmap == null) throw new FormatException("The stream is not a GIF picture.");
-            image.Bitmap = bitmap;
+            image.Bitmap = BitmapSource.Decode(BitmapSource.ReadAll(stream)) ?? throw new FormatException("The stream is not a GIF picture.");
         }
     }
 }
 
 namespace ImageTools.Utils
 {
-    /// <summary>Checks of arguments, as the library's own helpers do.</summary>
-    public static class Guard
-    {
-        public static void NotNull(object target, string parameterName)
-        {
-            if (target == null) throw new ArgumentNullException(parameterName);
-        }
-    }
+    /// <summary>Checks of arguments, as the library's own helpers do (the app uses none: only its namespace).</summary>
+    public static class Guard { }
 }

@@ -25,8 +25,6 @@ namespace NewsLive.StubServer
         public Dictionary<string, List<string>> Subscribe;
         public List<string> Push = new List<string>();
         public string PushURL;
-        public bool DontPush;
-        public int PushInterval;
         /// <summary>Favourite links with the time the device gave, in the order added.</summary>
         public List<KeyValuePair<string, DateTime>> Favorites = new List<KeyValuePair<string, DateTime>>();
     }
@@ -141,8 +139,6 @@ namespace NewsLive.StubServer
                     res.Add(CategoriesOf(d));
                     break;
                 case "sync":
-                    d.DontPush = (int)req.Element("DontPush") != 0;
-                    d.PushInterval = (int)req.Element("PushInterval");
                     // "NULL" is sent while the device's channel has no address yet: the address that a push
                     // request posted (it may arrive first) is kept.
                     if (req.Element("PushURL").Value != "NULL") d.PushURL = req.Element("PushURL").Value;

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Resources;
 
@@ -14,29 +13,13 @@ namespace System.Windows.Resources
 {
     public class StreamResourceInfo
     {
-        public StreamResourceInfo(Stream stream, string contentType)
-        {
-            Stream = stream;
-            ContentType = contentType;
-        }
+        public StreamResourceInfo(Stream stream, string contentType) { Stream = stream; }
         public Stream Stream { get; private set; }
-        public string ContentType { get; private set; }
     }
 }
 
 namespace System.Windows
 {
-    public class ApplicationUnhandledExceptionEventArgs : EventArgs
-    {
-        public ApplicationUnhandledExceptionEventArgs(Exception ex, bool handled)
-        {
-            ExceptionObject = ex;
-            Handled = handled;
-        }
-        public Exception ExceptionObject { get; set; }
-        public bool Handled { get; set; }
-    }
-
     public class Application
     {
         public Application()
@@ -50,7 +33,6 @@ namespace System.Windows
         public ResourceDictionary Resources { get; set; }
         public UIElement RootVisual { get; set; }
         public IList ApplicationLifetimeObjects { get; private set; }
-        public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
 
         /// <summary>Builds the XAML file named by the address ("/NewsLive;component/X.xaml") into the component.</summary>
         public static void LoadComponent(object component, Uri resourceLocator)
@@ -70,52 +52,38 @@ namespace System.Windows
                 assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name);
                 s = s.Substring(c + ";component/".Length);
             }
-            else assembly = Current != null ? Current.GetType().Assembly : AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => !a.IsDynamic && a.GetManifestResourceNames().Contains(s));
+            else assembly = Current.GetType().Assembly;
             var stream = assembly == null ? null : assembly.GetManifestResourceStream(s);
-            if (stream == null) return null;
-            var ext = Path.GetExtension(s).ToLowerInvariant();
-            return new StreamResourceInfo(stream, ext == ".png" ? "image/png" : ext == ".jpg" || ext == ".jpeg" ? "image/jpeg" : ext == ".gif" ? "image/gif" : ext == ".xaml" || ext == ".xml" ? "application/xml" : "application/octet-stream");
+            return stream == null ? null : new StreamResourceInfo(stream, null);
         }
 
         static ResourceDictionary ThemeResources()
         {
             var r = new ResourceDictionary();
             r["PhoneLightThemeVisibility"] = Visibility.Collapsed;
-            r["PhoneDarkThemeVisibility"] = Visibility.Visible;
             var normal = new FontFamily("Segoe WP");
             var semiLight = new FontFamily("Segoe WP SemiLight");
-            var semiBold = new FontFamily("Segoe WP Semibold");
             r["PhoneFontFamilyNormal"] = normal;
-            r["PhoneFontFamilySemiLight"] = semiLight;
-            r["PhoneFontFamilySemiBold"] = semiBold;
-            r["PhoneFontSizeSmall"] = 18.0;
             r["PhoneFontSizeNormal"] = 20.0;
-            r["PhoneFontSizeMedium"] = 22.0;
             r["PhoneFontSizeMediumLarge"] = 25.0;
-            r["PhoneFontSizeLarge"] = 32.0;
-            r["PhoneFontSizeExtraLarge"] = 42.0;
             var foreground = new SolidColorBrush(Color.FromArgb(255, 255, 255, 255));
             var accent = new SolidColorBrush(Color.FromArgb(255, 0x1B, 0xA1, 0xE2));
-            var subtle = new SolidColorBrush(Color.FromArgb(0x99, 255, 255, 255));
             r["PhoneForegroundBrush"] = foreground;
             r["PhoneBackgroundBrush"] = new SolidColorBrush(Color.FromArgb(255, 0, 0, 0));
             r["PhoneAccentBrush"] = accent;
-            r["PhoneSubtleBrush"] = subtle;
             r["PhoneChromeBrush"] = new SolidColorBrush(Color.FromArgb(255, 0x1F, 0x1F, 0x1F));
             r["PhoneTextNormalStyle"] = TextStyle(normal, 20, foreground);
-            r["PhoneTextSubtleStyle"] = TextStyle(normal, 20, subtle);
+            r["PhoneTextSubtleStyle"] = TextStyle(normal, 20, new SolidColorBrush(Color.FromArgb(0x99, 255, 255, 255)));
             r["PhoneTextTitle1Style"] = TextStyle(semiLight, 56, foreground);
             r["PhoneTextTitle2Style"] = TextStyle(semiLight, 32, foreground);
-            r["PhoneTextTitle3Style"] = TextStyle(normal, 22, foreground);
             r["PhoneTextLargeStyle"] = TextStyle(semiLight, 32, foreground);
-            r["PhoneTextExtraLargeStyle"] = TextStyle(semiLight, 42, foreground);
-            r["PhoneTextAccentStyle"] = TextStyle(semiBold, 20, accent);
+            r["PhoneTextAccentStyle"] = TextStyle(new FontFamily("Segoe WP Semibold"), 20, accent);
             return r;
         }
 
         static Style TextStyle(FontFamily family, double size, Brush foreground)
         {
-            var s = new Style(typeof(TextBlock));
+            var s = new Style();
             s.Setters.Add(new Setter("FontFamily", family));
             s.Setters.Add(new Setter("FontSize", size));
             s.Setters.Add(new Setter("Foreground", foreground));

@@ -11,12 +11,11 @@ using System.Linq;
 using System.Windows.Controls.Primitives;
 using System.Windows.Markup;
 using System.Windows.Media;
-using Microsoft.Phone.Controls;
 
 namespace System.Windows.Controls
 {
     public enum Orientation { Vertical, Horizontal }
-    public enum ScrollBarVisibility { Disabled, Auto, Hidden, Visible }
+    public enum ScrollBarVisibility { Disabled, Auto, Visible }
 
     public class TextChangedEventArgs : RoutedEventArgs { }
 
@@ -40,12 +39,6 @@ namespace System.Windows.Controls
             var item = this[index];
             base.RemoveItem(index);
             _owner.RemoveVisual(item);
-        }
-
-        protected override void SetItem(int index, UIElement item)
-        {
-            RemoveItem(index);
-            InsertItem(index, item);
         }
 
         protected override void ClearItems()
@@ -83,9 +76,7 @@ namespace System.Windows.Controls
 
         public Collection<RowDefinition> RowDefinitions { get; private set; }
 
-        public static int GetRow(FrameworkElement element) { return (int)element.GetValue(RowProperty); }
         public static void SetRow(FrameworkElement element, int value) { element.SetValue(RowProperty, value); }
-        public static int GetRowSpan(FrameworkElement element) { return (int)element.GetValue(RowSpanProperty); }
         public static void SetRowSpan(FrameworkElement element, int value) { element.SetValue(RowSpanProperty, value); }
     }
 
@@ -101,7 +92,6 @@ namespace System.Windows.Controls
     {
         public static readonly DependencyProperty IsEnabledProperty = DP.R("IsEnabled", typeof(bool), typeof(Control), true);
         public static readonly DependencyProperty ForegroundProperty = DP.R("Foreground", typeof(Brush), typeof(Control));
-        public static readonly DependencyProperty BackgroundProperty = DP.R("Background", typeof(Brush), typeof(Control));
         public static readonly DependencyProperty FontSizeProperty = DP.R("FontSize", typeof(double), typeof(Control), 20.0);
         public static readonly DependencyProperty FontFamilyProperty = DP.R("FontFamily", typeof(FontFamily), typeof(Control));
 
@@ -109,7 +99,6 @@ namespace System.Windows.Controls
 
         public bool IsEnabled { get { return (bool)GetValue(IsEnabledProperty); } set { SetValue(IsEnabledProperty, value); } }
         public Brush Foreground { get { return (Brush)GetValue(ForegroundProperty); } set { SetValue(ForegroundProperty, value); } }
-        public Brush Background { get { return (Brush)GetValue(BackgroundProperty); } set { SetValue(BackgroundProperty, value); } }
         public double FontSize { get { return (double)GetValue(FontSizeProperty); } set { SetValue(FontSizeProperty, value); } }
         public FontFamily FontFamily { get { return (FontFamily)GetValue(FontFamilyProperty); } set { SetValue(FontFamilyProperty, value); } }
 
@@ -131,28 +120,14 @@ namespace System.Windows.Controls
     public class ContentControl : Control
     {
         /// <summary>An element content is the control's child; other content makes no element.</summary>
-        public static readonly DependencyProperty ContentProperty = DP.R("Content", typeof(object), typeof(ContentControl), null, (d, e) =>
-        {
-            var c = (ContentControl)d;
-            if (e.OldValue is UIElement) c.DetachContent((UIElement)e.OldValue);
-            if (e.NewValue is UIElement) c.AttachContent((UIElement)e.NewValue);
-        });
+        public static readonly DependencyProperty ContentProperty = DP.R("Content", typeof(object), typeof(ContentControl), null, (d, e) => ((ContentControl)d).ReplaceContent(e.OldValue, e.NewValue));
 
         public object Content { get { return GetValue(ContentProperty); } set { SetValue(ContentProperty, value); } }
-
-        internal virtual void AttachContent(UIElement e) { InsertVisual(0, e); }
-        internal virtual void DetachContent(UIElement e) { RemoveVisual(e); }
     }
 
-    [ContentProperty("Content")]
     public class ContentPresenter : FrameworkElement
     {
-        public static readonly DependencyProperty ContentProperty = DP.R("Content", typeof(object), typeof(ContentPresenter), null, (d, e) =>
-        {
-            var c = (ContentPresenter)d;
-            if (e.OldValue is UIElement) c.RemoveVisual((UIElement)e.OldValue);
-            if (e.NewValue is UIElement) c.InsertVisual(0, (UIElement)e.NewValue);
-        });
+        public static readonly DependencyProperty ContentProperty = DP.R("Content", typeof(object), typeof(ContentPresenter), null, (d, e) => ((ContentPresenter)d).ReplaceContent(e.OldValue, e.NewValue));
 
         public object Content { get { return GetValue(ContentProperty); } set { SetValue(ContentProperty, value); } }
     }
@@ -160,16 +135,10 @@ namespace System.Windows.Controls
     [ContentProperty("Content")]
     public class UserControl : Control
     {
-        public static readonly DependencyProperty ContentProperty = DP.R("Content", typeof(UIElement), typeof(UserControl), null, (d, e) =>
-        {
-            var u = (UserControl)d;
-            if (e.OldValue != null) u.RemoveVisual((UIElement)e.OldValue);
-            if (e.NewValue != null) u.InsertVisual(0, (UIElement)e.NewValue);
-        });
+        public static readonly DependencyProperty ContentProperty = DP.R("Content", typeof(UIElement), typeof(UserControl), null, (d, e) => ((UserControl)d).ReplaceContent(e.OldValue, e.NewValue));
         public UIElement Content { get { return (UIElement)GetValue(ContentProperty); } set { SetValue(ContentProperty, value); } }
     }
 
-    [ContentProperty("Text")]
     public class TextBlock : FrameworkElement
     {
         public static readonly DependencyProperty TextProperty = DP.R("Text", typeof(string), typeof(TextBlock), "");
@@ -191,13 +160,11 @@ namespace System.Windows.Controls
         public static readonly DependencyProperty TextProperty = DP.R("Text", typeof(string), typeof(TextBox), "", (d, e) =>
         {
             var t = (TextBox)d;
-            if (t.TextChanged != null) t.TextChanged(t, new TextChangedEventArgs { OriginalSource = t });
+            if (t.TextChanged != null) t.TextChanged(t, new TextChangedEventArgs());
         });
         public static readonly DependencyProperty TextWrappingProperty = DP.R("TextWrapping", typeof(TextWrapping), typeof(TextBox));
-        public static readonly DependencyProperty TextAlignmentProperty = DP.R("TextAlignment", typeof(TextAlignment), typeof(TextBox), TextAlignment.Left);
         public string Text { get { return (string)GetValue(TextProperty); } set { SetValue(TextProperty, value ?? ""); } }
         public TextWrapping TextWrapping { get { return (TextWrapping)GetValue(TextWrappingProperty); } set { SetValue(TextWrappingProperty, value); } }
-        public TextAlignment TextAlignment { get { return (TextAlignment)GetValue(TextAlignmentProperty); } set { SetValue(TextAlignmentProperty, value); } }
         public event TextChangedEventHandler TextChanged;
     }
 
@@ -213,26 +180,12 @@ namespace System.Windows.Controls
 
     public class CheckBox : ToggleButton { }
 
-    public class Slider : RangeBase
-    {
-        public static readonly DependencyProperty OrientationProperty = DP.R("Orientation", typeof(Orientation), typeof(Slider), Orientation.Horizontal);
-        public Orientation Orientation { get { return (Orientation)GetValue(OrientationProperty); } set { SetValue(OrientationProperty, value); } }
-
-        protected override object GetDefaultValue(DependencyProperty dp)
-        {
-            return dp == MaximumProperty ? 10.0 : base.GetDefaultValue(dp);
-        }
-    }
+    public class Slider : RangeBase { }
 
     public class ProgressBar : RangeBase
     {
         public static readonly DependencyProperty IsIndeterminateProperty = DP.R("IsIndeterminate", typeof(bool), typeof(ProgressBar));
         public bool IsIndeterminate { get { return (bool)GetValue(IsIndeterminateProperty); } set { SetValue(IsIndeterminateProperty, value); } }
-
-        protected override object GetDefaultValue(DependencyProperty dp)
-        {
-            return dp == MaximumProperty ? 100.0 : base.GetDefaultValue(dp);
-        }
     }
 
     /// <summary>
@@ -257,17 +210,13 @@ namespace System.Windows.Controls
             _root.Children.Add(_horizontal);
             _states.States.Add(new VisualState { Name = "Scrolling" });
             _states.States.Add(new VisualState { Name = "NotScrolling" });
-            _states.GoTo("NotScrolling", null);
+            _states.GoTo("NotScrolling");
             VisualStateManager.GetVisualStateGroups(_root).Add(_states);
             InsertVisual(0, _root);
         }
 
         public ScrollBarVisibility VerticalScrollBarVisibility { get { return (ScrollBarVisibility)GetValue(VerticalScrollBarVisibilityProperty); } set { SetValue(VerticalScrollBarVisibilityProperty, value); } }
         public ScrollBarVisibility HorizontalScrollBarVisibility { get { return (ScrollBarVisibility)GetValue(HorizontalScrollBarVisibilityProperty); } set { SetValue(HorizontalScrollBarVisibilityProperty, value); } }
-        public static ScrollBarVisibility GetVerticalScrollBarVisibility(DependencyObject element) { return (ScrollBarVisibility)element.GetValue(VerticalScrollBarVisibilityProperty); }
-        public static void SetVerticalScrollBarVisibility(DependencyObject element, ScrollBarVisibility value) { element.SetValue(VerticalScrollBarVisibilityProperty, value); }
-        public static ScrollBarVisibility GetHorizontalScrollBarVisibility(DependencyObject element) { return (ScrollBarVisibility)element.GetValue(HorizontalScrollBarVisibilityProperty); }
-        public static void SetHorizontalScrollBarVisibility(DependencyObject element, ScrollBarVisibility value) { element.SetValue(HorizontalScrollBarVisibilityProperty, value); }
 
         public double VerticalOffset { get; private set; }
         public double HorizontalOffset { get; private set; }
@@ -290,8 +239,11 @@ namespace System.Windows.Controls
             return sum;
         }
 
-        internal override void AttachContent(UIElement e) { _root.Children.Insert(0, e); }
-        internal override void DetachContent(UIElement e) { _root.Children.Remove(e); }
+        internal override void ReplaceContent(object oldContent, object newContent)
+        {
+            if (oldContent is UIElement) _root.Children.Remove((UIElement)oldContent);
+            if (newContent is UIElement) _root.Children.Insert(0, (UIElement)newContent);
+        }
 
         internal void UpdateBars()
         {
@@ -318,11 +270,11 @@ namespace System.Windows.Controls
         /// <summary>ScrollStates goes to Scrolling now and back to NotScrolling once the UI thread has run what is queued.</summary>
         void Scrolled()
         {
-            if (_states.CurrentState.Name != "Scrolling") _states.GoTo("Scrolling", this);
+            if (_states.CurrentState.Name != "Scrolling") _states.GoTo("Scrolling");
             int scroll = ++_scroll;
             Dispatcher.BeginInvoke(() =>
             {
-                if (scroll == _scroll) _states.GoTo("NotScrolling", this);
+                if (scroll == _scroll) _states.GoTo("NotScrolling");
             });
         }
     }
@@ -515,18 +467,10 @@ namespace System.Windows.Controls
         internal override void DetachHost(Panel host) { _scrollViewer.Content = null; }
         internal override bool IsOwnContainer(object item) { return item is ListBoxItem; }
         internal override FrameworkElement NewContainer() { return new ListBoxItem(); }
-
-        internal override void OnSelected(object oldItem, object newItem)
-        {
-            foreach (var c in Containers.OfType<ListBoxItem>()) c.IsSelected = c == ItemContainerGenerator.ContainerFromItem(newItem);
-        }
     }
 
     public class ListBoxItem : ContentControl
     {
-        public static readonly DependencyProperty IsSelectedProperty = DP.R("IsSelected", typeof(bool), typeof(ListBoxItem));
-        public bool IsSelected { get { return (bool)GetValue(IsSelectedProperty); } set { SetValue(IsSelectedProperty, value); } }
-
         internal Selector Owner;
 
         /// <summary>A tap selects the item in its list.</summary>
@@ -542,12 +486,7 @@ namespace System.Windows.Controls.Primitives
 {
     public abstract class ButtonBase : ContentControl
     {
-        public event RoutedEventHandler Click;
-
-        protected virtual void OnClick()
-        {
-            if (Click != null) Click(this, new RoutedEventArgs { OriginalSource = this });
-        }
+        protected virtual void OnClick() { }
 
         internal override bool OnTapped()
         {
@@ -564,7 +503,6 @@ namespace System.Windows.Controls.Primitives
         protected override void OnClick()
         {
             IsChecked = IsChecked != true;
-            base.OnClick();
         }
     }
 
@@ -603,12 +541,7 @@ namespace System.Windows.Controls.Primitives
                 SetValue(ValueProperty, now);
                 _coercing = false;
             }
-            if (now != old) OnValueChanged(old, now);
-        }
-
-        protected virtual void OnValueChanged(double oldValue, double newValue)
-        {
-            if (ValueChanged != null) ValueChanged(this, new RoutedPropertyChangedEventArgs<double>(oldValue, newValue) { OriginalSource = this });
+            if (now != old && ValueChanged != null) ValueChanged(this, new RoutedPropertyChangedEventArgs<double>(old, now));
         }
     }
 
@@ -670,7 +603,6 @@ namespace Microsoft.Phone.Controls
 
     public class PivotItemEventArgs : EventArgs
     {
-        public PivotItemEventArgs() { }
         public PivotItemEventArgs(PivotItem item) { Item = item; }
         public PivotItem Item { get; private set; }
     }

@@ -5,7 +5,6 @@
 // Style/Setter, DesignerProperties, and the namespaces System.Windows.Documents and System.Windows.Ink.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Globalization;
 using System.Windows.Input;
 using System.Windows.Media;
 
@@ -29,26 +28,17 @@ namespace System.ComponentModel
 
 namespace System.Windows.Documents
 {
-    public class Run
-    {
-        public Run() { }
-    }
+    public class Run { }
 }
 
 namespace System.Windows.Ink
 {
-    public class Stroke
-    {
-        public Stroke() { }
-    }
+    public class Stroke { }
 }
 
 namespace System.Windows.Input
 {
-    public class GestureEventArgs : RoutedEventArgs
-    {
-        public bool Handled { get; set; }
-    }
+    public class GestureEventArgs : RoutedEventArgs { }
 
     public sealed class ManipulationDelta
     {
@@ -58,17 +48,16 @@ namespace System.Windows.Input
     public sealed class ManipulationDeltaEventArgs : RoutedEventArgs
     {
         public ManipulationDelta DeltaManipulation { get; internal set; }
-        public bool Handled { get; set; }
     }
 }
 
 namespace System.Windows
 {
     public enum Visibility { Visible = 0, Collapsed = 1 }
-    public enum HorizontalAlignment { Left, Center, Right, Stretch }
-    public enum VerticalAlignment { Top, Center, Bottom, Stretch }
+    public enum HorizontalAlignment { Center, Right, Stretch }
+    public enum VerticalAlignment { Top, Bottom, Stretch }
     public enum TextWrapping { NoWrap, Wrap }
-    public enum TextAlignment { Center, Left, Right, Justify }
+    public enum TextAlignment { Center, Left, Right }
     public enum GridUnitType { Auto, Pixel, Star }
 
     public struct Thickness
@@ -85,7 +74,6 @@ namespace System.Windows
         public double Top { get; set; }
         public double Right { get; set; }
         public double Bottom { get; set; }
-        public override string ToString() { return string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", Left, Top, Right, Bottom); }
     }
 
     public struct Size
@@ -97,7 +85,6 @@ namespace System.Windows
         }
         public double Width { get; set; }
         public double Height { get; set; }
-        public override string ToString() { return string.Format(CultureInfo.InvariantCulture, "{0},{1}", Width, Height); }
     }
 
     public struct Point
@@ -109,12 +96,10 @@ namespace System.Windows
         }
         public double X { get; set; }
         public double Y { get; set; }
-        public override string ToString() { return string.Format(CultureInfo.InvariantCulture, "{0},{1}", X, Y); }
     }
 
     public struct GridLength
     {
-        public GridLength(double pixels) : this(pixels, GridUnitType.Pixel) { }
         public GridLength(double value, GridUnitType type) : this()
         {
             Value = value;
@@ -123,15 +108,9 @@ namespace System.Windows
         public static GridLength Auto { get { return new GridLength(1, GridUnitType.Auto); } }
         public double Value { get; private set; }
         public GridUnitType GridUnitType { get; private set; }
-        public bool IsAuto { get { return GridUnitType == GridUnitType.Auto; } }
-        public bool IsStar { get { return GridUnitType == GridUnitType.Star; } }
-        public bool IsAbsolute { get { return GridUnitType == GridUnitType.Pixel; } }
     }
 
-    public class RoutedEventArgs : EventArgs
-    {
-        public object OriginalSource { get; internal set; }
-    }
+    public class RoutedEventArgs : EventArgs { }
 
     public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
 
@@ -214,6 +193,13 @@ namespace System.Windows
 
         internal virtual void AfterParentChanged(object oldDataContext) { }
 
+        /// <summary>Swaps the element child for a content property's new value (a value that is no element makes none).</summary>
+        internal virtual void ReplaceContent(object oldContent, object newContent)
+        {
+            if (oldContent is UIElement) RemoveVisual((UIElement)oldContent);
+            if (newContent is UIElement) InsertVisual(0, (UIElement)newContent);
+        }
+
         /// <summary>Marks the subtree as joining or leaving the shown page and queues its Loaded or Unloaded, parent first.</summary>
         internal static void SetLive(UIElement root, bool live)
         {
@@ -241,7 +227,7 @@ namespace System.Windows
 
         internal void RaiseLostFocus()
         {
-            if (LostFocus != null) LostFocus(this, new RoutedEventArgs { OriginalSource = this });
+            if (LostFocus != null) LostFocus(this, new RoutedEventArgs());
         }
 
         /// <summary>What a tap does before the Tap gesture bubbles (a button clicks); true stops it reaching outer elements.</summary>
@@ -259,16 +245,16 @@ namespace System.Windows
             }
             for (var e = this; e != null; e = e.VisualParent)
                 if (e.OnTapped()) break;
-            var args = new GestureEventArgs { OriginalSource = this };
-            for (var e = this; e != null && !args.Handled; e = e.VisualParent)
+            var args = new GestureEventArgs();
+            for (var e = this; e != null; e = e.VisualParent)
                 if (e.Tap != null) e.Tap(e, args);
         }
 
         /// <summary>Host side: one step of a pinch on the element (its scale in x and y).</summary>
         public void SimulateManipulationDelta(Point scale)
         {
-            var args = new ManipulationDeltaEventArgs { OriginalSource = this, DeltaManipulation = new ManipulationDelta { Scale = scale } };
-            for (var e = this; e != null && !args.Handled; e = e.VisualParent)
+            var args = new ManipulationDeltaEventArgs { DeltaManipulation = new ManipulationDelta { Scale = scale } };
+            for (var e = this; e != null; e = e.VisualParent)
                 if (e.ManipulationDelta != null) e.ManipulationDelta(e, args);
         }
     }
@@ -324,7 +310,7 @@ namespace System.Windows
         internal void RaiseLoaded(bool loaded)
         {
             var h = loaded ? Loaded : Unloaded;
-            if (h != null) h(this, new RoutedEventArgs { OriginalSource = this });
+            if (h != null) h(this, new RoutedEventArgs());
         }
 
         protected override object GetDefaultValue(DependencyProperty dp)
@@ -363,26 +349,14 @@ namespace System.Windows
             if (sb != null) sb.NameScope = this;
         }
 
-        /// <summary>The name in the nearest namescope around this element, else a descendant with that Name.</summary>
+        /// <summary>The name in the nearest namescope around this element.</summary>
         public object FindName(string name)
         {
             for (UIElement e = this; e != null; e = e.VisualParent)
             {
                 var fe = e as FrameworkElement;
-                if (fe != null && fe._names != null)
-                {
-                    object o;
-                    if (fe._names.TryGetValue(name, out o)) return o;
-                    break;
-                }
-            }
-            var queue = new Queue<UIElement>(VisualChildren);
-            while (queue.Count > 0)
-            {
-                var e = queue.Dequeue();
-                var fe = e as FrameworkElement;
-                if (fe != null && fe.Name == name) return fe;
-                foreach (var c in e.VisualChildren) queue.Enqueue(c);
+                object o;
+                if (fe != null && fe._names != null) return fe._names.TryGetValue(name, out o) ? o : null;
             }
             return null;
         }
@@ -411,18 +385,14 @@ namespace System.Windows
         public bool Contains(object key) { return ContainsKey(key); }
     }
 
-    [Markup.ContentProperty("Setters")]
     public class Style
     {
         public Style() { Setters = new Collection<Setter>(); }
-        public Style(Type targetType) : this() { TargetType = targetType; }
-        public Type TargetType { get; set; }
         public Collection<Setter> Setters { get; private set; }
     }
 
     public class Setter
     {
-        public Setter() { }
         public Setter(string property, object value)
         {
             Property = property;

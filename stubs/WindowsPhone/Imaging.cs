@@ -12,11 +12,7 @@ using SkiaSharp;
 
 namespace System.Windows
 {
-    public class ExceptionRoutedEventArgs : RoutedEventArgs
-    {
-        public ExceptionRoutedEventArgs(Exception errorException) { ErrorException = errorException; }
-        public Exception ErrorException { get; private set; }
-    }
+    public class ExceptionRoutedEventArgs : RoutedEventArgs { }
 }
 
 namespace System.Windows.Media
@@ -31,9 +27,7 @@ namespace System.Windows.Media.Imaging
 {
     public enum BitmapCreateOptions
     {
-        None = 0,
         DelayCreation = 2,
-        IgnoreImageCache = 8,
         BackgroundCreation = 16
     }
 
@@ -115,7 +109,7 @@ namespace System.Windows.Media.Imaging
                     {
                         using (info.Stream) data = ReadAll(info.Stream);
                     }
-                    Finish(generation, data == null ? null : Decode(data), value.ToString());
+                    Finish(generation, data == null ? null : Decode(data));
                     return;
                 }
                 Microsoft.Phone.PhoneNetwork.Route();
@@ -128,7 +122,7 @@ namespace System.Windows.Media.Imaging
                         using (var s = response.GetResponseStream()) bitmap = Decode(ReadAll(s));
                     }
                     catch (WebException) { }
-                    Finish(generation, bitmap, value.ToString());
+                    Finish(generation, bitmap);
                 });
             }
         }
@@ -145,24 +139,24 @@ namespace System.Windows.Media.Imaging
             if ((CreateOptions & BitmapCreateOptions.BackgroundCreation) != 0)
             {
                 Bitmap = null;
-                Task.Run(() => Finish(generation, Decode(data), "stream"));
+                Task.Run(() => Finish(generation, Decode(data)));
             }
             else
             {
                 var bitmap = Decode(data);
                 if (bitmap != null) Bitmap = bitmap;
-                Finish(generation, bitmap, "stream");
+                Finish(generation, bitmap);
             }
         }
 
-        void Finish(int generation, SKBitmap bitmap, string what)
+        void Finish(int generation, SKBitmap bitmap)
         {
             Deployment.Current.Dispatcher.BeginInvoke(() =>
             {
                 if (generation != _generation) return;
                 if (bitmap == null)
                 {
-                    if (ImageFailed != null) ImageFailed(this, new ExceptionRoutedEventArgs(new Exception("AG_E_NETWORK_ERROR: " + what)));
+                    if (ImageFailed != null) ImageFailed(this, new ExceptionRoutedEventArgs());
                     return;
                 }
                 Bitmap = bitmap;

@@ -1,7 +1,7 @@
 // Stand-in of the phone's network as the app sees it: PhoneNetwork.Route (host side) carries https://
 // requests to the HTTP_PROXY stub as plain http and buffers answers as the phone does; and
 // Microsoft.Phone.Controls.WebBrowser (Navigate, Navigating that can be cancelled, redirects followed as
-// new navigations, LoadCompleted, NavigationFailed).
+// new navigations, LoadCompleted).
 using System;
 using System.ComponentModel;
 using System.IO;
@@ -55,7 +55,7 @@ namespace Microsoft.Phone.Controls
 
     /// <summary>
     /// The phone's browser control without a screen: Navigate raises Navigating on the UI thread, requests the
-    /// address (redirects become new navigations) and raises LoadCompleted when a page arrives (NavigationFailed when none does).
+    /// address (redirects become new navigations) and raises LoadCompleted when a page arrives.
     /// </summary>
     public class WebBrowser : Control
     {
@@ -63,17 +63,6 @@ namespace Microsoft.Phone.Controls
 
         public event EventHandler<NavigatingEventArgs> Navigating;
         public event LoadCompletedEventHandler LoadCompleted;
-        public event NavigationFailedEventHandler NavigationFailed;
-
-        public Uri Source
-        {
-            get { return _source; }
-            set { Navigate(value); }
-        }
-        Uri _source;
-
-        /// <summary>Stand-in extra (host side): the text of the page shown.</summary>
-        public string PageText { get; private set; }
 
         public void Navigate(Uri uri)
         {
@@ -92,9 +81,8 @@ namespace Microsoft.Phone.Controls
 
         void Request(Uri uri, int navigation)
         {
-            string text = null;
             Uri redirect = null;
-            Exception error = null;
+            bool failed = false;
             try
             {
                 var request = (HttpWebRequest)WebRequest.Create(uri);
@@ -106,12 +94,12 @@ namespace Microsoft.Phone.Controls
                 {
                     var location = response.Headers["Location"];
                     if ((int)response.StatusCode / 100 == 3 && location != null) redirect = new Uri(uri, location);
-                    else using (var r = new StreamReader(response.GetResponseStream())) text = r.ReadToEnd();
+                    else using (var r = new StreamReader(response.GetResponseStream())) r.ReadToEnd();
                 }
             }
-            catch (WebException e)
+            catch (WebException)
             {
-                error = e;
+                failed = true;
             }
             Dispatcher.BeginInvoke(() =>
             {
@@ -121,14 +109,7 @@ namespace Microsoft.Phone.Controls
                     Navigate(redirect);
                     return;
                 }
-                if (error != null)
-                {
-                    if (NavigationFailed != null) NavigationFailed(this, new NavigationFailedEventArgs(uri, error));
-                    return;
-                }
-                _source = uri;
-                PageText = text;
-                if (LoadCompleted != null) LoadCompleted(this, new NavigationEventArgs(null, uri));
+                if (!failed && LoadCompleted != null) LoadCompleted(this, new NavigationEventArgs());
             });
         }
     }

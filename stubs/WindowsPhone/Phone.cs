@@ -1,5 +1,5 @@
 // Stand-in of the phone's pages and navigation: System.Windows.Controls.Page/Frame, System.Windows.Navigation
-// (NavigationService, NavigationContext, JournalEntry, the WebBrowser's event args), Microsoft.Phone.Controls
+// (NavigationService, NavigationContext, JournalEntry, the WebBrowser's LoadCompleted args), Microsoft.Phone.Controls
 // (PhoneApplicationPage with orientation and the back key, PhoneApplicationFrame) and Microsoft.Phone.Shell
 // (ApplicationBar with its buttons and menu items, SystemTray, ProgressIndicator). The Simulate* members
 // are the host's side: what the user's finger, back key and turning the phone do.
@@ -7,43 +7,17 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Linq;
-using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using System.Windows.Navigation;
 using System.Xml.Linq;
 using Microsoft.Phone.Shell;
 
 namespace System.Windows.Navigation
 {
-    public class NavigationEventArgs : EventArgs
-    {
-        public NavigationEventArgs(object content, Uri uri)
-        {
-            Content = content;
-            Uri = uri;
-        }
-        public object Content { get; private set; }
-        public Uri Uri { get; private set; }
-    }
+    public class NavigationEventArgs : EventArgs { }
 
     public delegate void LoadCompletedEventHandler(object sender, NavigationEventArgs e);
-
-    public class NavigationFailedEventArgs : EventArgs
-    {
-        internal NavigationFailedEventArgs(Uri uri, Exception exception)
-        {
-            Uri = uri;
-            Exception = exception;
-        }
-        public Uri Uri { get; private set; }
-        public Exception Exception { get; private set; }
-        public bool Handled { get; set; }
-    }
-
-    public delegate void NavigationFailedEventHandler(object sender, NavigationFailedEventArgs e);
 
     public sealed class JournalEntry
     {
@@ -66,8 +40,6 @@ namespace System.Windows.Navigation
     {
         readonly Frame _frame;
         internal NavigationService(Frame frame) { _frame = frame; }
-        public bool CanGoBack { get { return _frame.CanGoBack; } }
-        public Uri CurrentSource { get { return _frame.CurrentSource; } }
         public bool Navigate(Uri source) { return _frame.Navigate(source); }
         public void GoBack() { _frame.GoBack(); }
         public JournalEntry RemoveBackEntry() { return _frame.RemoveBackEntry(); }
@@ -162,10 +134,7 @@ namespace System.Windows.Controls
             if (info == null) throw new InvalidOperationException("No XAML was found at the location '" + path + "'.");
             string cls;
             using (info.Stream) cls = (string)XDocument.Load(info.Stream).Root.Attribute(XName.Get("Class", "http://schemas.microsoft.com/winfx/2006/xaml"));
-            var assemblies = new List<Assembly>();
-            if (Application.Current != null) assemblies.Add(Application.Current.GetType().Assembly);
-            assemblies.AddRange(AppDomain.CurrentDomain.GetAssemblies());
-            var type = cls == null ? null : assemblies.Select(a => a.GetType(cls)).FirstOrDefault(t => t != null);
+            var type = cls == null ? null : Application.Current.GetType().Assembly.GetType(cls);
             if (type == null) throw new InvalidOperationException("The page class " + cls + " of " + path + " was not found.");
             var page = (Page)Activator.CreateInstance(type);
             var query = new Dictionary<string, string>();
@@ -214,13 +183,9 @@ namespace Microsoft.Phone.Controls
         public event EventHandler<CancelEventArgs> BackKeyPress;
         public event EventHandler<OrientationChangedEventArgs> OrientationChanged;
 
-        protected virtual void OnBackKeyPress(CancelEventArgs e) { }
-        protected virtual void OnOrientationChanged(OrientationChangedEventArgs e) { }
-
         internal void RaiseBackKeyPress(CancelEventArgs e)
         {
             if (BackKeyPress != null) BackKeyPress(this, e);
-            OnBackKeyPress(e);
         }
 
         /// <summary>Host side: the phone is turned; a page that supports the orientation takes it and raises OrientationChanged.</summary>
@@ -230,7 +195,6 @@ namespace Microsoft.Phone.Controls
             Orientation = orientation;
             var e = new OrientationChangedEventArgs(orientation);
             if (OrientationChanged != null) OrientationChanged(this, e);
-            OnOrientationChanged(e);
             return true;
         }
     }
@@ -259,7 +223,6 @@ namespace Microsoft.Phone.Shell
         IList MenuItems { get; }
         bool IsVisible { get; set; }
         bool IsMenuEnabled { get; set; }
-        double Opacity { get; set; }
     }
 
     [System.Windows.Markup.ContentProperty("Buttons")]
@@ -271,19 +234,16 @@ namespace Microsoft.Phone.Shell
             MenuItems = new List<object>();
             IsVisible = true;
             IsMenuEnabled = true;
-            Opacity = 1;
         }
         public IList Buttons { get; private set; }
         public IList MenuItems { get; private set; }
         public bool IsVisible { get; set; }
         public bool IsMenuEnabled { get; set; }
-        public double Opacity { get; set; }
     }
 
     public class ApplicationBarMenuItem
     {
         public ApplicationBarMenuItem() { IsEnabled = true; }
-        public ApplicationBarMenuItem(string text) : this() { Text = text; }
         public string Text { get; set; }
         public bool IsEnabled { get; set; }
         public event EventHandler Click;
@@ -300,8 +260,6 @@ namespace Microsoft.Phone.Shell
     /// <summary>Like a menu item, with an icon.</summary>
     public class ApplicationBarIconButton : ApplicationBarMenuItem
     {
-        public ApplicationBarIconButton() { }
-        public ApplicationBarIconButton(Uri iconUri) : this() { IconUri = iconUri; }
         public Uri IconUri { get; set; }
     }
 
@@ -310,11 +268,9 @@ namespace Microsoft.Phone.Shell
         public static readonly DependencyProperty IsVisibleProperty = DP.R("IsVisible", typeof(bool), typeof(ProgressIndicator));
         public static readonly DependencyProperty IsIndeterminateProperty = DP.R("IsIndeterminate", typeof(bool), typeof(ProgressIndicator));
         public static readonly DependencyProperty TextProperty = DP.R("Text", typeof(string), typeof(ProgressIndicator));
-        public static readonly DependencyProperty ValueProperty = DP.R("Value", typeof(double), typeof(ProgressIndicator));
         public bool IsVisible { get { return (bool)GetValue(IsVisibleProperty); } set { SetValue(IsVisibleProperty, value); } }
         public bool IsIndeterminate { get { return (bool)GetValue(IsIndeterminateProperty); } set { SetValue(IsIndeterminateProperty, value); } }
         public string Text { get { return (string)GetValue(TextProperty); } set { SetValue(TextProperty, value); } }
-        public double Value { get { return (double)GetValue(ValueProperty); } set { SetValue(ValueProperty, value); } }
     }
 
     /// <summary>The status bar's settings, attached to each page.</summary>
@@ -322,7 +278,6 @@ namespace Microsoft.Phone.Shell
     {
         public static readonly DependencyProperty IsVisibleProperty = DP.A("IsVisible", typeof(bool), typeof(SystemTray), true);
         public static readonly DependencyProperty ProgressIndicatorProperty = DP.A("ProgressIndicator", typeof(ProgressIndicator), typeof(SystemTray));
-        public static bool GetIsVisible(DependencyObject element) { return (bool)element.GetValue(IsVisibleProperty); }
         public static void SetIsVisible(DependencyObject element, bool isVisible) { element.SetValue(IsVisibleProperty, isVisible); }
         public static ProgressIndicator GetProgressIndicator(DependencyObject element) { return (ProgressIndicator)element.GetValue(ProgressIndicatorProperty); }
         public static void SetProgressIndicator(DependencyObject element, ProgressIndicator progressIndicator) { element.SetValue(ProgressIndicatorProperty, progressIndicator); }

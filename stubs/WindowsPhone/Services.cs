@@ -43,11 +43,6 @@ namespace Microsoft.Phone.Shell
     public sealed class LaunchingEventArgs : EventArgs { }
     public sealed class ClosingEventArgs : EventArgs { }
     public sealed class DeactivatedEventArgs : EventArgs { }
-    public sealed class ActivatedEventArgs : EventArgs
-    {
-        public ActivatedEventArgs(bool isApplicationInstancePreserved) { IsApplicationInstancePreserved = isApplicationInstancePreserved; }
-        public bool IsApplicationInstancePreserved { get; private set; }
-    }
 
     public class PhoneApplicationService
     {
@@ -64,19 +59,11 @@ namespace Microsoft.Phone.Shell
         public IDictionary<string, object> State { get; private set; }
 
         public event EventHandler<LaunchingEventArgs> Launching;
-        public event EventHandler<ActivatedEventArgs> Activated;
         public event EventHandler<DeactivatedEventArgs> Deactivated;
         public event EventHandler<ClosingEventArgs> Closing;
 
-        // Host side: the phone raises these as the user starts, leaves, comes back to or closes the app.
+        // Host side: the phone raises these as the user starts or closes the app.
         public void RaiseLaunching() { if (Launching != null) Launching(this, new LaunchingEventArgs()); }
-        public void RaiseActivated(bool preserved) { if (Activated != null) Activated(this, new ActivatedEventArgs(preserved)); }
-
-        public void RaiseDeactivated()
-        {
-            if (Deactivated != null) Deactivated(this, new DeactivatedEventArgs());
-            IsolatedStorageSettings.SaveIfLoaded();
-        }
 
         public void RaiseClosing()
         {
@@ -96,7 +83,6 @@ namespace Microsoft.Phone.Shell
         public Uri BackgroundImage { get; set; }
         public string BackTitle { get; set; }
         public string BackContent { get; set; }
-        public Uri BackBackgroundImage { get; set; }
     }
 
     /// <summary>A Start tile; pinned tiles are kept in the phone's folder (ShellTiles.xml).</summary>
@@ -133,7 +119,6 @@ namespace Microsoft.Phone.Shell
                     d.BackgroundImage = ToUri((string)e.Attribute("BackgroundImage"));
                     d.BackTitle = (string)e.Attribute("BackTitle");
                     d.BackContent = (string)e.Attribute("BackContent");
-                    d.BackBackgroundImage = ToUri((string)e.Attribute("BackBackgroundImage"));
                     _tiles.Add(tile);
                 }
                 if (_tiles.Count == 0) _tiles.Add(new ShellTile(new Uri("/", UriKind.Relative)));
@@ -151,8 +136,7 @@ namespace Microsoft.Phone.Shell
                 t.TileData.Count == null ? null : new XAttribute("Count", t.TileData.Count),
                 t.TileData.BackgroundImage == null ? null : new XAttribute("BackgroundImage", t.TileData.BackgroundImage.OriginalString),
                 t.TileData.BackTitle == null ? null : new XAttribute("BackTitle", t.TileData.BackTitle),
-                t.TileData.BackContent == null ? null : new XAttribute("BackContent", t.TileData.BackContent),
-                t.TileData.BackBackgroundImage == null ? null : new XAttribute("BackBackgroundImage", t.TileData.BackBackgroundImage.OriginalString))))
+                t.TileData.BackContent == null ? null : new XAttribute("BackContent", t.TileData.BackContent))))
                 .Save(PhoneFolder.File(FileName));
         }
 
@@ -184,7 +168,6 @@ namespace Microsoft.Phone.Shell
                     if (s.BackgroundImage != null) d.BackgroundImage = s.BackgroundImage;
                     if (s.BackTitle != null) d.BackTitle = s.BackTitle;
                     if (s.BackContent != null) d.BackContent = s.BackContent;
-                    if (s.BackBackgroundImage != null) d.BackBackgroundImage = s.BackBackgroundImage;
                 }
                 SaveAll();
             }
@@ -234,10 +217,8 @@ namespace System.IO.IsolatedStorage
 
         internal static void SaveIfLoaded() { if (_app != null) _app.Save(); }
 
-        public int Count { get { return _values.Count; } }
         public bool Contains(string key) { return _values.ContainsKey(key); }
         public void Add(string key, object value) { _values.Add(key, value); }
-        public bool Remove(string key) { return _values.Remove(key); }
 
         public object this[string key]
         {
@@ -332,7 +313,6 @@ namespace Microsoft.Phone.Notification
 
         public string ChannelName { get; private set; }
         public Uri ChannelUri { get; private set; }
-        public bool IsShellTileBound { get; private set; }
         public event EventHandler<NotificationChannelUriEventArgs> ChannelUriUpdated;
 
         public static HttpNotificationChannel Find(string channelName)
@@ -341,11 +321,7 @@ namespace Microsoft.Phone.Notification
             {
                 var e = PhoneFolder.Load(FileName, "Channels").Elements("Channel").FirstOrDefault(c => (string)c.Attribute("Name") == channelName);
                 if (e == null) return null;
-                return new HttpNotificationChannel(channelName)
-                {
-                    ChannelUri = new Uri((string)e.Attribute("Uri")),
-                    IsShellTileBound = (bool)e.Attribute("BoundToShellTile")
-                };
+                return new HttpNotificationChannel(channelName) { ChannelUri = new Uri((string)e.Attribute("Uri")) };
             }
         }
 
@@ -362,17 +338,9 @@ namespace Microsoft.Phone.Notification
             });
         }
 
-        public void BindToShellTile(Collection<Uri> baseUri)
-        {
-            IsShellTileBound = true;
-            Store();
-        }
+        public void BindToShellTile(Collection<Uri> baseUri) { }
 
-        public void UnbindToShellTile()
-        {
-            IsShellTileBound = false;
-            Store();
-        }
+        public void UnbindToShellTile() { }
 
         public void Close()
         {
@@ -388,8 +356,7 @@ namespace Microsoft.Phone.Notification
                 root.Elements("Channel").Where(c => (string)c.Attribute("Name") == ChannelName).Remove();
                 if (ChannelUri != null)
                 {
-                    root.Add(new XElement("Channel", new XAttribute("Name", ChannelName), new XAttribute("Uri", ChannelUri),
-                        new XAttribute("BoundToShellTile", IsShellTileBound)));
+                    root.Add(new XElement("Channel", new XAttribute("Name", ChannelName), new XAttribute("Uri", ChannelUri)));
                 }
                 root.Save(PhoneFolder.File(FileName));
             }
@@ -401,8 +368,7 @@ namespace Microsoft.Xna.Framework.Media
 {
     public sealed class Picture
     {
-        internal Picture(string name) { Name = name; }
-        public string Name { get; private set; }
+        internal Picture() { }
     }
 
     public sealed class MediaLibrary
@@ -414,7 +380,7 @@ namespace Microsoft.Xna.Framework.Media
             Directory.CreateDirectory(folder);
             var fileName = Path.GetFileName(name);
             using (var f = File.Create(Path.Combine(folder, fileName))) source.CopyTo(f);
-            return new Picture(fileName);
+            return new Picture();
         }
     }
 }
@@ -433,7 +399,7 @@ namespace Microsoft.Phone.Tasks
 namespace System.Windows
 {
     public enum MessageBoxButton { OK = 0, OKCancel = 1 }
-    public enum MessageBoxResult { None = 0, OK = 1, Cancel = 2, Yes = 6, No = 7 }
+    public enum MessageBoxResult { OK = 1 }
 
     public static class MessageBox
     {

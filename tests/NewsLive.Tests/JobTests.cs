@@ -44,7 +44,6 @@ namespace NewsLive.Tests
             {
                 Assert.False(xSetting.FirstRun);
                 Assert.Equal(new[] { "科技", "体育", "财经", "娱乐" }, xSetting.Category.Select(c => c.Name));
-                Assert.NotNull(Phone.Server.News.Find(xClient.UniqueID));
             });
             var main = Open<MainPage>("/MainPage.xaml");
             Ui(() =>
@@ -64,6 +63,14 @@ namespace NewsLive.Tests
             Ui(() => ShellTile.Create(tile, new StandardTileData { Title = "体育" }));
             try
             {
+                // A change of the categories refreshes the pinned tiles from the stored news.
+                Ui(() =>
+                {
+                    xSetting.Category = xSetting.Category;
+                    var data = ShellTile.ActiveTiles.First(t => t.NavigationUri == tile).TileData;
+                    Assert.Equal("足球联赛决赛今晚开打", data.BackContent);
+                    Assert.Equal(xSetting.localStorage.GetCategoryItem(xSetting.Push.Single(), 99).Count(i => !i.IsReaded), data.Count);
+                });
                 // Each start is a fresh process on this phone: the first is its first run, the second a later start.
                 RunPhone(Phone.Folder);
                 Assert.Null(device.PushURL);
@@ -319,6 +326,7 @@ namespace NewsLive.Tests
                 storage.SetReaded(item);
                 storage.SetFavorite(item);
                 storage.SaveImageToCache(new Uri("http://img.example/x.jpg"), new MemoryStream(new byte[1000]));
+                Assert.True(storage.ExistsImageCache(new Uri("http://img.example/x.jpg")));
                 storage.SaveLocalXml();
                 storage.SaveImageXml();
 

@@ -48,7 +48,7 @@ namespace NewsLive.Tests
 
     /// <summary>What the tests share: running on the UI thread, waiting on its work, finding elements.</summary>
     [Collection("phone")]
-    public abstract class PhoneTest
+    public abstract class PhoneTest : IDisposable
     {
         protected readonly PhoneFixture Phone;
 
@@ -56,6 +56,18 @@ namespace NewsLive.Tests
         {
             Phone = phone;
             Ui(() => { xSetting.Offline = false; });
+        }
+
+        /// <summary>Work on the UI thread that threw would have closed the app on the phone.</summary>
+        public void Dispose()
+        {
+            var errors = PhoneHost.Dispatcher.UnhandledExceptions;
+            lock (errors)
+            {
+                var text = string.Join("\n", errors);
+                errors.Clear();
+                Assert.True(text.Length == 0, text);
+            }
         }
 
         protected static T Ui<T>(Func<T> f) { return PhoneHost.Dispatcher.Invoke(f); }

@@ -2,7 +2,6 @@
 // at one folder per phone, routes the app's requests to the stub server, starts the app on the UI thread, opens
 // its first page and prints a page as text. Used by stubs/Phone (the start) and the tests.
 using System;
-using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -97,7 +96,8 @@ namespace Microsoft.Phone.Host
                 })) + " >");
             if (e is ListBoxItem)
             {
-                sb.AppendLine("* " + string.Join(" | ", Texts(e)));
+                var texts = string.Join(" | ", Texts(e));
+                if (texts.Length > 0) sb.AppendLine("* " + texts);
                 return;
             }
             var own = TextOf(e);

@@ -143,7 +143,11 @@ namespace NewsLive
             if (_keeping)
             {
                 _removed = true;
-                Show(this.Current, this.Current == null ? null : this.Current.Text, false, true);
+                ProgressIndicator indicator = this.Current;
+                if (indicator != null)
+                {
+                    indicator.IsIndeterminate = false;
+                }
                 return;
             }
             _stamp++;

@@ -29,9 +29,8 @@ namespace System.Windows.Controls
 
         protected override void InsertItem(int index, UIElement item)
         {
-            if (item.VisualParent != null) throw new InvalidOperationException("Element is already the child of another element.");
-            base.InsertItem(index, item);
             _owner.InsertVisual(index, item);
+            base.InsertItem(index, item);
         }
 
         protected override void RemoveItem(int index)

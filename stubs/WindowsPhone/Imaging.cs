@@ -112,7 +112,6 @@ namespace System.Windows.Media.Imaging
                     Finish(generation, data == null ? null : Decode(data));
                     return;
                 }
-                Microsoft.Phone.PhoneNetwork.Route();
                 Task.Run(() =>
                 {
                     SKBitmap bitmap = null;

@@ -74,7 +74,6 @@ namespace Microsoft.Phone.Controls
                 var args = new NavigatingEventArgs(uri);
                 if (Navigating != null) Navigating(this, args);
                 if (args.Cancel || navigation != _navigation) return;
-                PhoneNetwork.Route();
                 Task.Run(() => Request(uri, navigation));
             });
         }

@@ -28,6 +28,7 @@ namespace NewsLive
         private const int TileHeight = 173;
         private int TileRowHeight;
         DateTime currentDate;
+        int localSkip;
         xClient client; GalleryViewModel DataContextViewModel;
         ScrollBar scrollBar;
         bool IsScrolling = false;
@@ -98,10 +99,12 @@ namespace NewsLive
                 IEnumerable<ItemInformation> item = null;
                 if (client.ActionError)
                 {
-                    // Offline fallback pages through the cache. It takes the newest skip+10 items
-                    // and drops the skip already shown, so each call adds up to 10 more.
-                    var skip = DataContextViewModel.Items.Count;
-                    item = xSetting.localStorage.GetNewItem(skip + 10).Skip(skip);
+                    // Offline fallback pages through the stored news, 10 a call from where the last
+                    // call stopped, and comes to rest when they run out.
+                    item = xSetting.localStorage.GetNewItem(localSkip + 10).Skip(localSkip);
+                    localSkip += 10;
+                    if (item.Count() == 0)
+                        return;
                 }
                 else
                 {

@@ -48,10 +48,18 @@ namespace Microsoft.Phone.Host
             }
         }
 
-        /// <summary>Waits until the UI thread has been quiet for a second: the page's requests have answered.</summary>
+        /// <summary>Waits until the UI thread and the network have been quiet for a second: the page's requests have answered.</summary>
         public static bool WaitIdle(double timeoutSeconds = 30)
         {
-            return Dispatcher.WaitIdle(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(timeoutSeconds));
+            var quiet = TimeSpan.FromSeconds(1);
+            var end = DateTime.Now.AddSeconds(timeoutSeconds);
+            while (Dispatcher.WaitIdle(quiet, end - DateTime.Now))
+            {
+                if (PhoneNetwork.QuietFor(quiet)) return true;
+                if (DateTime.Now > end) return false;
+                System.Threading.Thread.Sleep(20);
+            }
+            return false;
         }
 
         /// <summary>Closes the app as the phone does when the user leaves it.</summary>

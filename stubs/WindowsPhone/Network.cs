@@ -1,9 +1,12 @@
 // Stand-in of the phone's network as the app sees it: PhoneNetwork.Route (host side) carries https://
-// requests to the HTTP_PROXY stub as plain http and buffers answers as the phone does; and
+// requests to the HTTP_PROXY stub as plain http, buffers answers as the phone does and counts the requests
+// out, so that the host waits for their answers; and
 // Microsoft.Phone.Controls.WebBrowser (Navigate, Navigating that can be cancelled, redirects followed as
 // new navigations, LoadCompleted).
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Threading.Tasks;
@@ -15,6 +18,8 @@ namespace Microsoft.Phone
     public static class PhoneNetwork
     {
         static bool _routed;
+        static int _requests;
+        static DateTime _lastAnswer = DateTime.MinValue;
 
         /// <summary>
         /// Makes WebRequest.Create (and so WebClient) send https:// addresses as http:// ones, which .NET sends
@@ -28,8 +33,36 @@ namespace Microsoft.Phone
                 if (_routed) return;
                 WebRequest.RegisterPrefix("http://", new PlainHttp());
                 WebRequest.RegisterPrefix("https://", new PlainHttp());
+                DiagnosticListener.AllListeners.Subscribe(new Requests());
                 _routed = true;
             }
+        }
+
+        /// <summary>No request is out and none has answered within the quiet time (host side).</summary>
+        public static bool QuietFor(TimeSpan quiet)
+        {
+            lock (typeof(PhoneNetwork)) return _requests == 0 && DateTime.Now - _lastAnswer >= quiet;
+        }
+
+        /// <summary>Counts the requests out from the start and stop events that .NET raises for each HTTP request.</summary>
+        class Requests : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object>>
+        {
+            public void OnNext(DiagnosticListener listener)
+            {
+                if (listener.Name == "HttpHandlerDiagnosticListener") listener.Subscribe(this);
+            }
+
+            public void OnNext(KeyValuePair<string, object> e)
+            {
+                lock (typeof(PhoneNetwork))
+                {
+                    if (e.Key == "System.Net.Http.HttpRequestOut.Start") _requests++;
+                    if (e.Key == "System.Net.Http.HttpRequestOut.Stop") { _requests--; _lastAnswer = DateTime.Now; }
+                }
+            }
+
+            public void OnError(Exception error) { }
+            public void OnCompleted() { }
         }
 
         class PlainHttp : IWebRequestCreate

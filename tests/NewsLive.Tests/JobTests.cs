@@ -22,8 +22,9 @@ namespace NewsLive.Tests
         ItemPage OpenArticle(int n)
         {
             var main = Open<MainPage>("/MainPage.xaml");
+            Until(() => Find<ListBoxItem>(main, i => Link(n).Equals(i.Tag)) != null);
             Ui(() => Find<ListBoxItem>(main, i => Link(n).Equals(i.Tag)).SimulateTap());
-            Idle();
+            Until(() => Phone.Frame.Content is ItemPage);
             return Ui(() => (ItemPage)Phone.Frame.Content);
         }
 
@@ -46,6 +47,7 @@ namespace NewsLive.Tests
                 Assert.Equal(new[] { "科技", "体育", "财经", "娱乐" }, xSetting.Category.Select(c => c.Name));
             });
             var main = Open<MainPage>("/MainPage.xaml");
+            Until(() => xSetting.itemsAllViewModel.NewItems.Count > 0 && xSetting.itemsAllViewModel.HotItems.Count > 0);
             Ui(() =>
             {
                 Assert.Equal("新款手机今日发布", xSetting.itemsAllViewModel.NewItems.First().Title);
@@ -94,7 +96,7 @@ namespace NewsLive.Tests
             var pivot = Find<Pivot>(page);
             var tech = Ui(() => (CategoryInformation)pivot.SelectedItem);
             Ui(() => Assert.Same(xSetting.Category.First(c => c.Name == "科技"), tech));
-            Until(() => tech.UI_Items.Count == 10);
+            Until(() => tech.UI_Items.Count == 10 && !((xClient)PivotList(pivot, tech).Tag).Connecting);
             ScrollToEnd(PivotList(pivot, tech));
             Until(() => tech.UI_Items.Count == 12);
 
@@ -104,8 +106,7 @@ namespace NewsLive.Tests
             Until(() => sports.UI_Items.Count == 4);
 
             Ui(() => Find<ListBoxItem>(PivotList(pivot, sports), i => i.Tag != null).SimulateTap());
-            Idle();
-            Ui(() => Assert.IsType<ItemPage>(Phone.Frame.Content));
+            Until(() => Phone.Frame.Content is ItemPage);
         }
 
         [Fact]
@@ -114,11 +115,11 @@ namespace NewsLive.Tests
             Ui(() => PhoneApplicationService.Current.State.Remove("Category"));
             var page = Open<CategoryPage>("/CategoryPage.xaml?Name=" + Uri.EscapeDataString("科技"));
             var pivot = Find<Pivot>(page);
+            Until(() => ((SourceInformation)pivot.SelectedItem).UI_Items.Count == 10);
             Ui(() =>
             {
                 Assert.Equal(new[] { "新浪科技", "网易科技", "腾讯科技", "科技" }, xSetting.categoryOneViewMode.Sources.Select(s => s.Name));
                 Assert.Equal("科技", ((SourceInformation)pivot.SelectedItem).Name);
-                Assert.Equal(10, ((SourceInformation)pivot.SelectedItem).UI_Items.Count);
                 Assert.True(page.ApplicationBar.IsVisible);
                 pivot.SelectedIndex = 0;
             });
@@ -131,8 +132,8 @@ namespace NewsLive.Tests
         public void ArticlePageShowsContentMarksReadEverywhereAndKeepsFontAndContrast()
         {
             var page = OpenArticle(4);
-            Ui(() => Assert.Contains("多所学校开始用机器人辅助教学。", page.SimReaderPanel.Children.OfType<TextBlock>().Select(t => t.Text)));
-            Until(() => xSetting.itemsAllViewModel.NewItems.Where(i => i.Link == Link(4)).All(i => i.UI_IsReaded == Visibility.Visible), 10);
+            Until(() => page.SimReaderPanel.Children.OfType<TextBlock>().Any(t => t.Text == "多所学校开始用机器人辅助教学。"));
+            Until(() => xSetting.itemsAllViewModel.NewItems.Where(i => i.Link == Link(4)).All(i => i.UI_IsReaded == Visibility.Visible));
             Ui(() => Assert.True(xSetting.itemsAllViewModel.HotItems.Where(i => i.Link == Link(4)).All(i => i.IsReaded)));
             Ui(() => Assert.True(xSetting.localStorage.GetItemByLink(Link(4)).ContentXml.HasElements));
 
@@ -151,9 +152,9 @@ namespace NewsLive.Tests
 
             // An article without reading content falls back to the original page, opened in the browser.
             page = OpenArticle(18);
+            Until(() => page.ApplicationTitle.Text.EndsWith("[原始页面]"));
             Ui(() =>
             {
-                Assert.EndsWith("[原始页面]", page.ApplicationTitle.Text);
                 Assert.Equal(Visibility.Visible, page.GridWeb.Visibility);
                 page.ImageIE.SimulateTap();
             });
@@ -186,6 +187,7 @@ namespace NewsLive.Tests
         public void ArticlePicturesTurnGifIntoJpegCacheZoomAndSave()
         {
             var page = OpenArticle(2);
+            Until(() => page.SimReaderPanel.GetVisualChildCollection<xImage>().Count > 0);
             var image = Ui(() => page.SimReaderPanel.GetVisualChildCollection<xImage>().Single());
             Until(() => image.IsDownloadComplete);
             Ui(() =>
@@ -212,7 +214,8 @@ namespace NewsLive.Tests
         {
             var weibo = Phone.Server.Weibo;
             var page = OpenArticle(1);
-            Until(() => page.SimReaderPanel.GetVisualChildCollection<xImage>().All(i => i.IsDownloadComplete));
+            Until(() => page.SimReaderPanel.GetVisualChildCollection<xImage>().Count > 0
+                && page.SimReaderPanel.GetVisualChildCollection<xImage>().All(i => i.IsDownloadComplete));
             Ui(() => ((ApplicationBarIconButton)page.ApplicationBar.Buttons[0]).SimulateClick());
             Until(() => xSetting.WeiboIsLogin);
             Ui(() => Assert.Equal(true, page.CheckBoxUploadPic.IsChecked));
@@ -246,11 +249,8 @@ namespace NewsLive.Tests
         {
             var page = Open<GalleryPage>("/GalleryPage.xaml");
             var model = Ui(() => xSetting.galleryViewModel);
-            Ui(() =>
-            {
-                Assert.Equal(10, model.Items.Count);
-                Assert.All(model.Items, i => Assert.NotNull(i.Tile.Front));
-            });
+            Until(() => model.Items.Count == 10);
+            Ui(() => Assert.All(model.Items, i => Assert.NotNull(i.Tile.Front)));
             Until(() => page.GalleryItems.GetVisualChildCollection<Image>().Any(i => i.Source != null));
 
             var lockItem = Ui(() => (ApplicationBarMenuItem)page.ApplicationBar.MenuItems[0]);
@@ -264,17 +264,19 @@ namespace NewsLive.Tests
             Ui(() => ((ApplicationBarIconButton)page.ApplicationBar.Buttons[0]).SimulateClick());
             Ui(() => Assert.Contains(ShellTile.ActiveTiles, t => t.NavigationUri.OriginalString == "/GalleryPage.xaml"));
 
+            // Without the service, a wall opened afresh shows each stored news with a picture once, newest first, and rests.
             Phone.Server.Stop();
             try
             {
                 Open<MainPage>("/MainPage.xaml");
+                Ui(() => xSetting.galleryViewModel = null);
                 Open<GalleryPage>("/GalleryPage.xaml");
-                Ui(() =>
-                {
-                    var stored = xSetting.localStorage.GetNewItem(10).Where(i => i.Tile.Front != null).Select(i => i.Link).ToArray();
-                    Assert.NotEmpty(stored);
-                    Assert.Equal(stored, model.Items.Select(i => i.Link).Take(stored.Length));
-                });
+                model = Ui(() => xSetting.galleryViewModel);
+                var stored = Ui(() => xSetting.localStorage.GetNewItem(int.MaxValue).Where(i => i.Tile.Front != null).Select(i => i.Link).ToArray());
+                Assert.NotEmpty(stored);
+                Until(() => model.Items.Count >= stored.Length);
+                Idle();
+                Ui(() => Assert.Equal(stored, model.Items.Select(i => i.Link)));
             }
             finally
             {

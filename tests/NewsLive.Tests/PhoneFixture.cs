@@ -16,7 +16,7 @@ namespace NewsLive.Tests
 {
     /// <summary>
     /// One phone for the whole run: a fresh folder, the stub server on a free port reached through HTTP_PROXY, and
-    /// the app started on it (its first run). Tests drive the app's pages on the UI thread.
+    /// the app started on it (its first run), until its main page has the news. Tests drive the app's pages on the UI thread.
     /// </summary>
     public sealed class PhoneFixture : IDisposable
     {
@@ -33,7 +33,8 @@ namespace NewsLive.Tests
             Environment.SetEnvironmentVariable("HTTP_PROXY", "http://127.0.0.1:" + Server.Start(0));
             PhoneHost.Prepare(Folder);
             Frame = PhoneHost.Start(typeof(App));
-            Assert.True(PhoneHost.WaitIdle());
+            Assert.True(PhoneHost.Dispatcher.WaitUntil(() => !xSetting.FirstRun && xSetting.itemsAllViewModel.HotItems.Count > 0
+                && xSetting.itemsAllViewModel.NewItems.Count > 0, TimeSpan.FromSeconds(60)));
         }
 
         public void Dispose()

@@ -14,12 +14,12 @@ namespace NewsLive.Tests
     {
         public RuleTests(PhoneFixture phone) : base(phone) { }
 
-        /// <summary>Runs one request of the client and waits for its callback.</summary>
-        static void Request(Action<Action> begin)
+        /// <summary>Runs one request of the client and waits for its callback and until the client is free again.</summary>
+        static void Request(xClient client, Action<Action> begin)
         {
             bool done = false;
             Ui(() => begin(() => done = true));
-            Until(() => done);
+            Until(() => done && !client.Connecting);
         }
 
         static ItemInformation Item(string link, int minutesAgo, string content = null)
@@ -48,14 +48,14 @@ namespace NewsLive.Tests
             Phone.Server.Stop();
             try
             {
-                Request(done => client.BeginGet(DateTime.MinValue, DateTime.Now, done));
+                Request(client, done => client.BeginGet(DateTime.MinValue, DateTime.Now, done));
                 Assert.True(client.ActionError);
             }
             finally
             {
                 Phone.Server.Start(Phone.Server.Port);
             }
-            Request(done => client.BeginGet(DateTime.MinValue, DateTime.Now, done));
+            Request(client, done => client.BeginGet(DateTime.MinValue, DateTime.Now, done));
             Assert.False(client.ActionError);
             Assert.Equal(22, client.responseItem.Length);
         }
@@ -65,26 +65,26 @@ namespace NewsLive.Tests
         {
             var client = new xClient();
             var tech = Ui(() => xSetting.Category.First(c => c.Name == "科技"));
-            Request(done => client.BeginGetCategory(DateTime.MinValue, DateTime.Now, tech, done));
+            Request(client, done => client.BeginGetCategory(DateTime.MinValue, DateTime.Now, tech, done));
             var first = client.responseItem;
             Assert.Equal(10, first.Length);
             Assert.All(first, i => Assert.Equal("科技", i.Category));
-            Request(done => client.BeginGetCategory(DateTime.MinValue, first.Last().pubDate, tech, done));
+            Request(client, done => client.BeginGetCategory(DateTime.MinValue, first.Last().pubDate, tech, done));
             Assert.Equal(2, client.responseItem.Length);
 
             var sources = Ui(() => new CategoryOneViewMode(tech).Sources.ToArray());
-            Request(done => client.BeginGetCategorySource(DateTime.MinValue, DateTime.Now, sources.First(s => s.Name == "新浪科技"), done));
+            Request(client, done => client.BeginGetCategorySource(DateTime.MinValue, DateTime.Now, sources.First(s => s.Name == "新浪科技"), done));
             Assert.Equal(new[] { "新浪科技" }, client.responseItem.Select(i => i.Source).Distinct());
             Assert.Equal(4, client.responseItem.Length);
-            Request(done => client.BeginGetCategorySource(DateTime.MinValue, DateTime.Now, sources.Last(), done));
+            Request(client, done => client.BeginGetCategorySource(DateTime.MinValue, DateTime.Now, sources.Last(), done));
             Assert.Equal(10, client.responseItem.Length);
 
-            Request(done => client.BeginCount(DateTime.Now.AddHours(-3), DateTime.Now, done));
+            Request(client, done => client.BeginCount(DateTime.Now.AddHours(-3), DateTime.Now, done));
             Assert.Equal(10, client.responseCount);
-            Request(done => client.BeginCount(DateTime.MinValue, DateTime.Now, tech, done));
+            Request(client, done => client.BeginCount(DateTime.MinValue, DateTime.Now, tech, done));
             Assert.Equal(12, client.responseCount);
 
-            Request(done => client.BeginGetHot(done));
+            Request(client, done => client.BeginGetHot(done));
             var hits = client.responseItem.Select(i => i.Hit).ToArray();
             Assert.Equal(hits.OrderByDescending(h => h), hits);
             Assert.Equal(600, hits[0]);

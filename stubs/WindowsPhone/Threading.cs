@@ -59,10 +59,11 @@ namespace System.Windows.Threading
                     while (true)
                     {
                         var first = _queue.First;
-                        if (first != null && first.Value.Item1 <= DateTime.Now) { _queue.RemoveFirst(); work = first.Value.Item2; _busy = true; break; }
+                        var now = DateTime.Now;
+                        if (first != null && first.Value.Item1 <= now) { _queue.RemoveFirst(); work = first.Value.Item2; _busy = true; break; }
                         _busy = false;
                         if (first == null) Monitor.Wait(_lock);
-                        else Monitor.Wait(_lock, first.Value.Item1 - DateTime.Now);
+                        else Monitor.Wait(_lock, first.Value.Item1 - now);
                     }
                 }
                 try { work(); }

@@ -232,15 +232,20 @@ namespace NewsLive.Tests
             post();
             Until(() => Tray(page) == "微博发布失败,请勿连续发布同样内容");
 
+            // An expired token signs out and loads the sign-in page again, which signs in at once here: what the page
+            // shows is read as that sign-in starts.
             lock (weibo) weibo.Tokens.Clear();
+            string expired = null;
             Ui(() =>
             {
                 ((ApplicationBarIconButton)page.ApplicationBar.Buttons[0]).SimulateClick();
                 page.TextBoxWeiboContent.Text = "another text";
+                page.WebBrowserLogin2Weibo.Navigating += (s, e) => expired = expired ?? Tray(page) + "|" + xSetting.WeiboIsLogin;
             });
             post();
-            Until(() => Tray(page) == "微博发布失败,授权过期请重新登录");
-            Ui(() => Assert.False(xSetting.WeiboIsLogin));
+            Until(() => expired != null);
+            Assert.Equal("微博发布失败,授权过期请重新登录|False", expired);
+            Until(() => xSetting.WeiboIsLogin);
             Assert.Equal(posts + 1, weibo.Posts.Count);
         }
 

@@ -53,7 +53,7 @@ namespace NewsLive
                 else
                     if (this.NavigationContext.QueryString.ContainsKey("Name"))
                     {
-                    var intent = xSetting.Category.First(f => f.Name == this.NavigationContext.QueryString["Name"].ToString());
+                    var intent = xSetting.Category.FirstOrDefault(f => f.Name == this.NavigationContext.QueryString["Name"].ToString());
                     if (intent != null)
                         c = intent;
                     ApplicationBar.IsVisible = true;

@@ -67,6 +67,11 @@ namespace NewsLive
         bool IsStop;
 
         /// <summary>
+        /// 第几次开始下载：停止后又开始时，上一次仍在途中的回调据此跳出
+        /// </summary>
+        int RunNumber;
+
+        /// <summary>
         /// 小图集合
         /// </summary>
         List<string> ListSmallImage;
@@ -148,6 +153,7 @@ namespace NewsLive
             ButtonStart.IsEnabled = false;
             ButtonStop.IsEnabled = true;
             IsStop = false;
+            RunNumber++;
             ListSmallImage = new List<string>();
             ListContentImage = new List<CONTENT_IMAGE_STRUCT>();
             // The tags compared here must match the Tag strings set in the constructor; a tag with
@@ -202,7 +208,8 @@ namespace NewsLive
         private void ButtonStop_Click(object sender, EventArgs e)
         {
             // Also used as the general reset with null arguments. Setting IsStop does not cancel a
-            // request in flight; its callback returns early instead.
+            // request in flight; its callback returns early instead, and so does one that a new
+            // Start (a new RunNumber) overtakes.
             GlobalIndicator.Instance.Remove();
             ButtonStart.IsEnabled = true;
             ButtonStop.IsEnabled = false;
@@ -223,9 +230,10 @@ namespace NewsLive
         {
             //记录条数
             xClient xc = new xClient();
+            int run = RunNumber;
             Action action = () =>
                 {
-                    if (IsStop) return;
+                    if (IsStop || run != RunNumber) return;
                     if (!xc.ActionError)
                     {
                         ProgressDownload.Maximum = xc.responseCount;
@@ -259,9 +267,10 @@ namespace NewsLive
         {
             //下载文本信息（文档型，可能有上千行）
             xClient xc = new xClient();
+            int run = RunNumber;
             Action action = () =>
                 {
-                    if (IsStop) return;
+                    if (IsStop || run != RunNumber) return;
                     if (!xc.ActionError)
                     {
                         int itemscount = xc.responseItem.Count();
@@ -335,6 +344,7 @@ namespace NewsLive
         void StartWithStep2()
         {
             if (IsStop) return;
+            int run = RunNumber;
             if (currentSmallImageIndex < ListSmallImage.Count)
             {
                 // The string must be an absolute URI or the Uri constructor throws.
@@ -343,13 +353,16 @@ namespace NewsLive
                 {
                     currentSmallImageIndex++;
                     ProgressDownload.Value++;
-                    StartWithStep2();
+                    // The next one comes in a new UI-thread turn, so a long run of cached images
+                    // does not deepen the stack.
+                    Extensions.UIThreadInvoke(() => { if (run == RunNumber) StartWithStep2(); });
                 }
                 else
                 {
                     WebClient downloader = new WebClient();
                     downloader.OpenReadCompleted += (object x, OpenReadCompletedEventArgs y) =>
                         {
+                            if (run != RunNumber) return;
                             if (!y.Cancelled && y.Error == null)
                                 xSetting.localStorage.SaveImageToCache(u, y.Result);
                             currentSmallImageIndex++;
@@ -375,6 +388,7 @@ namespace NewsLive
         void StartWithStep3()
         {
             if (IsStop) return;
+            int run = RunNumber;
             if (!DownloadContentImage || currentContentImageIndex >= ListContentImage.Count)
             {
                 CheckDownloadStep3.IsChecked = true;
@@ -387,7 +401,7 @@ namespace NewsLive
             {
                 currentContentImageIndex++;
                 ProgressDownload.Value++;
-                StartWithStep3();
+                Extensions.UIThreadInvoke(() => { if (run == RunNumber) StartWithStep3(); });
             }
             else
             {
@@ -396,6 +410,7 @@ namespace NewsLive
                 downloader.Headers[HttpRequestHeader.Referer] = cis.referer;
                 downloader.OpenReadCompleted += (object x, OpenReadCompletedEventArgs y) =>
                     {
+                        if (run != RunNumber) return;
                         if (!y.Cancelled && y.Error == null)
                         {
                             // GIF pictures are cached as JPEG. If the conversion returns null
@@ -421,8 +436,10 @@ namespace NewsLive
         {
             // Fills the bar, resets the controls, then switches to offline mode and saves both
             // indexes before telling the user.
+            int run = RunNumber;
             Action action = () =>
                 {
+                    if (run != RunNumber) return;
                     ProgressDownload.Value = ProgressDownload.Maximum;
                     ButtonStop_Click(null, null);
                     xSetting.Offline = true;

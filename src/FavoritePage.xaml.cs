@@ -20,6 +20,11 @@ namespace NewsLive
         /// </summary>
         private FavoritesViewModel DataContextViewModel;
 
+        /// <summary>
+        /// The favourites address request, so a second one does not start while it runs.
+        /// </summary>
+        private xClient entryFavoriteURL;
+
         // Constructor
         public FavoritePage()
         {
@@ -57,11 +62,14 @@ namespace NewsLive
             DataContextViewModel = new FavoritesViewModel();
             this.DataContext = DataContextViewModel;
 
-            // The hint is only ever made visible here; with saved items it keeps its XAML
-            // visibility.
+            // The hint shows only while there are no saved items.
             if (DataContextViewModel.Items.Count() == 0)
             {
                 this.Tips.Visibility = Visibility.Visible;
+            }
+            else
+            {
+                this.Tips.Visibility = Visibility.Collapsed;
             }
         }
 
@@ -87,7 +95,7 @@ namespace NewsLive
             if (e.Item.Equals(this.PivotItemOther))
             {
                 // 载入收藏链接
-                if (!this.ButtonFavoriteURL.IsEnabled)
+                if (!this.ButtonFavoriteURL.IsEnabled && (entryFavoriteURL == null || !entryFavoriteURL.Connecting))
                 {
                     // 用户没有启用联机需求
                     if (xSetting.Offline)
@@ -102,7 +110,7 @@ namespace NewsLive
                     // and on error alike.
                     GlobalIndicator.Instance.SetProgress();
 
-                    xClient entry = new xClient();
+                    xClient entry = entryFavoriteURL = new xClient();
                     entry.BeginFavoriteURL(() => {
                         GlobalIndicator.Instance.Remove();
                         if (entry.ActionError)
@@ -116,7 +124,7 @@ namespace NewsLive
                             this.ButtonFavoriteURL.Content = entry.responseFavoriteURL;
                             this.ButtonFavoriteURL.IsEnabled = true;
                             // Attached only once, because the button is enabled in the same step
-                            // and the IsEnabled check above stops any second fetch.
+                            // and the checks above stop any second fetch, running or after.
                             this.ButtonFavoriteURL.Tap += (x, y) =>
                             {
                                 WebBrowserTask eWeb1 = new WebBrowserTask();

@@ -248,29 +248,38 @@ namespace NewsLive
             // placeholder.
             if ((xSetting.Offline && stream == null))
                 return;
+            Action<Stream> show = (source) =>
+            {
+                try
+                {
+                    var bitmap = new BitmapImage();
+                    // Decoding is deferred until the image is actually used.
+                    bitmap.CreateOptions = BitmapCreateOptions.DelayCreation;
+                    bitmap.SetSource(source);
+                    var col = info.image.Parent.GetVisualChildCollection<Canvas>();
+                    if (col.Count == 1)//检查是否已经含有图片
+                    {
+                        col.First().Visibility = Visibility.Collapsed;
+                        info.image.Source = bitmap;
+                        info.image.Visibility = Visibility.Visible;
+                    }
+                }
+                catch
+                {
+                }
+            };
+            // A cached image is shown from the cache, offline or online, and is not downloaded.
+            if (stream != null)
+            {
+                using (stream)
+                    show(stream);
+                return;
+            }
             WebClient wc = new WebClient();//其次下载图片并替换原有图片
             wc.OpenReadCompleted += (s, args) =>
             {
                 if (!args.Cancelled && args.Error == null)
-                {
-                    try
-                    {
-                        var bitmap = new BitmapImage();
-                        // Decoding is deferred until the image is actually used.
-                        bitmap.CreateOptions = BitmapCreateOptions.DelayCreation;
-                        bitmap.SetSource(args.Result);
-                        var col = info.image.Parent.GetVisualChildCollection<Canvas>();
-                        if (col.Count == 1)//检查是否已经含有图片
-                        {
-                            col.First().Visibility = Visibility.Collapsed;
-                            info.image.Source = bitmap;
-                            info.image.Visibility = Visibility.Visible;
-                        }
-                    }
-                    catch
-                    {
-                    }
-                }
+                    show(args.Result);
             };
             wc.OpenReadAsync(url);
         }
@@ -284,7 +293,8 @@ namespace NewsLive
             var scrollViewer = sender as ScrollViewer;
             var cols = scrollViewer.GetVisualChildCollection<ScrollBar>();
             foreach (var col in cols)
-                if (col.Orientation == System.Windows.Controls.Orientation.Vertical)
+                // The wall scrolls sideways, so the horizontal bar tracks the position.
+                if (col.Orientation == System.Windows.Controls.Orientation.Horizontal)
                 {
                     scrollBar = col;
                     scrollBar.ValueChanged += new RoutedPropertyChangedEventHandler<double>(scrollBar_ValueChanged);

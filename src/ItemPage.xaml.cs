@@ -125,7 +125,8 @@ namespace NewsLive
             {
                 scroller.Visibility = System.Windows.Visibility.Collapsed;
 
-                this.ApplicationTitle.Text += " [原始页面]";
+                if (this.GridWeb.Visibility == System.Windows.Visibility.Collapsed)
+                    this.ApplicationTitle.Text += " [原始页面]";
                 this.GridWeb.Visibility = System.Windows.Visibility.Visible;
                 this.TextBlockTitle.Text = item.Title;
                 this.TextBlockDesc.Text = item.Link.ToString();
@@ -348,7 +349,9 @@ namespace NewsLive
             if (BarWeibo == null)
             {
                 BarWeibo = new ApplicationBar();
-                BarContent = this.ApplicationBar as ApplicationBar;
+                // Shared from the zoom view, the bar shown is the zoom bar, not the article bar.
+                if (this.ApplicationBar != BarZoom)
+                    BarContent = this.ApplicationBar as ApplicationBar;
 
                 ApplicationBarIconButton _as;
                 _as = new ApplicationBarIconButton() { Text = "发布", IconUri = new Uri("/image/check.png", UriKind.Relative) };
@@ -378,15 +381,18 @@ namespace NewsLive
 
                         Ani_weiboSend1.Begin();
                         // When the send animation finishes, the page returns to the article view
-                        // and the article bar.
-                        Ani_weiboSend1.Completed += (x2, y2) =>
+                        // and the article bar; the handler is for this post alone.
+                        EventHandler sent = null;
+                        sent = (x2, y2) =>
                         {
                             this.GridShare2Weibo.Visibility = System.Windows.Visibility.Collapsed;
                             this.GridSimpleContent.Visibility = System.Windows.Visibility.Visible;
                             this.ApplicationBar = this.BarContent as ApplicationBar;
 
                             this.Ani_weiboSend1.Stop();
+                            Ani_weiboSend1.Completed -= sent;
                         };
+                        Ani_weiboSend1.Completed += sent;
                         //此处分享
                         xWeibo weibo = new xWeibo(xSetting.WeiboAccessToken);
                         // A null byte array means the post is sent as text only.
@@ -499,11 +505,12 @@ namespace NewsLive
                         GlobalIndicator.Instance.SetProgress();
                     }
                 };
-                // This second handler also runs on every navigation, including the cancelled
-                // callback.
+                // This second handler runs on every navigation but the cancelled callback, whose
+                // page never loads to remove the progress.
                 WebBrowserLogin2Weibo.Navigating += (x, y) =>
                 {
-                    GlobalIndicator.Instance.SetProgress();
+                    if (!y.Cancel)
+                        GlobalIndicator.Instance.SetProgress();
                 };
                 WebBrowserLogin2Weibo.LoadCompleted += (x, y) =>
                 {
@@ -581,6 +588,11 @@ namespace NewsLive
             // Captured at load so ResetIconButtonFavorite and the back key have the article bar
             // even before any other bar is shown.
             BarContent = this.ApplicationBar as ApplicationBar;
+            // Loaded comes again when the page shows again (back from the browser), so what the
+            // last load laid out goes before the article is laid out anew.
+            SimReaderPanel.Children.Clear();
+            ListImage.Clear();
+            ListTextBlock.Clear();
             //正文加载
             Uri u = (PhoneApplicationService.Current.State["Item"]) as Uri;
             item = xSetting.localStorage.GetItemByLink(u);
@@ -592,7 +604,8 @@ namespace NewsLive
                 {
                     scroller.Visibility = System.Windows.Visibility.Collapsed;
 
-                    this.ApplicationTitle.Text += " [离线内容]";
+                    if (this.GridWeb.Visibility == System.Windows.Visibility.Collapsed)
+                        this.ApplicationTitle.Text += " [离线内容]";
                     this.GridWeb.Visibility = System.Windows.Visibility.Visible;
                     this.TextBlockTitle.Text = item.Title;
                     this.TextBlockDesc.Text = item.Link.ToString();
@@ -689,10 +702,13 @@ namespace NewsLive
                 this.Ani_Contrast_Hide.Begin();
             }
             //2012-7-7 无法子线刷新UI
-            this.Ani_FontSize_Show.Completed += (x, y) =>
+            EventHandler shown = null;
+            shown = (x, y) =>
             {
                 this.SliderFontSize.Focus();
+                this.Ani_FontSize_Show.Completed -= shown;
             };
+            this.Ani_FontSize_Show.Completed += shown;
             this.Ani_FontSize_Show.Begin();
             // The timer is created only when the panel is first opened. Until then, slider
             // changes, including the one made at load, do not resize text.
@@ -735,10 +751,13 @@ namespace NewsLive
             {
                 this.Ani_FontSize_Hide.Begin();
             }
-            this.Ani_Contrast_Show.Completed += (x, y) =>
+            EventHandler shown = null;
+            shown = (x, y) =>
             {
                 this.SliderContrast.Focus();
+                this.Ani_Contrast_Show.Completed -= shown;
             };
+            this.Ani_Contrast_Show.Completed += shown;
             this.Ani_Contrast_Show.Begin();
         }
 

@@ -382,16 +382,15 @@ namespace NewsLive
                     new XElement("Time", q.addTime.ToXString())))
             );
 
-            // The whole sequence is kept so the entries can be marked as synced once the server
-            // reports success.
-            this.requestFavorite = favs;
+            // The entries sent are kept so they can be marked as synced once the server reports
+            // success; a change made meanwhile is not among them and waits for the next request.
+            this.requestFavorite = favs.Where(q => !q.Sync).ToArray();
 
             OpenRequest();
         }
 
         /// <summary>
-        /// This runs only after a successful reply. It re-enumerates the stored sequence and marks
-        /// every entry that is still unsynced at that point.
+        /// This runs only after a successful reply. It marks the entries that the request sent.
         /// </summary>
         public void EndFavorite()
         {
@@ -421,9 +420,15 @@ namespace NewsLive
             OpenRequest();
         }
 
+        /// <summary>
+        /// A reply without FavoriteURL is reported through ActionError.
+        /// </summary>
         public void EndFavoriteURL()
         {
-            this.responseFavoriteURL = this.XmlResult.Root.Element("FavoriteURL").Value;
+            if (this.XmlResult.Root.Element("FavoriteURL") != null)
+                this.responseFavoriteURL = this.XmlResult.Root.Element("FavoriteURL").Value;
+            else
+                this._ActionError = true;
         }
         #endregion
 

@@ -235,10 +235,14 @@ namespace NewsLive
                         }
                     };
                 // BackgroundWorker raises RunWorkerCompleted on the thread that started it, so
-                // StartDownloadImage runs back on the UI thread.
+                // StartDownloadImage runs back on the UI thread. There the first waiter takes the
+                // freed slot, and the others find it taken again and wait on.
                 bg.RunWorkerCompleted += (x, y) =>
                     {
-                        StartDownloadImage();
+                        if (globalDownloading && globalLastDownload.AddSeconds(15) >= DateTime.Now)
+                            WaitDoStartDownload();
+                        else
+                            StartDownloadImage();
                     };
                 bg.RunWorkerAsync();
             }
@@ -448,6 +452,8 @@ namespace NewsLive
                 
                 // JPEG quality 100; the orientation argument is 0.
                 jpg.SaveJpeg(_ms, img.PixelWidth, img.PixelHeight, 0, 100);
+                // Back to the start, so the JPEG is read from its first byte.
+                _ms.Position = 0;
                 return _ms;
             }
             catch

@@ -381,14 +381,14 @@ namespace NewsLive
 			}
 			_docImageCache.Root.RemoveNodes();
 
-			foreach (var item in isolatedRoot.GetFileNames("\\" + rootDirectoryName))
+			foreach (var item in isolatedRoot.GetFileNames(Path.Combine(rootDirectoryName, "*")))
 			{
-				if (isolatedRoot.FileExists(item))
+				if (isolatedRoot.FileExists(Path.Combine(rootDirectoryName, item)))
 				{
 					// Files ending in "xml" are kept, so local.xml and cache.xml survive.
 					if (!item.EndsWith("xml"))
 					{
-						isolatedRoot.DeleteFile(item);
+						isolatedRoot.DeleteFile(Path.Combine(rootDirectoryName, item));
 					}
 				}
 			}
@@ -466,8 +466,9 @@ namespace NewsLive
 
 				f.Close();
 
-				// Each call appends an entry even if the URL is already listed. The size recorded
-				// is the whole stream length.
+				// An entry already listed for the URL is replaced, so its size counts once. The size
+				// recorded is the whole stream length.
+				_docImageCache.Root.Elements("file").Where(w => w.Element("remote") != null && w.Element("remote").Value == url.ToString()).Remove();
 				_docImageCache.Root.Add(new XElement("file",
 					new XElement("remote", url.ToString()),
 					new XElement("local", fileName, new XAttribute("size", image.Length))

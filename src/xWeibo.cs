@@ -61,6 +61,8 @@ namespace NewsLive
         {
             _Callback = callback;
             currentAction = ACTION_TYPE.ACCOUNT_GET_UID;
+            ErrorType = ERROR_TYPE_ENUM.NONE;
+            ErrorMessage = string.Empty;
             HasPost = false;
 
             try
@@ -93,6 +95,8 @@ namespace NewsLive
         {
             _Callback = callback;
             currentAction = ACTION_TYPE.USERS_SHOW;
+            ErrorType = ERROR_TYPE_ENUM.NONE;
+            ErrorMessage = string.Empty;
             HasPost = false;
 
             try
@@ -123,6 +127,8 @@ namespace NewsLive
         {
             _Callback = callback;
             currentAction = ACTION_TYPE.STATUSES_UPLOAD;
+            ErrorType = ERROR_TYPE_ENUM.NONE;
+            ErrorMessage = string.Empty;
             HasPost = true;
 
             try
@@ -164,7 +170,7 @@ namespace NewsLive
                 _request.ContentType = "multipart/form-data; boundary=" + boundary;
 
                 Dictionary<string, object> postData = new Dictionary<string, object>();
-                postData.Add("access_token", xSetting.WeiboAccessToken);
+                postData.Add("access_token", WeiboAccessToken);
                 postData.Add("status", status);
                 postData.Add("pic", upload);
 

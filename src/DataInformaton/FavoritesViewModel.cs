@@ -10,13 +10,13 @@ namespace NewsLive.DataInformaton
         public FavoritesViewModel()
         {
             // Deferred query: storage is read again each time Items is enumerated. Groups are
-            // ordered by the day text in descending string order.
+            // the days the items were saved, newest first, each headed by its day text.
             IEnumerable<Group<string, ItemInformation>> q = from item
             in xSetting.localStorage.GetFavoriteItem()
-                                                            group item by item.FavoriteDay
+                                                            group item by xSetting.localStorage.GetFavoriteTime(item).Date
                                                                 into g
                                                                 orderby g.Key descending
-                                                                select new Group<string, ItemInformation>(g.Key, g);
+                                                                select new Group<string, ItemInformation>(g.First().FavoriteDay, g);
 
             this.Items = q;
         }

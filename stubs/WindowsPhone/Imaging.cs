@@ -41,7 +41,8 @@ namespace System.Windows.Media.Imaging
         public int PixelWidth { get { return Bitmap == null ? 0 : Bitmap.Width; } }
         public int PixelHeight { get { return Bitmap == null ? 0 : Bitmap.Height; } }
 
-        /// <summary>Decodes the stream's picture (from its start) at once; an undecodable stream throws.</summary>
+        /// <summary>Decodes the stream's picture (read from where the stream stands, as the phone does) at once; an
+        /// undecodable stream throws.</summary>
         public virtual void SetSource(Stream streamSource)
         {
             var bitmap = Decode(ReadAll(streamSource));
@@ -52,7 +53,6 @@ namespace System.Windows.Media.Imaging
         internal static byte[] ReadAll(Stream stream)
         {
             if (stream == null) throw new ArgumentNullException("streamSource");
-            if (stream.CanSeek) stream.Position = 0;
             var ms = new MemoryStream();
             stream.CopyTo(ms);
             return ms.ToArray();

@@ -1,6 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Phone.Controls;
@@ -36,6 +41,48 @@ namespace NewsLive.Tests
         static void ScrollToEnd(ListBox list)
         {
             Ui(() => list.FindChildOfType<ScrollViewer>().ScrollToVerticalOffset(double.MaxValue));
+        }
+
+        /// <summary>Stands on the service's port in its place and answers every request with the body given, until stopped.</summary>
+        static TcpListener AnswerEveryRequest(int port, string body)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            Task.Run(() =>
+            {
+                try
+                {
+                    while (true)
+                        using (var client = listener.AcceptTcpClient())
+                        {
+                            var stream = client.GetStream();
+                            var head = new StringBuilder();
+                            while (!head.ToString().EndsWith("\r\n\r\n"))
+                            {
+                                int b = stream.ReadByte();
+                                if (b < 0) break;
+                                head.Append((char)b);
+                            }
+                            if (head.ToString().Contains("100-continue")) stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"));
+                            var length = Regex.Match(head.ToString(), @"Content-Length: *(\d+)", RegexOptions.IgnoreCase);
+                            for (int i = length.Success ? int.Parse(length.Groups[1].Value) : 0; i > 0 && stream.ReadByte() >= 0; i--) { }
+                            var reply = Encoding.UTF8.GetBytes(body);
+                            stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/xml\r\nContent-Length: " + reply.Length + "\r\nConnection: close\r\n\r\n"));
+                            stream.Write(reply);
+                        }
+                }
+                catch (SocketException) { }
+                catch (ObjectDisposedException) { }
+            });
+            return listener;
+        }
+
+        /// <summary>The page leaves the screen and comes back (as from the phone's browser): Unloaded, then Loaded.</summary>
+        void ShowAgain(PhoneApplicationPage page)
+        {
+            Ui(() => Phone.Frame.Content = null);
+            Ui(() => Phone.Frame.Content = page);
+            Ui(() => { });
         }
 
         [Fact]
@@ -107,6 +154,11 @@ namespace NewsLive.Tests
 
             Ui(() => Find<ListBoxItem>(PivotList(pivot, sports), i => i.Tag != null).SimulateTap());
             Until(() => Phone.Frame.Content is ItemPage);
+
+            // A tile's name that matches no category leaves the pivot on its first category.
+            Ui(() => PhoneApplicationService.Current.State.Remove("Category"));
+            page = Open<CategoriesPage>("/CategoriesPage.xaml?Name=" + Uri.EscapeDataString("无此栏目"));
+            Ui(() => Assert.Equal(0, Find<Pivot>(page).SelectedIndex));
         }
 
         [Fact]
@@ -126,6 +178,10 @@ namespace NewsLive.Tests
             var sina = Ui(() => (SourceInformation)pivot.SelectedItem);
             Until(() => sina.UI_Items.Count == 4);
             Ui(() => Assert.All(sina.UI_Items, i => Assert.Equal("新浪科技", i.Source)));
+
+            // A name that matches no category falls back to the first subscribed one.
+            page = Open<CategoryPage>("/CategoryPage.xaml?Name=" + Uri.EscapeDataString("无此栏目"));
+            Ui(() => Assert.Equal(xSetting.Subscribe.First().Name, xSetting.categoryOneViewMode.Sources.Last().Name));
         }
 
         [Fact]
@@ -136,6 +192,8 @@ namespace NewsLive.Tests
             Until(() => xSetting.itemsAllViewModel.NewItems.Where(i => i.Link == Link(4)).All(i => i.UI_IsReaded == Visibility.Visible));
             Ui(() => Assert.True(xSetting.itemsAllViewModel.HotItems.Where(i => i.Link == Link(4)).All(i => i.IsReaded)));
             Ui(() => Assert.True(xSetting.localStorage.GetItemByLink(Link(4)).ContentXml.HasElements));
+            ShowAgain(page);
+            Ui(() => Assert.Single(page.SimReaderPanel.Children.OfType<TextBlock>(), t => t.Text == "多所学校开始用机器人辅助教学。"));
 
             Ui(() => ((ApplicationBarMenuItem)page.ApplicationBar.MenuItems[0]).SimulateClick());
             Ui(() => page.SliderFontSize.Value = 9);
@@ -153,6 +211,8 @@ namespace NewsLive.Tests
             // An article without reading content falls back to the original page, opened in the browser.
             page = OpenArticle(18);
             Until(() => page.ApplicationTitle.Text.EndsWith("[原始页面]"));
+            ShowAgain(page);
+            Ui(() => Assert.Equal("NewsLive [原始页面]", page.ApplicationTitle.Text));
             Ui(() =>
             {
                 Assert.Equal(Visibility.Visible, page.GridWeb.Visibility);
@@ -165,9 +225,18 @@ namespace NewsLive.Tests
         public void FavouritesAreSyncedGroupedByDayAndHaveTheirAddress()
         {
             var page = OpenArticle(6);
-            Ui(() => ((ApplicationBarIconButton)page.ApplicationBar.Buttons[1]).SimulateClick());
+            var storage = Ui(() => xSetting.localStorage);
+            var later = Ui(() => storage.GetItemByLink(Link(7)));
+            Ui(() =>
+            {
+                ((ApplicationBarIconButton)page.ApplicationBar.Buttons[1]).SimulateClick();
+                // A favourite added while that sync is out is not in it, and waits for the next one.
+                storage.SetFavorite(later);
+            });
             var device = Phone.Server.News.Find(xClient.UniqueID);
             Until(() => device.Favorites.Any(f => f.Key == Link(6).ToString()));
+            Idle();
+            Ui(() => Assert.Contains(storage.GetUnsyncFavorite(), f => f.Link == Link(7)));
             Ui(() => Assert.Equal("去除收藏", ((ApplicationBarIconButton)page.ApplicationBar.Buttons[1]).Text));
 
             var favorites = Open<FavoritePage>("/FavoritePage.xaml");
@@ -178,15 +247,49 @@ namespace NewsLive.Tests
             Until(() => favorites.ButtonFavoriteURL.IsEnabled);
             Ui(() => Assert.Equal("http://api.example/favorites.php?dev=" + xClient.UniqueID, favorites.ButtonFavoriteURL.Content));
 
+            // Days go newest first by date, and the same day of another year is a day of its own.
+            Ui(() =>
+            {
+                var days = new[] { new DateTime(2025, 10, 2), new DateTime(2025, 9, 30), new DateTime(2024, 10, 2) };
+                var items = new[] { 8, 9, 10 }.Select(n => storage.GetItemByLink(Link(n))).ToArray();
+                for (int i = 0; i < items.Length; i++)
+                {
+                    storage.SetFavorite(items[i]);
+                    storage.GetUnsyncFavorite().Single(f => f.Link == items[i].Link).addTime = days[i];
+                }
+                var groups = new FavoritesViewModel().Items.Where(g => g.Any(items.Contains)).ToArray();
+                Assert.Equal(new[] { "10月2日", "9月30日", "10月2日" }, groups.Select(g => g.Key));
+                Assert.Equal(items, groups.Select(g => g.Single(items.Contains)));
+                foreach (var item in items) storage.UnsetFavorite(item);
+            });
+
             page = OpenArticle(6);
             Ui(() => ((ApplicationBarIconButton)page.ApplicationBar.Buttons[1]).SimulateClick());
             Until(() => !device.Favorites.Any(f => f.Key == Link(6).ToString()));
+            Assert.Contains(device.Favorites, f => f.Key == Link(7).ToString());
+            Ui(() => storage.UnsetFavorite(later));
+
+            // A reply without the address is an error that the page shows.
+            favorites = Open<FavoritePage>("/FavoritePage.xaml");
+            Phone.Server.Stop();
+            var service = AnswerEveryRequest(Phone.Server.Port, "<Response><Header>success</Header></Response>");
+            try
+            {
+                Ui(() => Find<Pivot>(favorites).SelectedItem = favorites.PivotItemOther);
+                Until(() => "错误".Equals(favorites.ButtonFavoriteURL.Content));
+            }
+            finally
+            {
+                service.Stop();
+                Phone.Server.Start(Phone.Server.Port);
+            }
         }
 
         [Fact]
         public void ArticlePicturesTurnGifIntoJpegCacheZoomAndSave()
         {
             var page = OpenArticle(2);
+            var articleBar = Ui(() => page.ApplicationBar);
             Until(() => page.SimReaderPanel.GetVisualChildCollection<xImage>().Count > 0);
             var image = Ui(() => page.SimReaderPanel.GetVisualChildCollection<xImage>().Single());
             Until(() => image.IsDownloadComplete);
@@ -207,6 +310,17 @@ namespace NewsLive.Tests
             Assert.NotEmpty(Directory.GetFiles(Path.Combine(Phone.Folder, "Pictures")));
             Ui(() => Phone.Frame.SimulateBackKey());
             Ui(() => Assert.Equal(Visibility.Collapsed, page.GridZoom.Visibility));
+
+            // Shared from the zoom view, back leads to the article and its own bar.
+            Ui(() =>
+            {
+                image.SimulateTap();
+                ((ApplicationBarIconButton)page.ApplicationBar.Buttons[0]).SimulateClick();
+            });
+            Until(() => xSetting.WeiboIsLogin);
+            Ui(() => Phone.Frame.SimulateBackKey());
+            Ui(() => Assert.Same(articleBar, page.ApplicationBar));
+            Ui(() => xSetting.WeiboExpiresIn = -1);
         }
 
         [Fact]
@@ -274,14 +388,21 @@ namespace NewsLive.Tests
             try
             {
                 Open<MainPage>("/MainPage.xaml");
-                Ui(() => xSetting.galleryViewModel = null);
-                Open<GalleryPage>("/GalleryPage.xaml");
-                model = Ui(() => xSetting.galleryViewModel);
-                var stored = Ui(() => xSetting.localStorage.GetNewItem(int.MaxValue).Where(i => i.Tile.Front != null).Select(i => i.Link).ToArray());
+                var stored = Ui(() => xSetting.localStorage.GetNewItem(int.MaxValue).Where(i => i.Tile.Front != null).ToArray());
                 Assert.NotEmpty(stored);
+                // The tiles' pictures that are in the cache show from it.
+                Ui(() =>
+                {
+                    foreach (var picture in stored.SelectMany(i => new[] { i.Tile.Front, i.Tile.Back, i.Tile.Banner }).Where(u => u != null))
+                        xSetting.localStorage.SaveImageToCache(picture, new MemoryStream(Phone.Server.Pictures.Get(picture.Segments.Last())));
+                    xSetting.galleryViewModel = null;
+                });
+                page = Open<GalleryPage>("/GalleryPage.xaml");
+                model = Ui(() => xSetting.galleryViewModel);
                 Until(() => model.Items.Count >= stored.Length);
                 Idle();
-                Ui(() => Assert.Equal(stored, model.Items.Select(i => i.Link)));
+                Ui(() => Assert.Equal(stored.Select(i => i.Link), model.Items.Select(i => i.Link)));
+                Until(() => page.GalleryItems.GetVisualChildCollection<Image>().Any(i => i.Source != null));
             }
             finally
             {

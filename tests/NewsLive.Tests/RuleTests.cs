@@ -167,23 +167,24 @@ namespace NewsLive.Tests
         [Fact]
         public void WeiboMapsErrorBodiesAndReadsAccountReplies()
         {
-            Func<string, Action<xWeibo, Action>, xWeibo> call = (token, begin) =>
+            Func<xWeibo, Action<xWeibo, Action>, xWeibo> call = (weibo, begin) =>
             {
-                var weibo = new xWeibo(token);
                 bool done = false;
                 Ui(() => begin(weibo, () => done = true));
                 Until(() => done);
                 return weibo;
             };
-            Assert.Equal(xWeibo.ERROR_TYPE_ENUM.ERROR_AUTH_FAILD, call("", (w, d) => w.StatusesUpload("text", null, d)).ErrorType);
-            Assert.Equal(xWeibo.ERROR_TYPE_ENUM.ERROR_EXPIRED_TOKEN, call("unknown", (w, d) => w.UsersGetUid(d)).ErrorType);
+            Assert.Equal(xWeibo.ERROR_TYPE_ENUM.ERROR_AUTH_FAILD, call(new xWeibo(""), (w, d) => w.StatusesUpload("text", null, d)).ErrorType);
+            Assert.Equal(xWeibo.ERROR_TYPE_ENUM.ERROR_EXPIRED_TOKEN, call(new xWeibo("unknown"), (w, d) => w.UsersGetUid(d)).ErrorType);
 
             lock (Phone.Server.Weibo) Phone.Server.Weibo.Tokens["rule-token"] = DateTime.Now.AddHours(1);
-            var empty = call("rule-token", (w, d) => w.StatusesUpload("", null, d));
-            Assert.Equal(xWeibo.ERROR_TYPE_ENUM.UNKNOW, empty.ErrorType);
-            Assert.Equal("content is null!", empty.ErrorMessage);
-            Assert.Equal("123456", call("rule-token", (w, d) => w.UsersGetUid(d)).responseUid);
-            Assert.Equal("新闻直播用户", call("rule-token", (w, d) => w.UsersShow(123456, d)).responseScreenName);
+            var weibo = call(new xWeibo("rule-token"), (w, d) => w.StatusesUpload("", null, d));
+            Assert.Equal(xWeibo.ERROR_TYPE_ENUM.UNKNOW, weibo.ErrorType);
+            Assert.Equal("content is null!", weibo.ErrorMessage);
+            // The next call on the same instance reads its own reply.
+            Assert.Equal("123456", call(weibo, (w, d) => w.UsersGetUid(d)).responseUid);
+            Assert.Equal(xWeibo.ERROR_TYPE_ENUM.NONE, weibo.ErrorType);
+            Assert.Equal("新闻直播用户", call(weibo, (w, d) => w.UsersShow(123456, d)).responseScreenName);
         }
 
         [Fact]
@@ -205,6 +206,20 @@ namespace NewsLive.Tests
                 Assert.NotEqual(true, page.CheckDownloadStep1.IsChecked);
                 Assert.True(start.IsEnabled && page.ListTimeRange.IsEnabled);
             });
+
+            // Started again before the stopped one's request answers, one download runs to its end.
+            Func<int> completed = () => PhoneFixture.Output.ToString().Split("下载完毕").Length - 1;
+            int before = completed();
+            Ui(() =>
+            {
+                start.SimulateClick();
+                stop.SimulateClick();
+                start.SimulateClick();
+            });
+            Until(() => xSetting.Offline, 60);
+            Idle();
+            Assert.Equal(before + 1, completed());
+            Ui(() => xSetting.Offline = false);
 
             Phone.Server.Stop();
             try

@@ -239,8 +239,8 @@ namespace NewsLive.Tests
         {
             var gif = new MemoryStream(Phone.Server.Pictures.Get("pic-2.gif"));
             Assert.True(xImage.IsGIF(gif));
+            // The JPEG reads from its first byte, as the picture that is made from it does.
             var jpeg = xImage.Gif2Jpeg(gif);
-            jpeg.Position = 0;
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, new[] { (byte)jpeg.ReadByte(), (byte)jpeg.ReadByte() });
             jpeg.Position = 0;
             Assert.False(xImage.IsGIF(jpeg));

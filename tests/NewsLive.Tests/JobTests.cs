@@ -50,19 +50,18 @@ namespace NewsLive.Tests
             listener.Start();
             Task.Run(() =>
             {
-                try
+                while (true)
                 {
-                    while (true)
-                        using (var client = listener.AcceptTcpClient())
+                    TcpClient client;
+                    try { client = listener.AcceptTcpClient(); }
+                    catch (Exception) { return; }
+                    try
+                    {
+                        using (client)
                         {
                             var stream = client.GetStream();
                             var head = new StringBuilder();
-                            while (!head.ToString().EndsWith("\r\n\r\n"))
-                            {
-                                int b = stream.ReadByte();
-                                if (b < 0) break;
-                                head.Append((char)b);
-                            }
+                            for (int b; !head.ToString().EndsWith("\r\n\r\n") && (b = stream.ReadByte()) >= 0; ) head.Append((char)b);
                             if (head.ToString().Contains("100-continue")) stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"));
                             var length = Regex.Match(head.ToString(), @"Content-Length: *(\d+)", RegexOptions.IgnoreCase);
                             for (int i = length.Success ? int.Parse(length.Groups[1].Value) : 0; i > 0 && stream.ReadByte() >= 0; i--) { }
@@ -70,9 +69,9 @@ namespace NewsLive.Tests
                             stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/xml\r\nContent-Length: " + reply.Length + "\r\nConnection: close\r\n\r\n"));
                             stream.Write(reply);
                         }
+                    }
+                    catch (IOException) { }
                 }
-                catch (SocketException) { }
-                catch (ObjectDisposedException) { }
             });
             return listener;
         }

@@ -37,6 +37,9 @@ namespace NewsLive.StubServer
         public Pictures Pictures { get; private set; }
         public Weibo Weibo { get; private set; }
 
+        /// <summary>Host side (tests): while set, answers Interface.php in place of the news service.</summary>
+        public Func<byte[], string> Interface;
+
         /// <summary>
         /// Loads the news (dates made relative to now) and listens on 127.0.0.1; port 0 takes a
         /// free port. Returns the port.
@@ -153,7 +156,7 @@ namespace NewsLive.StubServer
             switch (path)
             {
                 case "/Interface.php":
-                    return Reply.Text(200, "text/xml; charset=utf-8", News.Handle(body));
+                    return Reply.Text(200, "text/xml; charset=utf-8", (Interface ?? News.Handle)(body));
                 case "/favorites.php":
                     return Reply.Text(200, "text/html; charset=utf-8", News.FavoritesPage(query.GetValueOrDefault("dev")));
                 case "/blank.php/":

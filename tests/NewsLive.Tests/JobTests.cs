@@ -1,11 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Phone.Controls;
@@ -41,39 +36,6 @@ namespace NewsLive.Tests
         static void ScrollToEnd(ListBox list)
         {
             Ui(() => list.FindChildOfType<ScrollViewer>().ScrollToVerticalOffset(double.MaxValue));
-        }
-
-        /// <summary>Stands on the service's port in its place and answers every request with the body given, until stopped.</summary>
-        static TcpListener AnswerEveryRequest(int port, string body)
-        {
-            var listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            Task.Run(() =>
-            {
-                while (true)
-                {
-                    TcpClient client;
-                    try { client = listener.AcceptTcpClient(); }
-                    catch (Exception) { return; }
-                    try
-                    {
-                        using (client)
-                        {
-                            var stream = client.GetStream();
-                            var head = new StringBuilder();
-                            for (int b; !head.ToString().EndsWith("\r\n\r\n") && (b = stream.ReadByte()) >= 0; ) head.Append((char)b);
-                            if (head.ToString().Contains("100-continue")) stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"));
-                            var length = Regex.Match(head.ToString(), @"Content-Length: *(\d+)", RegexOptions.IgnoreCase);
-                            for (int i = length.Success ? int.Parse(length.Groups[1].Value) : 0; i > 0 && stream.ReadByte() >= 0; i--) { }
-                            var reply = Encoding.UTF8.GetBytes(body);
-                            stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/xml\r\nContent-Length: " + reply.Length + "\r\nConnection: close\r\n\r\n"));
-                            stream.Write(reply);
-                        }
-                    }
-                    catch (IOException) { }
-                }
-            });
-            return listener;
         }
 
         /// <summary>The page leaves the screen and comes back (as from the phone's browser): Unloaded, then Loaded.</summary>
@@ -270,8 +232,7 @@ namespace NewsLive.Tests
 
             // A reply without the address is an error that the page shows.
             favorites = Open<FavoritePage>("/FavoritePage.xaml");
-            Phone.Server.Stop();
-            var service = AnswerEveryRequest(Phone.Server.Port, "<Response><Header>success</Header></Response>");
+            Phone.Server.Interface = request => "<Response><Header>success</Header></Response>";
             try
             {
                 Ui(() => Find<Pivot>(favorites).SelectedItem = favorites.PivotItemOther);
@@ -279,8 +240,7 @@ namespace NewsLive.Tests
             }
             finally
             {
-                service.Stop();
-                Phone.Server.Start(Phone.Server.Port);
+                Phone.Server.Interface = null;
             }
         }
 

@@ -158,7 +158,7 @@ namespace NewsLive
             ListContentImage = new List<CONTENT_IMAGE_STRUCT>();
             // The tags compared here must match the Tag strings set in the constructor; a tag with
             // no case leaves both dates as they were.
-            switch (((DownloadTimeRangeViewModel)ListTimeRange.SelectedItem).Tag.ToString())
+            switch (((DownloadTimeRangeViewModel)ListTimeRange.SelectedItem).Tag)
 			{
 			case "Today":
                 // Today runs from local midnight up to now, so its span shrinks to minutes just

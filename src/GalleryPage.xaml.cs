@@ -128,11 +128,10 @@ namespace NewsLive
                     Done = false,
                     item = q
                 }));
-                Extensions.ThreadInvoke(new System.Action(() =>
+                Extensions.ThreadInvoke(() =>
                 {
                     xSetting.localStorage.AddToLocal(client.responseItem);
-                }
-                    ));
+                });
                 DataContextViewModel.Items.AddRange(item);
                 GlobalIndicator.Instance.Remove();
                 GalleryItems.UpdateLayout();
@@ -141,10 +140,10 @@ namespace NewsLive
                 // shown. After that, a forward scroll change is simulated so the near-the-end
                 // check runs once.
                 if (item.Count() < 3 || DataContextViewModel.Items.Count < 15)
-                    Extensions.UIThreadInvoke(new System.Action(() =>
+                    Extensions.UIThreadInvoke(() =>
                     {
                         Refresh();
-                    }), TimeSpan.FromSeconds(0.1));
+                    }, TimeSpan.FromSeconds(0.1));
                 else
                     scrollBar_ValueChanged(null, new RoutedPropertyChangedEventArgs<double>(0, 1));
             }, false);
@@ -187,7 +186,7 @@ namespace NewsLive
             }
             if (index >= 0 && index <= DataContextViewModel.Items.Count)
             {
-                var target = GalleryItems.ItemContainerGenerator.ContainerFromIndex(Convert.ToInt32(index));
+                var target = GalleryItems.ItemContainerGenerator.ContainerFromIndex(index);
                 if (target == null)
                 {
                     IsShowImage = false;
@@ -198,7 +197,7 @@ namespace NewsLive
                 // item is marked Done only when all three are found.
                 if (col.Count == 3)
                 {
-                    var info = listItemInfo[Convert.ToInt32(index)];
+                    var info = listItemInfo[index];
                     if (info.item.Tile.Banner != null)
                         DownloadImage(new IMAGE_LINK_INFO()
                         {
@@ -232,10 +231,10 @@ namespace NewsLive
                 IsShowImage = false;
                 // Loads the next tile in a separate UI-thread turn, so the UI keeps running
                 // between tiles. The chain stops once no item in view is left undone.
-                Extensions.UIThreadInvoke(new System.Action(() =>
+                Extensions.UIThreadInvoke(() =>
                 {
                     RefreshImage();
-                }), TimeSpan.FromSeconds(0.01));
+                }, TimeSpan.FromSeconds(0.01));
             }
             else
                 IsShowImage = false;
@@ -384,7 +383,7 @@ namespace NewsLive
         private void ListBoxItem_Tap(object sender, System.Windows.Input.GestureEventArgs e)
         {
             var lb = sender as ListBoxItem;
-            var info = (sender as ListBoxItem).Tag as ItemInformation;
+            var info = lb.Tag as ItemInformation;
             // Taps are ignored while details are showing. The details are filled in once the hide
             // storyboard completes.
             if (gridItemInfo.Visibility == Visibility.Collapsed)

@@ -280,12 +280,12 @@ namespace NewsLive
                 ImageZoom.Width = 480;
                 // Fits the picture to the 480 width and keeps its ratio. An 800 by 600 picture
                 // shows as 480 by 360.
-                ImageZoom.Height = System.Convert.ToDouble(480) / System.Convert.ToDouble(img.BitmapSource.PixelWidth) * System.Convert.ToDouble(img.BitmapSource.PixelHeight);
+                ImageZoom.Height = 480.0 / img.BitmapSource.PixelWidth * img.BitmapSource.PixelHeight;
                 // This is the baseline for the 0.8 and 3 zoom limits. It is reset each time a
                 // picture is opened.
                 ImageZoomOrgSize = new Size(ImageZoom.Width, ImageZoom.Height);
 
-                this.ApplicationBar = BarZoom as ApplicationBar;
+                this.ApplicationBar = BarZoom;
 
                 return;
             }
@@ -373,7 +373,7 @@ namespace NewsLive
                             };
                             BarWeiboLogin.Buttons.Add(_as);
                         }
-                        this.ApplicationBar = this.BarWeiboLogin as ApplicationBar;
+                        this.ApplicationBar = this.BarWeiboLogin;
                     }
                     else
                     {
@@ -387,7 +387,7 @@ namespace NewsLive
                         {
                             this.GridShare2Weibo.Visibility = System.Windows.Visibility.Collapsed;
                             this.GridSimpleContent.Visibility = System.Windows.Visibility.Visible;
-                            this.ApplicationBar = this.BarContent as ApplicationBar;
+                            this.ApplicationBar = this.BarContent;
 
                             this.Ani_weiboSend1.Stop();
                             Ani_weiboSend1.Completed -= sent;
@@ -483,7 +483,7 @@ namespace NewsLive
 
                         this.GridLogin2Weibo.Visibility = System.Windows.Visibility.Collapsed;
                         this.GridShare2Weibo.Visibility = System.Windows.Visibility.Visible;
-                        this.ApplicationBar = this.BarWeibo as ApplicationBar;
+                        this.ApplicationBar = this.BarWeibo;
 
                         // Sign-in counts as successful only when both the token and the expiry
                         // were read. Otherwise the authorize page is loaded again.
@@ -570,7 +570,7 @@ namespace NewsLive
             ImageShare2Weibo.Visibility = CheckBoxUploadPic.Visibility;
             ImageShare2Weibo.Source = BitmapImageShare;
 
-            this.ApplicationBar = this.BarWeibo as ApplicationBar;
+            this.ApplicationBar = this.BarWeibo;
             this.GridShare2Weibo.Visibility = System.Windows.Visibility.Visible;
             this.GridZoom.Visibility = System.Windows.Visibility.Collapsed;
             this.GridSimpleContent.Visibility = System.Windows.Visibility.Collapsed;
@@ -668,7 +668,7 @@ namespace NewsLive
                 this.GridLogin2Weibo.Visibility = System.Windows.Visibility.Collapsed;
 
                 this.GridSimpleContent.Visibility = System.Windows.Visibility.Visible;
-                this.ApplicationBar = this.BarContent as ApplicationBar;
+                this.ApplicationBar = this.BarContent;
             }
             else if (this.GridFontSize.Opacity == 1 || this.GridContrast.Opacity == 1)
             {

@@ -578,7 +578,7 @@ namespace NewsLive
             this.Connecting = true;
             try
             {
-                _request = (HttpWebRequest)WebRequest.CreateHttp("http://api.example/Interface.php");
+                _request = WebRequest.CreateHttp("http://api.example/Interface.php");
             }
             catch
             {

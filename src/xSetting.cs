@@ -495,11 +495,11 @@ namespace NewsLive
                     pushChannel.ChannelUriUpdated += new EventHandler<NotificationChannelUriEventArgs>(pushChannel_ChannelUriUpdated);
                 }
                 xClient xc = new xClient();
-                xc.BeginPush(new Action(() =>
+                xc.BeginPush(() =>
                 {
                     // postPushURL becomes true only once the post of the URI has completed.
                     postPushURL = true;
-                }));
+                });
             }
         }
 
@@ -519,10 +519,10 @@ namespace NewsLive
         {
             channelPushURL = e.ChannelUri;
             xClient xc = new xClient();
-            xc.BeginPush(new Action(() =>
+            xc.BeginPush(() =>
             {
                 postPushURL = true;
-            }));
+            });
         }
 
         private static Collection<Uri> GetTileNotificationUris()

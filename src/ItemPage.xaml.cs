@@ -635,7 +635,7 @@ namespace NewsLive
             {
                 TiltEffect.TiltableItems.Add(typeof(Image));
                 // The slider holds the offset from 21. A font size of 25 puts the slider at 4.
-                SliderFontSize.Value = xSetting.NewsContentFontSize - 21;
+                SliderFontSize.Value = xSetting.NewsContentFontSize - xSetting.FontSizeOriginal;
                 SliderContrast.Value = xSetting.Contrast;
                 xSetting.ContrastWith(GridContrastMask);
             }
@@ -722,9 +722,9 @@ namespace NewsLive
                 {
                     foreach (var _x in this.ListTextBlock)
                     {
-                        _x.FontSize = 21 + Convert.ToInt32(this.SliderFontSize.Value);
+                        _x.FontSize = xSetting.FontSizeOriginal + Convert.ToInt32(this.SliderFontSize.Value);
                     }
-                    xSetting.NewsContentFontSize = 21 + Convert.ToInt32(this.SliderFontSize.Value);
+                    xSetting.NewsContentFontSize = xSetting.FontSizeOriginal + Convert.ToInt32(this.SliderFontSize.Value);
                     this.TimerFontSize.Stop();
                 };
             }

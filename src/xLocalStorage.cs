@@ -107,9 +107,9 @@ namespace NewsLive
 
 		private void CreateLocalXml()
 		{
-			if (isolatedRoot.FileExists(@"NewsLive_localStorage\" + rootLocalXmlName))
+			if (isolatedRoot.FileExists(rootDirectoryName + @"\" + rootLocalXmlName))
 			{
-				isolatedRoot.DeleteFile(@"NewsLive_localStorage\" + rootLocalXmlName);
+				isolatedRoot.DeleteFile(rootDirectoryName + @"\" + rootLocalXmlName);
 			}
 
 			m_xdoc = new XDocument(

@@ -87,7 +87,7 @@ namespace NewsLive
                 }
                 else if (this.NavigationContext.QueryString.ContainsKey("Name"))
                 {
-                    CategoryInformation cInfo = xSetting.Category.FirstOrDefault(f=>f.Name == this.NavigationContext.QueryString["Name"].ToString());
+                    CategoryInformation cInfo = xSetting.Category.FirstOrDefault(f=>f.Name == this.NavigationContext.QueryString["Name"]);
                     if (cInfo != null)
                     {
                         try

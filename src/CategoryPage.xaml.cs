@@ -53,7 +53,7 @@ namespace NewsLive
                 else
                     if (this.NavigationContext.QueryString.ContainsKey("Name"))
                     {
-                    var intent = xSetting.Category.FirstOrDefault(f => f.Name == this.NavigationContext.QueryString["Name"].ToString());
+                    var intent = xSetting.Category.FirstOrDefault(f => f.Name == this.NavigationContext.QueryString["Name"]);
                     if (intent != null)
                         c = intent;
                     ApplicationBar.IsVisible = true;
@@ -101,8 +101,7 @@ namespace NewsLive
 
             // Each list keeps one xClient in its Tag. While that client is connecting, further
             // scroll triggers are dropped rather than starting a second request.
-            xClient xc = null;
-            xc = lbmain.Tag as xClient;
+            xClient xc = lbmain.Tag as xClient;
             if (xc == null)
                 lbmain.Tag = xc = new xClient();
             if (xc.Connecting)

@@ -107,7 +107,6 @@ namespace NewsLive
                 // swallowed, so clearing an empty control does nothing.
                 _bi.UriSource = null;
                 ImageMain.Source = null;
-                _bi = null;
             }
             catch { }
         }

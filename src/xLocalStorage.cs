@@ -403,7 +403,6 @@ namespace NewsLive
 			{
 				if (xml.Element("local") != null)
 				{
-					var fileName = xml.Element("local").Value;
 					if (xml.Element("local").Attribute("size") != null)
 					{
 						sumSize += Convert.ToInt64(xml.Element("local").Attribute("size").Value);

@@ -271,8 +271,7 @@ namespace NewsLive
         {
             get
             {
-                int Timeout = 0;
-                return (int)CreateAndRead("WeiboExpiresIn", Timeout);
+                return (int)CreateAndRead("WeiboExpiresIn", 0);
             }
             set
             {

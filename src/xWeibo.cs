@@ -185,7 +185,6 @@ namespace NewsLive
 
                 byte[] _data = Encoding.UTF8.GetBytes(postData);
                 postStream.Write(_data, 0, _data.Length);
-                _data = null;
             }
 
             try

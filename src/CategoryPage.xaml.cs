@@ -53,9 +53,9 @@ namespace NewsLive
                 else
                     if (this.NavigationContext.QueryString.ContainsKey("Name"))
                     {
-                    var intent = xSetting.Category.FirstOrDefault(f => f.Name == this.NavigationContext.QueryString["Name"]);
-                    if (intent != null)
-                        c = intent;
+                    var category = xSetting.Category.FirstOrDefault(f => f.Name == this.NavigationContext.QueryString["Name"]);
+                    if (category != null)
+                        c = category;
                     ApplicationBar.IsVisible = true;
 
                 }

@@ -164,9 +164,9 @@ namespace NewsLive
             // 4 rows gives columns 2..3, so items 8..15.
             double startX = scrollViewer.HorizontalOffset - 20;
             double endX = startX + scrollViewer.ActualWidth + 20;
-            int total = 370;
-            startX = startX / total;
-            endX = endX / total;
+            int columnWidth = 370;
+            startX = startX / columnWidth;
+            endX = endX / columnWidth;
             if (startX < 0) startX = 0;
             startX = Math.Floor(startX);
             endX = Math.Floor(endX);

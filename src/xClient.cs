@@ -604,17 +604,17 @@ namespace NewsLive
         {
             // The body is serialised into a byte array before the request stream is opened.
             // _postXML is then released, and the next Begin call builds a new one.
-            MemoryStream static_ms = new MemoryStream();
-            this._postXML.Save(static_ms);
+            MemoryStream ms = new MemoryStream();
+            this._postXML.Save(ms);
             this._postXML = null;
 
-            byte[] static_buffer = static_ms.ToArray();
-            static_ms.Close();
+            byte[] buffer = ms.ToArray();
+            ms.Close();
             try
             {
                 using (Stream requstStream = _request.EndGetRequestStream(result))
                 {
-                    requstStream.Write(static_buffer, 0, static_buffer.Length);
+                    requstStream.Write(buffer, 0, buffer.Length);
                     requstStream.Close();
                 }
                 _request.BeginGetResponse(GetResponse, this);

@@ -17,7 +17,7 @@ namespace NewsLive.DataInformaton
         /// <summary>
         /// 标识当前是否有新闻的设定为已阅读
         /// </summary>
-        private static bool BostReadedStatus = false;
+        private static bool SettingReadedStatus = false;
         /// <summary>
         /// 缓存加载阅读状态
         /// </summary>
@@ -127,12 +127,12 @@ namespace NewsLive.DataInformaton
 
                     // A nested call from the copy loops below ends here, so the propagation never
                     // recurses.
-                    if (BostReadedStatus == true)
+                    if (SettingReadedStatus == true)
                     {
                         return;
                     }
 
-                    BostReadedStatus = true;
+                    SettingReadedStatus = true;
 
                     if (xSetting.itemsAllViewModel != null)
                     {
@@ -172,7 +172,7 @@ namespace NewsLive.DataInformaton
                     }
 
                     // Clear the guard so the next user change propagates again.
-                    BostReadedStatus = false;
+                    SettingReadedStatus = false;
                 }
             }
         }
@@ -284,7 +284,7 @@ namespace NewsLive.DataInformaton
             this.Hit = int.Parse(e.Element("Hit").Value);
             this._isReadedCache = false;
             // Resets the shared propagation guard each time an item is built.
-            BostReadedStatus = false;
+            SettingReadedStatus = false;
 
             if(e.Element("ContentXml") != null)
             {

@@ -107,9 +107,9 @@ namespace NewsLive
 
 		private void CreateLocalXml()
 		{
-			if (isolatedRoot.FileExists(rootDirectoryName + @"\" + rootLocalXmlName))
+			if (isolatedRoot.FileExists(Path.Combine(rootDirectoryName, rootLocalXmlName)))
 			{
-				isolatedRoot.DeleteFile(rootDirectoryName + @"\" + rootLocalXmlName);
+				isolatedRoot.DeleteFile(Path.Combine(rootDirectoryName, rootLocalXmlName));
 			}
 
 			m_xdoc = new XDocument(
